@@ -1,0 +1,13 @@
+namespace TalvaTor.Studio.Modules.Recorder.Models;
+
+/// <summary>Destino de un dato extraído durante la grabación (W3).</summary>
+public enum ExtractOutputDestination
+{
+    /// <summary>
+    /// Variable keeps the value in memory; the other options write it out.
+    /// </summary>
+    Variable,
+    WriteBack,
+    AppendCsv,
+    AppendExcel
+}
