@@ -79,6 +79,9 @@ string jwtSecret = builder.Configuration["Jwt:Secret"]
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(options =>
     {
+        // Claims keep their JWT names (email, role, workspace_id), which is how the controllers and
+        // WorkspaceContext read them.
+        options.MapInboundClaims = false;
         // Issuer and audience fall back to fixed defaults, so tokens issued elsewhere must use the
         // same values or be rejected.
         options.TokenValidationParameters = new TokenValidationParameters

@@ -14,6 +14,16 @@ public class AssetsController : WorkspaceApiController
     private readonly AuditLogService _audit;
     private readonly WorkspaceContext _workspace;
 
+    public AssetsController(
+        IAssetRepository repo,
+        AuditLogService audit,
+        WorkspaceContext workspace) : base(workspace)
+    {
+        _repo = repo;
+        _audit = audit;
+        _workspace = workspace;
+    }
+
     /// <summary>
     /// List all assets. Credentials are masked in listing.
     /// </summary>

@@ -79,7 +79,7 @@ public class AuthController : ControllerBase
         var workspaces = await _workspaces.GetForUserAsync(user.Email);
 
         return Ok(new LoginResponse(
-            Token: userToken,
+            AccessToken: userToken,
             User: new AuthUserDto(user.Email, user.DisplayName),
             Workspaces: workspaces.Select(w => new WorkspaceSummaryDto(w.Workspace.Id, w.Workspace.Name, w.Role)).ToList()
         ));
@@ -224,11 +224,11 @@ public class AuthController : ControllerBase
 
         var (ownerEmail, limitWarning) = await SyncWorkspaceJoinAsync(ws.Id, email, name);
         return Ok(new WorkspaceSessionResponse(
-            Token: token,
+            AccessToken: token,
             User: new AuthUserDto(email, name),
             Workspace: new WorkspaceSummaryDto(ws.Id, ws.Name, role),
-            WsOwnerEmail: ownerEmail,
-            LimitWarning: limitWarning
+            CollaboratorWarning: ownerEmail,
+            TrialWarning: limitWarning
         ));
     }
 

@@ -30,6 +30,30 @@ public class BotsController : WorkspaceApiController
     private readonly WorkspaceContext _ctx;
     private readonly ILogger<BotsController> _logger;
 
+    public BotsController(
+        IBotRepository botRepo,
+        IArtifactService artifactService,
+        IPreferencesRepository prefsRepo,
+        IJobDispatchService dispatch,
+        IRunnerJobRepository jobs,
+        BotVersionRepository botVersionRepo,
+        AuditLogService auditLog,
+        IAssetRepository assetRepo,
+        WorkspaceContext ctx,
+        ILogger<BotsController> logger) : base(ctx)
+    {
+        _botRepo = botRepo;
+        _artifactService = artifactService;
+        _prefsRepo = prefsRepo;
+        _dispatch = dispatch;
+        _jobs = jobs;
+        _botVersionRepo = botVersionRepo;
+        _auditLog = auditLog;
+        _assetRepo = assetRepo;
+        _ctx = ctx;
+        _logger = logger;
+    }
+
     [HttpGet]
     public async Task<ActionResult<List<BotListItem>>> List()
     {
@@ -84,7 +108,7 @@ public class BotsController : WorkspaceApiController
             Origin = BotOrigin.WebAuthored,
             ArtifactBackend = backend,
             RunnerId = req.RunnerId?.Trim() ?? "",
-            AutomationKind = Enum.TryParse<BotAutomationKind>(req.AutomationKind, out var ak) ? ak : BotAutomationKind.Standard
+            AutomationKind = Enum.TryParse<BotAutomationKind>(req.AutomationKind, out var ak) ? ak : BotAutomationKind.Web
         };
         await _botRepo.SaveAsync(bot);
         // The audit write is not awaited. The response does not wait for it, and its failures are
@@ -229,11 +253,11 @@ public class BotsController : WorkspaceApiController
         if (string.IsNullOrWhiteSpace(req.RunnerId))
             return BadRequest(new { error = "RunnerId is required." });
 
-        // A missing or unrecognised environment runs with AssetEnvironment.None instead of
+        // A missing or unrecognised environment runs with AssetEnvironment.Dev instead of
         // rejecting the request.
         AssetEnvironment assetEnv = req.AssetEnvironment is not null && Enum.TryParse<AssetEnvironment>(req.AssetEnvironment, out var parsed)
             ? parsed
-            : AssetEnvironment.None;
+            : AssetEnvironment.Dev;
 
         _logger.LogInformation(
             "[RUN] ► bot={Bot} runner={Runner} isDryRun={Dry} rawEnv='{Raw}' parsedOk={Parsed} resolvedEnv={Env}",
@@ -804,14 +828,14 @@ public class BotsController : WorkspaceApiController
             // Missing false. Private and workspace assets with the same key both appear here,
             // unlike the deduplicated map above.
             var allItems = assets.Select(a => new BotAssetItem(
-                Key: $"NORDEREN_ASSET_{a.Group.ToUpperInvariant()}_{a.Name.ToUpperInvariant()}",
+                EnvVarName: $"NORDEREN_ASSET_{a.Group.ToUpperInvariant()}_{a.Name.ToUpperInvariant()}",
                 Group: a.Group,
                 Name: a.Name,
-                IsSecret: a.IsCredential,
-                HasDev: !string.IsNullOrEmpty(a.ValueDev),
-                HasStaging: !string.IsNullOrEmpty(a.ValueStaging),
-                HasProd: !string.IsNullOrEmpty(a.ValueProd),
-                Missing: false)).ToList();
+                IsCredential: a.IsCredential,
+                HasDevValue: !string.IsNullOrEmpty(a.ValueDev),
+                HasStagingValue: !string.IsNullOrEmpty(a.ValueStaging),
+                HasProdValue: !string.IsNullOrEmpty(a.ValueProd),
+                IsMissing: false)).ToList();
             return Ok(new BotAssetsResponse(allItems, false, "Script is stored on the runner — showing all workspace assets."));
         }
 

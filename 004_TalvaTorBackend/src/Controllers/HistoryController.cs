@@ -40,7 +40,7 @@ public class HistoryController : WorkspaceApiController
         var queueList = await GetQueueExecutionsAsync(workspaceId, limit);
         var triggerList = await GetTriggerExecutionsAsync(workspaceId, limit);
         var workflowList = await GetWorkflowExecutionsAsync(workspaceId, limit);
-        var jobList = await _jobs.GetRecentByWorkspaceAsync(workspaceId, limit, hydrateLogTail: true);
+        var jobList = await _jobs.GetRecentByWorkspaceAsync(workspaceId, limit, excludeQueueItems: true);
         // Queue jobs are fetched apart from the runner jobs list so they can be nested under their
         // queue run as children instead of showing as top-level rows.
         var queueJobsByExec = await GetQueueJobsByExecutionAsync(workspaceId, limit);
@@ -116,9 +116,9 @@ public class HistoryController : WorkspaceApiController
             var item = new HistoryItemDto(
                 Id: r.GetString(r.GetOrdinal("id")),
                 Name: r.GetString(r.GetOrdinal("target_name")),
-                Kind: "Bot",
+                SourceType: "Bot",
                 Status: status,
-                StatusTone: tone,
+                StatusKey: tone,
                 StartedAt: r.IsDBNull(r.GetOrdinal("started_at"))
                     ? DateTime.Parse(r.GetString(r.GetOrdinal("created_at")))
                     : DateTime.Parse(r.GetString(r.GetOrdinal("started_at"))),
@@ -128,11 +128,11 @@ public class HistoryController : WorkspaceApiController
                 RunnerName: r.IsDBNull(r.GetOrdinal("runner_name"))
                     ? null
                     : r.GetString(r.GetOrdinal("runner_name")),
-                Metrics: order > 1 ? $"Attempt {order}" : null,
+                CountText: order > 1 ? $"Attempt {order}" : null,
                 LogTail: r.IsDBNull(r.GetOrdinal("log_tail"))
                     ? null
                     : r.GetString(r.GetOrdinal("log_tail")),
-                Error: exitCode > 0 ? $"Exit code {exitCode}" : null,
+                ErrorMessage: exitCode > 0 ? $"Exit code {exitCode}" : null,
                 ScreenshotPath: null,
                 BotVersion: r.IsDBNull(r.GetOrdinal("bot_version"))
                     ? 0
@@ -284,13 +284,13 @@ public class HistoryController : WorkspaceApiController
         return new HistoryItemDto(
             Id: e.Id,
             Name: e.QueueName,
-            Kind: "Fila",
+            SourceType: "Fila",
             Status: status,
-            StatusTone: tone,
+            StatusKey: tone,
             StartedAt: e.StartedAt,
             FinishedAt: e.FinishedAt,
             RunnerName: e.RunnerName,
-            Metrics: progress,
+            CountText: progress,
             Children: children);
     }
 
@@ -301,13 +301,13 @@ public class HistoryController : WorkspaceApiController
         return new HistoryItemDto(
             Id: e.Id,
             Name: e.BotName,
-            Kind: "Trigger",
+            SourceType: "Trigger",
             Status: status,
-            StatusTone: tone,
+            StatusKey: tone,
             StartedAt: e.StartedAt,
             FinishedAt: e.FinishedAt,
             LogTail: e.LogTail,
-            Error: e.ErrorMessage,
+            ErrorMessage: e.ErrorMessage,
             ScreenshotPath: e.ScreenshotPath);
     }
 
@@ -318,14 +318,14 @@ public class HistoryController : WorkspaceApiController
         return new HistoryItemDto(
             Id: e.Id,
             Name: e.WorkflowName,
-            Kind: "Workflow",
+            SourceType: "Workflow",
             Status: status,
-            StatusTone: tone,
+            StatusKey: tone,
             StartedAt: e.StartedAt,
             FinishedAt: e.FinishedAt,
             RunnerName: e.RunnerName,
             LogTail: e.LogTail,
-            Error: e.ErrorMessage);
+            ErrorMessage: e.ErrorMessage);
     }
 
     private static HistoryItemDto FromJob(RunnerJob j, string? errorReportId = null)
@@ -337,14 +337,14 @@ public class HistoryController : WorkspaceApiController
         return new HistoryItemDto(
             Id: j.Id,
             Name: j.TargetName,
-            Kind: kind,
+            SourceType: kind,
             Status: status,
-            StatusTone: tone,
+            StatusKey: tone,
             StartedAt: j.StartedAt ?? j.CreatedAt,
             FinishedAt: j.FinishedAt,
             RunnerName: string.IsNullOrEmpty(j.RunnerName) ? null : j.RunnerName,
             LogTail: j.LogTail,
-            Error: j.ExitCode is > 0 ? $"Exit code {j.ExitCode}" : null,
+            ErrorMessage: j.ExitCode is > 0 ? $"Exit code {j.ExitCode}" : null,
             ScreenshotPath: null,
             BotVersion: j.BotVersion,
             AssetEnvironment: j.AssetEnvironment,

@@ -25,6 +25,20 @@ public class QueuesController : WorkspaceApiController
     private readonly WorkspaceContext _ws;
     private const string EntityType = "Queue";
 
+    public QueuesController(
+        IQueueRepository repo,
+        IJobDispatchService dispatch,
+        AuditLogService audit,
+        IEntityVersionRepository versions,
+        WorkspaceContext ws) : base(ws)
+    {
+        _repo = repo;
+        _dispatch = dispatch;
+        _audit = audit;
+        _versions = versions;
+        _ws = ws;
+    }
+
     [HttpGet]
     public async Task<ActionResult<List<QueueDto>>> List()
     {
@@ -216,7 +230,7 @@ public class QueuesController : WorkspaceApiController
                 RunnerName      = i.RunnerName,
                 Order               = i.Order > 0 ? i.Order : idx + 1,
                 RetryCount          = i.RetryCount,
-                OnFailure           = Enum.TryParse<QueueOnFailure>(i.OnFailure, out var of) ? of : QueueOnFailure.Stop,
+                OnFailure           = Enum.TryParse<QueueOnFailure>(i.OnFailure, out var of) ? of : QueueOnFailure.StopQueue,
                 DelayAfterSeconds   = i.DelayAfterSeconds
             }).ToList()
         };

@@ -209,7 +209,7 @@ public class RunnerApiController : ControllerBase
             // Hash checks are settled here and return early: no usage count, notification,
             // workflow log or dispatch follows.
             await HandleHashCheckResultAsync(job, result, runner.WorkspaceId);
-            await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow);
+            await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow, null, null);
             return Ok(new OkResponse(true));
         }
 
@@ -225,7 +225,7 @@ public class RunnerApiController : ControllerBase
             // No notification and no OnJobCompletedAsync here, so the
             // cancelled workflow is not advanced afterwards.
             await _jobs.UpdateAsync(job);
-            await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow);
+            await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow, null, null);
             return Ok(new OkResponse(true));
         }
 
@@ -274,13 +274,13 @@ public class RunnerApiController : ControllerBase
 
             await _errorReports.CreateAsync(
                 workspaceId: runner.WorkspaceId,
-                runnerJobId: job.Id,
+                jobId: job.Id,
                 botId: targetBot.Id,
                 botName: targetBot.Name,
                 errorMessage: result.ErrorCapture.Message ?? "",
-                screenshot: screenshot,
+                screenshotBytes: screenshot,
                 pageSourceText: result.ErrorCapture.PageSourceText,
-                aiEnabled: targetBot.AiErrorAnalysisEnabled,
+                enqueueAnalysis: targetBot.AiErrorAnalysisEnabled,
                 ct: ct);
         }
 
@@ -299,7 +299,7 @@ public class RunnerApiController : ControllerBase
             var members = await _workspaces.GetMembersAsync(runner.WorkspaceId);
             var owner = members.FirstOrDefault(m => m.Role == "Owner");
             if (owner is not null)
-                await _usage.EnqueueExecutionReportAsync(owner.Email, quantity: 1);
+                await _usage.EnqueueExecutionReportAsync(owner.Email, count: 1);
         }
 
         // Fire-and-forget: notification failures never reach this request and the response does
@@ -320,7 +320,7 @@ public class RunnerApiController : ControllerBase
         // Dispatch is told after the job row is saved, so whatever it schedules next sees the
         // final status and exit code.
         await _dispatch.OnJobCompletedAsync(job);
-        await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow);
+        await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow, null, null);
         return Ok(new OkResponse(true));
     }
 
@@ -384,8 +384,8 @@ public class RunnerApiController : ControllerBase
             return NotFound(new ErrorResponse("Trigger not found"));
 
         // Only trigger types detected on the worker machine may be fired by a runner.
-        if (trigger.TriggerType is not (TriggerType.Hotkey or TriggerType.InputIdle
-            or TriggerType.ProcessLifecycle or TriggerType.FileCreated))
+        if (trigger.TriggerType is not (TriggerType.Hotkey or TriggerType.Idle
+            or TriggerType.Process or TriggerType.FileWatch))
             return BadRequest(new ErrorResponse("Trigger type not supported on runner."));
 
         // The trigger must list this runner among its items; otherwise 403, not 404, since the
@@ -454,9 +454,9 @@ public class RunnerApiController : ControllerBase
             botId: bot.Id,
             workspaceId: expectedWorkspaceId,
             version: bot.ArtifactVersion,
-            scriptContent: result.FileContent,
-            filePath: null,
-            scriptFileHash: result.ReportedHash);
+            content: result.FileContent,
+            sessionContent: null,
+            hash: result.ReportedHash);
 
         bot.LastKnownHash = result.ReportedHash;
         bot.LastVerifiedAt = DateTime.UtcNow;

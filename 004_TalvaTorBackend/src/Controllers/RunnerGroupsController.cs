@@ -23,6 +23,26 @@ public class RunnerGroupsController : WorkspaceApiController
     private readonly WorkspaceContext _ctx;
     private readonly ILogger<RunnerGroupsController> _logger;
 
+    public RunnerGroupsController(
+        IRunnerGroupRepository repo,
+        IRunnerRepository runnerRepo,
+        IBotRepository botRepo,
+        ITriggerRepository triggerRepo,
+        IQueueRepository queueRepo,
+        IWorkflowRepository workflowRepo,
+        WorkspaceContext ctx,
+        ILogger<RunnerGroupsController> logger) : base(ctx)
+    {
+        _repo = repo;
+        _runnerRepo = runnerRepo;
+        _botRepo = botRepo;
+        _triggerRepo = triggerRepo;
+        _queueRepo = queueRepo;
+        _workflowRepo = workflowRepo;
+        _ctx = ctx;
+        _logger = logger;
+    }
+
     [HttpGet]
     public async Task<ActionResult<List<RunnerGroupDto>>> List(CancellationToken ct)
     {

@@ -1,6 +1,5 @@
 using TalvaTor.Backend.Dtos;
 using TalvaTor.Backend.Infrastructure;
-using TalvaTor.Backend.Middleware;
 using TalvaTor.Backend.Services.Audit;
 using TalvaTor.Backend.Services.Runners;
 using TalvaTor.Shared.Auth;
@@ -21,6 +20,18 @@ public class RunnersController : WorkspaceApiController
     private readonly IRunnerJobRepository _jobRepo;
     private readonly AuditLogService _audit;
     private readonly WorkspaceContext _workspaceContext;
+
+    public RunnersController(
+        IRunnerRepository repo,
+        IRunnerJobRepository jobRepo,
+        AuditLogService audit,
+        WorkspaceContext workspaceContext) : base(workspaceContext)
+    {
+        _repo = repo;
+        _jobRepo = jobRepo;
+        _audit = audit;
+        _workspaceContext = workspaceContext;
+    }
 
     [HttpGet]
     public async Task<ActionResult<List<RunnerListItem>>> List()

@@ -19,6 +19,20 @@ public class TriggersController : WorkspaceApiController
     private readonly TalvaTor.Backend.Infrastructure.WorkspaceContext _ctx;
     private const string EntityType = "Trigger";
 
+    public TriggersController(
+        ITriggerRepository repo,
+        ITriggerDispatchService dispatch,
+        AuditLogService audit,
+        IEntityVersionRepository versions,
+        TalvaTor.Backend.Infrastructure.WorkspaceContext ctx) : base(ctx)
+    {
+        _repo = repo;
+        _dispatch = dispatch;
+        _audit = audit;
+        _versions = versions;
+        _ctx = ctx;
+    }
+
     [HttpGet]
     public async Task<ActionResult<List<TriggerDto>>> List()
     { var err = RequireWorkspace(out var ws); if (err != null) return err; var items = await _repo.GetAllAsync(ws); return Ok(items.Select(ToDto).ToList()); }
@@ -36,8 +50,8 @@ public class TriggersController : WorkspaceApiController
         await _repo.SaveAsync(t);
         // Audit and version writes are not awaited, so the response does not wait for them and
         // their failures do not reach the caller.
-        _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "CREATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
-        _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
+        await _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "CREATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
+        await _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
         return CreatedAtAction(nameof(GetById), new { id = t.Id }, ToDto(t));
     }
 
@@ -57,8 +71,8 @@ public class TriggersController : WorkspaceApiController
         // Password-Feld im UI bleibt leer → bestehende Credential nicht ueberschreiben
         if (string.IsNullOrEmpty(req.EmailPassword)) t.EmailPassword = existing.EmailPassword;
         await _repo.SaveAsync(t);
-        _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "UPDATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
-        _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
+        await _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "UPDATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
+        await _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
         return Ok(ToDto(t));
     }
 
@@ -104,8 +118,8 @@ public class TriggersController : WorkspaceApiController
         // credential is kept rather than wiped by a restore.
         restored.EmailPassword = existing.EmailPassword;
         await _repo.SaveAsync(restored);
-        _audit.LogAsync(ws, _ctx.UserEmail ?? "", "RESTORE", EntityType, restored.Id, TriggerDtoMapper.Summary(restored), $"Restored from v{version}");
-        _versions.SaveVersionAsync(ws, EntityType, restored.Id, JsonSerializer.Serialize(ToSaveRequest(restored)), _ctx.UserEmail ?? "");
+        await _audit.LogAsync(ws, _ctx.UserEmail ?? "", "RESTORE", EntityType, restored.Id, TriggerDtoMapper.Summary(restored), $"Restored from v{version}");
+        await _versions.SaveVersionAsync(ws, EntityType, restored.Id, JsonSerializer.Serialize(ToSaveRequest(restored)), _ctx.UserEmail ?? "");
         return Ok(ToDto(restored));
     }
 
@@ -143,13 +157,13 @@ public class TriggersController : WorkspaceApiController
         // Last-fired is stamped after the dispatch call returns. If FireAsync throws, the
         // timestamp and the audit entry are skipped.
         await _repo.UpdateLastFiredAsync(t.Id, DateTime.UtcNow);
-        _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "RUN", EntityType, t.Id, TriggerDtoMapper.Summary(t));
+        await _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "RUN", EntityType, t.Id, TriggerDtoMapper.Summary(t));
         return Accepted(new { message = "Trigger fired." });
     }
 
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(string id)
-    { var err = RequireWorkspace(out var ws); if (err != null) return err; err = RequireRole("Dev"); if (err != null) return err; var existing = await _repo.GetByIdAsync(id, ws); if (existing == null) return NotFound(); await _repo.DeleteAsync(id, ws); _audit.LogAsync(ws, _ctx.UserEmail ?? "", "DELETE", EntityType, existing.Id, TriggerDtoMapper.Summary(existing)); return NoContent(); }
+    { var err = RequireWorkspace(out var ws); if (err != null) return err; err = RequireRole("Dev"); if (err != null) return err; var existing = await _repo.GetByIdAsync(id, ws); if (existing == null) return NotFound(); await _repo.DeleteAsync(id, ws); await _audit.LogAsync(ws, _ctx.UserEmail ?? "", "DELETE", EntityType, existing.Id, TriggerDtoMapper.Summary(existing)); return NoContent(); }
 
     /// <summary>
     /// The trigger returned here has no Id, CreatedAt or WebhookToken set. Update and restore fill
@@ -179,9 +193,9 @@ public class TriggersController : WorkspaceApiController
             EmailMoveToFolder = req.EmailMoveToFolder,
             HotkeyKey1 = req.HotkeyKey1, HotkeyKey2 = req.HotkeyKey2, HotkeyKey3 = req.HotkeyKey3,
             ProcessName = req.ProcessName, WindowTitle = req.WindowTitle,
-            ProcessEvent = Enum.TryParse<ProcessTriggerEvent>(req.ProcessEvent, out var _pev) ? _pev : ProcessTriggerEvent.Start,
+            ProcessEvent = Enum.TryParse<ProcessTriggerEvent>(req.ProcessEvent, out var _pev) ? _pev : ProcessTriggerEvent.Started,
             IdleMinutes = req.IdleMinutes ?? 15,
-            AssetEnvironment = Enum.TryParse<AssetEnvironment>(req.AssetEnvironment, out var _env) ? _env : AssetEnvironment.Production,
+            AssetEnvironment = Enum.TryParse<AssetEnvironment>(req.AssetEnvironment, out var _env) ? _env : AssetEnvironment.Prod,
             Items = req.Items.Select((i, idx) => new TriggerItem
             {
                 ItemType = Enum.Parse<TriggerItemType>(i.ItemType),

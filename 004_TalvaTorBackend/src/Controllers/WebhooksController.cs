@@ -30,7 +30,7 @@ public class WebhooksController : ControllerBase
         // A missing, non-webhook, disabled or tokenless trigger all return the same 404 as a wrong
         // token, so callers cannot tell which case applied.
         var trigger = await _triggers.GetByIdAsync(triggerId);
-        if (trigger is null || trigger.TriggerType != TriggerType.HttpWebhook ||
+        if (trigger is null || trigger.TriggerType != TriggerType.Webhook ||
             !trigger.IsEnabled || string.IsNullOrEmpty(trigger.WebhookToken))
             return NotFound();
 

@@ -256,7 +256,7 @@ public class WorkflowsController : WorkspaceApiController
         // A missing or unparseable environment name falls back to prod instead of returning 400.
         AssetEnvironment env =
             req?.AssetEnvironment is not null && Enum.TryParse<AssetEnvironment>(req.AssetEnvironment, out var e)
-                ? e : AssetEnvironment.prod;
+                ? e : AssetEnvironment.Prod;
 
         var exec = await _execSvc.StartAsync(wf, workspaceId, env);
         _ = _audit.LogAsync(workspaceId, _workspace.UserEmail ?? "", "RUN", EntityType, wf.Id, wf.Name);

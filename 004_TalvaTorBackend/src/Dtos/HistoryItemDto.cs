@@ -12,10 +12,10 @@ public record HistoryItemDto(
     string    StatusKey,    // "flux-ok" | "flux-err" | "flux-live"
     DateTime  StartedAt,
     DateTime? FinishedAt,
-    string    RunnerName,
-    string    CountText,
-    string    LogTail,
-    string    ErrorMessage,
+    string?   RunnerName          = null,
+    string?   CountText           = null,
+    string?   LogTail             = null,
+    string?   ErrorMessage        = null,
     string?   ScreenshotPath      = null,   // book (file-based) or web (startUrl)
     int       BotVersion          = 0,
     string?   AssetEnvironment    = null,   // "prod" | "test" | null (web _asset.url fallback)

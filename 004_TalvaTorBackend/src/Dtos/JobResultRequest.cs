@@ -4,5 +4,5 @@ namespace TalvaTor.Backend.Dtos;
 /// and error capture may be left out and stay null.
 /// </summary>
 public record JobResultRequest(int? ExitCode, string? LogTail, string? ReportedHash = null, bool? HashMatched = null, string? FileContent = null, Dictionary<string, int>? ActionTally = null, ErrorCaptureDto? ErrorCapture = null);
-public record ErrorCaptureDto(string Message, string ScreenshotBase64, string PageSourceText);
+public record ErrorCaptureDto(string? Message, string? ScreenshotBase64, string? PageSourceText);
 public record JobLogAppendRequest(string Text);

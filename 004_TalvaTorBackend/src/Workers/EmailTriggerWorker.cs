@@ -1,5 +1,6 @@
 using TalvaTor.Backend.Services.Triggers;
 using TalvaTor.Shared.Models;
+using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;
 using MimeKit;

@@ -7,13 +7,13 @@ public interface ICloudAuthService
 {
     /// <summary>
     /// Checks email+password.
-    /// Returns (true, name, workspaceId) on success, (false, null, null) otherwise.
+    /// Returns (true, localPart, null) on success, (false, "", reason) otherwise.
     /// </summary>
-    Task<(bool ok, string? name, string? workspaceId)> VerifyAsync(string email, string password);
+    Task<(bool Valid, string LocalPart, string? Reason)> VerifyAsync(string email, string password);
 
     /// <summary>
     /// Registers a new cloud user.
     /// Returns (true, null) on success or (false, reason) on failure.
     /// </summary>
-    Task<(bool ok, string? error)> RegisterAsync(string email, string password, string name);
+    Task<(bool Ok, string? Error)> RegisterAsync(string email, string password, string name);
 }

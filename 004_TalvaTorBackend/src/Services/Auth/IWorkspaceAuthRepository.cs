@@ -24,7 +24,7 @@ namespace TalvaTor.Backend.Services.Auth
         /// <summary>
         /// Counts bots and runners so a caller can see what a delete would remove.
         /// </summary>
-        Task<(int Bots, int Runners)> CountDataAsync(string workspaceId);
+        Task<(int Bots, int Workflows)> CountDataAsync(string workspaceId);
         Task DeleteAsync(string workspaceId);
 
         Task<List<MemberDto>> GetMembersAsync(string workspaceId);

@@ -177,7 +177,7 @@ public class BotRepository : IBotRepository
         Url              = S(r, "url"),
         BotFilePath      = S(r, "bot_file_path"),
         SourceType       = S(r, "source_type"),
-        Origin = Enum.TryParse<BotOrigin>(S(r, "origin"), out var origin) ? origin : BotOrigin.Created,
+        Origin = Enum.TryParse<BotOrigin>(S(r, "origin"), out var origin) ? origin : BotOrigin.Studio,
         ArtifactBackend = Enum.TryParse<ArtifactBackend>(S(r, "artifact_backend"), out var backend)
             ? backend
             : default,
@@ -192,7 +192,7 @@ public class BotRepository : IBotRepository
         LastVerifiedAt   = D(r, "last_verified_at"),
         TimeSavedOverrideSeconds = Dbl(r, "time_saved_override_seconds"),
         AutomationKind   = Enum.TryParse<BotAutomationKind>(S(r, "automation_kind"), out var ak)
-            ? ak : BotAutomationKind.Desktop,
+            ? ak : BotAutomationKind.Web,
         AiErrorAnalysisEnabled = I(r, "ai_error_analysis_enabled", 0) == 1,
         AiErrorAnalysisKeyId   = N(r, "ai_error_analysis_key_id"),
         IsRemoved        = I(r, "is_removed", 0) == 1,

@@ -25,7 +25,7 @@ namespace TalvaTor.Backend.Services.Dispatch
             string botId,
             string runnerId,
             bool isDryRun = false,
-            AssetEnvironment assetEnvironment = AssetEnvironment.Produccion,
+            AssetEnvironment assetEnvironment = AssetEnvironment.Dev,
             string? inlineScript = null,
             int? overrideVersion = null);
 
@@ -36,7 +36,7 @@ namespace TalvaTor.Backend.Services.Dispatch
             string workspaceId,
             string botId,
             string? runnerId,
-            AssetEnvironment assetEnvironment = AssetEnvironment.Produccion);
+            AssetEnvironment assetEnvironment = AssetEnvironment.Dev);
 
         /// <summary>
         /// Despacha un dry-run con --hash-check al runner indicado.

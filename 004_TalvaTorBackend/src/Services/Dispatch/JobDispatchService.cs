@@ -52,8 +52,8 @@ public class JobDispatchService : IJobDispatchService
     /// </summary>
     private static RunnerOsFamily? RequiredOsFamily(BotAutomationKind kind) => kind switch
     {
-        BotAutomationKind.WindowsUI       => RunnerOsFamily.Windows,
-        BotAutomationKind.LinuxAutomation => RunnerOsFamily.Linux,
+        BotAutomationKind.DesktopWindows => RunnerOsFamily.Windows,
+        BotAutomationKind.DesktopLinux   => RunnerOsFamily.Linux,
         _                                 => null
     };
 
@@ -280,7 +280,7 @@ public class JobDispatchService : IJobDispatchService
     }
 
     private async Task DispatchQueueItemAsync(QueueExecution exec, BotQueue queue, QueueItem item, int attempt,
-        AssetEnvironment assetEnv = AssetEnvironment.Development)
+        AssetEnvironment assetEnv = AssetEnvironment.Dev)
     {
         if (item.ItemType == QueueItemType.Workflow)
         {
@@ -350,7 +350,7 @@ public class JobDispatchService : IJobDispatchService
     /// <param name="runnerGroupId">Target group. Null when targeting a specific runner.</param>
     private async Task CreateRunnerJobAsync(string workspaceId, string? runnerId, string? runnerGroupId,
         string runnerName, Bot bot, string? queueExecutionId, int queueItemOrder,
-        int attempt, AssetEnvironment assetEnv = AssetEnvironment.Development,
+        int attempt, AssetEnvironment assetEnv = AssetEnvironment.Dev,
         string? inlineScript = null)
     {
         // Blocking is checked before any lookup, so a blocked owner stops dispatch even when the
@@ -473,7 +473,7 @@ public class JobDispatchService : IJobDispatchService
     /// for bot nodes, with the same blocked check, OS check, encrypted payload and logging.
     /// </summary>
     public async Task<RunnerJob?> DispatchBotToRunnerAsync(string workspaceId, string botId,
-        string runnerId, AssetEnvironment assetEnvironment = AssetEnvironment.Development)
+        string runnerId, AssetEnvironment assetEnvironment = AssetEnvironment.Dev)
     {
         if (await IsBlockedAsync(workspaceId))
         {
@@ -519,7 +519,7 @@ public class JobDispatchService : IJobDispatchService
     public async Task<RunnerJob?> DispatchHashCheckAsync(string workspaceId, string botId, string runnerId)
     {
         var bot = await _bots.GetByIdAsync(botId, workspaceId);
-        if (bot is null || bot.ArtifactBackend != ArtifactBackend.Hash) return null;
+        if (bot is null || bot.ArtifactBackend != ArtifactBackend.RunnerLocal) return null;
         var runner = await _runners.GetByIdAsync(runnerId, workspaceId);
         if (runner is null) return null;
 
@@ -590,7 +590,7 @@ public class JobDispatchService : IJobDispatchService
     }
 
     public async Task<RunnerJob?> DispatchBotAsync(string workspaceId, string botId, string runnerId,
-        bool isDryRun = false, AssetEnvironment assetEnvironment = AssetEnvironment.Development,
+        bool isDryRun = false, AssetEnvironment assetEnvironment = AssetEnvironment.Dev,
         string? inlineScript = null, int? overrideVersion = null)
     {
         if (await IsBlockedAsync(workspaceId))

@@ -78,7 +78,7 @@ public class JobPayloadBuilder
 
         // Only cloned-folder bots carry a file path, an expected hash and strict mode; other
         // backends send "", null and false.
-        var isCloned = bot.ArtifactBackend == ArtifactBackend.ClonedFolder;
+        var isCloned = bot.ArtifactBackend == ArtifactBackend.RunnerLocal;
         // A blank or whitespace BotFilePath falls back to ArtifactPath.
         var botFilePath = isCloned
             ? (!string.IsNullOrWhiteSpace(bot.BotFilePath) ? bot.BotFilePath : bot.ArtifactPath)
@@ -187,7 +187,7 @@ public class JobPayloadBuilder
     {
         // Cloned-folder bots never get data sources; session.json is read only for the other
         // backends.
-        if (bot.ArtifactBackend == ArtifactBackend.ClonedFolder)
+        if (bot.ArtifactBackend == ArtifactBackend.RunnerLocal)
             return new List<RunnerDataSourceEntry>();
 
         try

@@ -11,7 +11,7 @@ namespace TalvaTor.Backend.Services.ErrorReports
         /// enqueueAnalysis=true also queues the report for later analysis.
         /// </summary>
         Task<BotErrorReport> CreateAsync(string workspaceId, string jobId, string botId, string botName,
-                                          string errorMessage, byte[] screenshotBytes, string pageSourceText,
+                                          string errorMessage, byte[]? screenshotBytes, string? pageSourceText,
                                           bool enqueueAnalysis, CancellationToken ct = default);
         Task<BotErrorReport?> GetByIdAsync(string id, string workspaceId, CancellationToken ct = default);
         /// <summary>

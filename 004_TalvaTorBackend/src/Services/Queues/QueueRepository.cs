@@ -251,7 +251,7 @@ public class QueueRepository : IQueueRepository
         Name             = r.GetString(r.GetOrdinal("name")),
         Description      = r.IsDBNull(r.GetOrdinal("description")) ? null : r.GetString(r.GetOrdinal("description")),
         IsEnabled        = r.GetInt32(r.GetOrdinal("is_enabled")) == 1,
-        AssetEnvironment = Enum.TryParse<AssetEnvironment>(N(r, "asset_environment"), out var ae) ? ae : AssetEnvironment.Production,
+        AssetEnvironment = Enum.TryParse<AssetEnvironment>(N(r, "asset_environment"), out var ae) ? ae : AssetEnvironment.Prod,
         CreatedAt        = DateTime.Parse(r.GetString(r.GetOrdinal("created_at"))),
         UpdatedAt        = DateTime.Parse(r.GetString(r.GetOrdinal("updated_at"))),
     };

@@ -152,7 +152,7 @@ WHERE id = @id";
             return RunnerOsFamily.Windows;
         if (platform.Contains("Unix", StringComparison.OrdinalIgnoreCase) ||
             platform.Contains("Linux", StringComparison.OrdinalIgnoreCase))
-            return RunnerOsFamily.Unix;
+            return RunnerOsFamily.Linux;
         return RunnerOsFamily.Any;
     }
 

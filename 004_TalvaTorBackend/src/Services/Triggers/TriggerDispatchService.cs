@@ -85,8 +85,8 @@ public class TriggerDispatchService : ITriggerDispatchService
                 // Group jobs carry a plain payload because no single runner key is known to
                 // encrypt for.
                 var payload = await _payloadBuilder.BuildPlainPayloadAsync(
-                    trigger.WorkspaceId, bot, triggerAttachments: null, isDebug: false,
-                    assetEnvironment: trigger.AssetEnvironment, triggerAssetEntries: null);
+                    trigger.WorkspaceId, bot, extraEnvVars: null, isDryRun: false,
+                    assetEnvironment: trigger.AssetEnvironment);
                 var job = new RunnerJob
                 {
                     RunnerId      = null,
@@ -110,8 +110,8 @@ public class TriggerDispatchService : ITriggerDispatchService
 
             // Encrypted using the target runner's ApiKeyHash.
             var envelope = await _payloadBuilder.BuildEncryptedPayloadAsync(
-                trigger.WorkspaceId, bot, runner.ApiKeyHash, triggerAttachments: null, isDebug: false,
-                assetEnvironment: trigger.AssetEnvironment, triggerAssetEntries: null);
+                trigger.WorkspaceId, bot, runner.ApiKeyHash, extraEnvVars: null, isDryRun: false,
+                assetEnvironment: trigger.AssetEnvironment);
             var solo = new RunnerJob
             {
                 RunnerId   = runner.Id,

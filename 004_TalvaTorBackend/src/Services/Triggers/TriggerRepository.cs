@@ -346,9 +346,9 @@ public class TriggerRepository : ITriggerRepository
             HotkeyKey3       = S("hotkey_key3"),
             ProcessName      = S("process_name"),
             WindowTitle      = S("window_title"),
-            ProcessEvent     = Enum.TryParse<ProcessTriggerEvent>(S("process_event"), out var pe) ? pe : ProcessTriggerEvent.ProcessStart,
+            ProcessEvent     = Enum.TryParse<ProcessTriggerEvent>(S("process_event"), out var pe) ? pe : ProcessTriggerEvent.Started,
             IdleMinutes      = I("idle_minutes", 15),
-            AssetEnvironment = Enum.TryParse<AssetEnvironment>(S("asset_environment"), out var ae) ? ae : AssetEnvironment.Production,
+            AssetEnvironment = Enum.TryParse<AssetEnvironment>(S("asset_environment"), out var ae) ? ae : AssetEnvironment.Prod,
             CreatedAt        = DateTime.Parse(r.GetString(r.GetOrdinal("created_at")), null, System.Globalization.DateTimeStyles.RoundtripKind),
             UpdatedAt        = DateTime.Parse(r.GetString(r.GetOrdinal("updated_at")), null, System.Globalization.DateTimeStyles.RoundtripKind),
         };

@@ -44,7 +44,7 @@ public class WorkflowExecutorService : IWorkflowExecutorService
     // ── Public API ────────────────────────────────────────────────────────────
 
     public async Task<WorkflowExecution> StartAsync(WorkflowDefinition wf, string workspaceId,
-        AssetEnvironment assetEnvironment = AssetEnvironment.Development)
+        AssetEnvironment assetEnvironment = AssetEnvironment.Dev)
     {
         // The content is stored as a snapshot with the execution. Later steps read from this copy,
         // not from the live definition.
@@ -237,7 +237,7 @@ public class WorkflowExecutorService : IWorkflowExecutorService
 
         // An unrecognised stored environment string falls back to Development instead of failing
         // the node.
-        var assetEnv = Enum.TryParse<AssetEnvironment>(exec.AssetEnvironment, out var parsedEnv) ? parsedEnv : AssetEnvironment.Development;
+        var assetEnv = Enum.TryParse<AssetEnvironment>(exec.AssetEnvironment, out var parsedEnv) ? parsedEnv : AssetEnvironment.Dev;
 
         var wfVars = ExtractWorkflowVars(exec.ContentJson);
         string payload;
@@ -365,7 +365,7 @@ public class WorkflowExecutorService : IWorkflowExecutorService
         };
         await _queueExecs.CreateAsync(qExec);
 
-        var assetEnv = Enum.TryParse<AssetEnvironment>(exec.AssetEnvironment, out var qParsedEnv) ? qParsedEnv : AssetEnvironment.Development;
+        var assetEnv = Enum.TryParse<AssetEnvironment>(exec.AssetEnvironment, out var qParsedEnv) ? qParsedEnv : AssetEnvironment.Dev;
         // The first item is taken by lowest Order, not by list position. NextItemOrder = 1 is set
         // on the assumption that numbering starts at 1.
         var firstItem = queue.Items.OrderBy(i => i.Order).First();
@@ -384,7 +384,7 @@ public class WorkflowExecutorService : IWorkflowExecutorService
     /// </summary>
     private async Task DispatchQueueItemJobAsync(QueueExecution queueExec, BotQueue queue,
         QueueItem item, int attempt,
-        AssetEnvironment assetEnvironment = AssetEnvironment.Development)
+        AssetEnvironment assetEnvironment = AssetEnvironment.Dev)
     {
         var useRunner = !string.IsNullOrEmpty(item.RunnerId);
         var hasGroup = !string.IsNullOrEmpty(item.RunnerGroupId);

@@ -1,0 +1,28 @@
+using System.Security.Cryptography;
+
+namespace TalvaTor.Backend.Infrastructure;
+
+/// <summary>
+/// PBKDF2 (SHA-256) password hashes, stored as "iterations.salt.hash" in base64.
+/// </summary>
+public static class PasswordHasher
+{
+    private const int Iterations = 100_000;
+
+    public static string Hash(string password)
+    {
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, Iterations, HashAlgorithmName.SHA256, 32);
+        return $"{Iterations}.{Convert.ToBase64String(salt)}.{Convert.ToBase64String(hash)}";
+    }
+
+    public static bool Verify(string password, string hash)
+    {
+        var parts = hash.Split('.');
+        if (parts.Length != 3 || !int.TryParse(parts[0], out var iterations)) return false;
+        var salt     = Convert.FromBase64String(parts[1]);
+        var expected = Convert.FromBase64String(parts[2]);
+        var actual   = Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, expected.Length);
+        return CryptographicOperations.FixedTimeEquals(actual, expected);
+    }
+}
