@@ -45,8 +45,12 @@ namespace TalvaTor.Studio
             vm.OnConnected = () =>
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     OpenMainWindow(desktop));
+            // As in OpenMainWindow: the window being left (the workspace, after a logout) closes
+            // once the connect window is shown.
+            var old = desktop.MainWindow;
             desktop.MainWindow = window;
             window.Show();
+            old?.Close();
         }
 
         private void OpenMainWindow(IClassicDesktopStyleApplicationLifetime desktop)

@@ -182,9 +182,6 @@ public partial class DataSourceViewModel : ViewModelBase
 
     private bool LoadExcelPlaybookRow(string path)
     {
-        // EPPlus throws on use unless a license context is set, so it is set before every package
-        // is opened.
-        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         using var pkg = new ExcelPackage(new FileInfo(path));
         // Unlike discovery, the playbook always reads the first worksheet and ignores
         // SheetOrQuery.
@@ -685,7 +682,6 @@ public partial class DataSourceViewModel : ViewModelBase
             }
             else if (Kind == DataSourceKind.Excel)
             {
-                ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
                 using var pkg = new ExcelPackage(new FileInfo(PathOrConnection));
                 // A named sheet that does not exist falls back to the first worksheet instead of
                 // failing; the name comparison is case-sensitive.

@@ -98,7 +98,7 @@ public partial class DesktopRecorderViewModel : ViewModelBase
             Step = DesktopRecordingStep.Installing;
             StatusMessage = $"Installing {platformPkgs}...";
             var exit = await PythonEnv.InstallAsync(platformPkgs,
-                onOutput: s => Dispatcher.UIThread.Post(() => StatusMessage = s));
+                onLine: s => Dispatcher.UIThread.Post(() => StatusMessage = s));
             // Any non-zero exit code aborts before the recorder starts, returning the view to
             // Idle.
             if (exit != 0)

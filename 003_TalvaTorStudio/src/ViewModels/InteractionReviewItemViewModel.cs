@@ -613,7 +613,7 @@ public partial class InteractionReviewItemViewModel : ViewModelBase
         if (it.AllAttributes is null || it.MatchCounts is null)
         {
             foreach (var sel in it.Selectors)
-                yield return new SelectorAttributeViewModel(sel, "", 1, isSelected: true, availableFields);
+                yield return new SelectorAttributeViewModel(sel, "", 1, selected: true, availableFields);
             yield break;
         }
 

@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using TalvaTor.Studio.Modules.Config.Models;
 using TalvaTor.Studio.Modules.Config.Services;
 using TalvaTor.Studio.Modules.Recorder.Models;
 using TalvaTor.Studio.Services.Api;

@@ -325,7 +325,6 @@ public partial class RecorderViewModel : ViewModelBase
             // caller.
             var sheets = await Task.Run(() =>
             {
-                ExcelPackage.LicenseContext = LicenseContext.Commercial;
                 using var package = new ExcelPackage(new FileInfo(path));
                 return package.Workbook.Worksheets.Select(ws => ws.Name).ToList();
             });
@@ -392,7 +391,7 @@ public partial class RecorderViewModel : ViewModelBase
 
         var mode = SelectedTab == StudioTab.DataMining
             ? RecordingMode.DataMining
-            : RecordingMode.WebBot;
+            : RecordingMode.InteractionMap;
         try
         {
             _session = await _recorder.RecordAsync(TargetUrl, mode, _cts.Token);
@@ -1281,8 +1280,8 @@ public partial class RecorderViewModel : ViewModelBase
         Step = RecordingStep.Done;
 
         // Check if bot requires extra pip packages
-        _pendingDepsPackages = Core.PythonDeps.GetRequiredPackages(GeneratedBotPath);
-        DepsPackagesDisplay = Core.PythonDeps.FormatBulletList(_pendingDepsPackages);
+        _pendingDepsPackages = TalvaTor.Shared.Core.PythonDeps.GetRequiredPackages(GeneratedBotPath);
+        DepsPackagesDisplay = TalvaTor.Shared.Core.PythonDeps.FormatBulletList(_pendingDepsPackages);
         DepsInstallStatus = string.Empty;
         // The dependency prompt appears only when at least one extra package is required.
         IsDepsPromptVisible = _pendingDepsPackages.Count > 0;

@@ -60,6 +60,7 @@ namespace TalvaTor.Studio.ViewModels
             FlowControlMenuItems = new ObservableCollection<LoopInsertOption>(
                 FlowControlKinds.Select(t => new LoopInsertOption(
                     t.label,
+                    true,
                     new RelayCommand(() => InsertFlowControlBefore(t.kind)))));
         }
 

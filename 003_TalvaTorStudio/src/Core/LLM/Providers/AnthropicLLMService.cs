@@ -16,6 +16,15 @@ public class AnthropicLLMService : ILLMService
     private const string Model       = "claude-sonnet-4-5";
     private const string ApiVersion  = "2023-06-01";
 
+    /// <summary>
+    /// Base address of the API: the TALVATOR_ANTHROPIC_BASE_URL environment variable when set,
+    /// else Anthropic's own.
+    /// </summary>
+    private static string BaseUrl =>
+        Environment.GetEnvironmentVariable("TALVATOR_ANTHROPIC_BASE_URL") is { Length: > 0 } url
+            ? url.TrimEnd('/')
+            : "https://api.anthropic.com";
+
     public AnthropicLLMService(IKeyVaultService vault)
     {
         _vault = vault;
@@ -52,7 +61,7 @@ public class AnthropicLLMService : ILLMService
             };
 
             using var req = new HttpRequestMessage(HttpMethod.Post,
-                                                   "https://api.anthropic.com/v1/messages");
+                                                   $"{BaseUrl}/v1/messages");
             // The Messages API authenticates with these two headers rather than a bearer token.
             req.Headers.Add("x-api-key",             apiKey);
             req.Headers.Add("anthropic-version",     ApiVersion);

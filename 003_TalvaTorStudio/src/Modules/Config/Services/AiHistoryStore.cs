@@ -1,5 +1,5 @@
 using System.Text.Json;
-using TalvaTor.Studio.Modules.Config.Contracts;
+using TalvaTor.Studio.Modules.Config.Models;
 
 namespace TalvaTor.Studio.Modules.Config.Services;
 

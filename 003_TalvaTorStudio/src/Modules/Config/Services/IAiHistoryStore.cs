@@ -1,3 +1,5 @@
+using TalvaTor.Studio.Modules.Config.Models;
+
 namespace TalvaTor.Studio.Modules.Config.Services;
 
 public interface IAiHistoryStore

@@ -11,6 +11,14 @@ public enum WindowTitleMatchMode
     BeforeDash,
 
     Regex,
+
+    /// <summary>
+    /// Exact requires the whole title to match; Contains tolerates changing suffixes.
+    /// </summary>
+    Exact,
+
+    /// <summary>Any non-exact match; what the step editor writes back when exact matching is off.</summary>
+    Matches,
 }
 
 /// <summary>

@@ -127,7 +127,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
         };
 
         // Tier 1: uiautomation via pywinauto
-        if (step.SelectedTier == DesktopAnchorTier.Uiautomation && (step.AutomationId != null || step.ControlName != null))
+        if (step.SelectedTier == DesktopAnchorTier.Control && (step.AutomationId != null || step.ControlName != null))
         {
             lines.Add($"    win = _find_window({PyStrOrNone(step.WindowTitle)}, {PyBool(step.TitleMatchMode == WindowTitleMatchMode.Exact)}, {PyStrOrNone(step.WindowClass)})");
             lines.Add("    win.set_focus()");

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TalvaTor.Studio.Core;
-using TalvaTor.Studio.Modules.DesktopRecorder.Contracts;
 using TalvaTor.Studio.Modules.DesktopRecorder.Models;
 
 namespace TalvaTor.Studio.Modules.DesktopRecorder.Services;

@@ -9,5 +9,8 @@ public enum ExtractOutputDestination
     Variable,
     WriteBack,
     AppendCsv,
-    AppendExcel
+    AppendExcel,
+
+    /// <summary>Not written anywhere; the default of a recorded step.</summary>
+    None
 }

@@ -1198,7 +1198,7 @@ def save_output(results):
              || actionType == "if_custom")
             {
                 // Converte seletores para expressões Python condicionais
-                var selectorsPy = string.Join(", ",
+                var conditionSelectorsPy = string.Join(", ",
                     interaction.Selectors.Select(BuildSelectorPyExpr));
 
                 // Condição: if_element_exists → verifica se elemento aparece
@@ -1207,7 +1207,7 @@ def save_output(results):
                     "if_custom"   => string.IsNullOrWhiteSpace(interaction.Value)
                                          ? "True  # TODO: define the condition"
                                          : interaction.Value,
-                    "if_element_exists" when selectorsPy.Length > 0 =>
+                    "if_element_exists" when conditionSelectorsPy.Length > 0 =>
                         $"page.locator({BuildSelectorPyExpr(interaction.Selectors.First())}).count() > 0",
                     "if_element_exists" =>
                         "True  # TODO: define the condition's selector",

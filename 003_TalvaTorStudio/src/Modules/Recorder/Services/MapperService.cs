@@ -122,7 +122,6 @@ public class MapperService : IMapperService
     {
         try
         {
-            OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
             using var package = new OfficeOpenXml.ExcelPackage(new FileInfo(config.FilePath));
             var sheet = string.IsNullOrEmpty(config.SheetName)
                 ? package.Workbook.Worksheets[0]
