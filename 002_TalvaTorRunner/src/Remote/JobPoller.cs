@@ -458,7 +458,7 @@ public class JobPoller
                 try { pageSource = await File.ReadAllTextAsync(capturedPageSourcePath, ct); }
                 catch (Exception ex) { _logger.LogWarning("[{Id}] Could not read captured page source: {Msg}", job.Id[..8], ex.Message); }
             }
-            aiCapture = new { ErrorMessage = capturedErrorMessage, Screenshot = screenshotB64, PageSource = pageSource };
+            aiCapture = new { Message = capturedErrorMessage, ScreenshotBase64 = screenshotB64, PageSourceText = pageSource };
         }
 
         var resultJson = JsonSerializer.Serialize(
@@ -469,7 +469,7 @@ public class JobPoller
                 ReportedHash = jobReportedHash,
                 HashMatched  = jobHashMatched,
                 ActionTally  = actionTally,
-                AiCapture    = aiCapture,
+                ErrorCapture = aiCapture,
             }, JsonOptions);
 
         const int MaxAttempts = 5;
@@ -615,7 +615,7 @@ public class JobPoller
         }
         try
         {
-            var body = JsonSerializer.Serialize(new { Chunk = chunk }, JsonOptions);
+            var body = JsonSerializer.Serialize(new { Text = chunk }, JsonOptions);
             await _http.PostAsync(
                 $"{_config.ServerUrl}/api/jobs/{jobId}/log",
                 new StringContent(body, Encoding.UTF8, "application/json"),

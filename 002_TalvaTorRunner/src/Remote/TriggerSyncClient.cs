@@ -71,7 +71,7 @@ public class TriggerSyncClient
         }
     }
 
-    public async Task FireAsync(string serverUrl, string triggerId, CancellationToken ct)
+    public async Task FireAsync(string serverUrl, string triggerId, CancellationToken ct = default)
     {
         // Request errors and cancellation are thrown to the caller, and only a non-success status
         // is logged.
