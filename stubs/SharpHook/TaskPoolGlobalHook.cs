@@ -46,7 +46,7 @@ public sealed class TaskPoolGlobalHook : IDisposable
         }
 
         IntPtr display;
-        try { display = X11Native.XOpenDisplay(null); }
+        try { display = X11Native.XOpenDisplay(Environment.GetEnvironmentVariable("DISPLAY")); }
         catch (DllNotFoundException)
         {
             Console.Error.WriteLine("SharpHook stand-in: libX11.so.6 not found; global input hook inactive.");
