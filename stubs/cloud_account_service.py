@@ -1,0 +1,149 @@
+#!/usr/bin/env python3
+"""Stand-in for the cloud account service (backend settings CloudAuth:ApiUrl and
+CloudAuth:SharedSecret), answering the four calls the backend makes:
+
+  POST /register          {email, password, name, lastName}          -> 200 {} | 400 {error}
+  POST /verify-local      {email, password, sharedSecret}            -> {valid, name, lastName, reason}
+  POST /workspace-sync    {sharedSecret, ownerEmail, workspaceId, member{email,name}, action}
+                          -> {status, collaboratorCount, limit, upgradeUrl, subscription{...}}
+  POST /report-execution  {sharedSecret, ownerEmail, count}          -> {executionCount, executionLimit, blockRun}
+
+It keeps, in memory, the accounts registered through it (passwords as salted PBKDF2 hashes,
+usable at once: no confirmation mail), the members each workspace was told to have
+(action "join" adds, "leave" removes) and the executions reported per owner. The limits it
+answers are its options; it never sets blockRun and never decides for the backend, whose own
+checks stay in force. With --shared-secret, calls that carry a sharedSecret must match it (403).
+
+    python3 stubs/cloud_account_service.py [--port N] [--shared-secret S]
+                                          [--execution-limit N] [--collaborator-limit N]
+
+Prints "listening on http://127.0.0.1:PORT" when ready. Standard library only.
+"""
+import argparse
+import hashlib
+import hmac
+import json
+import os
+import sys
+import threading
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+ARGS = None
+LOCK = threading.Lock()
+ACCOUNTS = {}    # email -> {salt, hash, name, lastName}
+MEMBERS = {}     # workspaceId -> {email: name}
+EXECUTIONS = {}  # owner email -> count
+
+
+def hash_password(password, salt):
+    return hashlib.pbkdf2_hmac('sha256', password.encode(), salt, 100_000).hex()
+
+
+def subscription(owner):
+    return {'status': 'active', 'trialEndsAt': None, 'daysLeft': None,
+            'executionLimit': ARGS.execution_limit, 'executionCount': EXECUTIONS.get(owner, 0),
+            'blockRun': False}
+
+
+class Handler(BaseHTTPRequestHandler):
+    def log_message(self, fmt, *args):
+        sys.stderr.write('cloud-stub: ' + (fmt % args) + '\n')
+
+    def answer(self, status, body):
+        data = json.dumps(body).encode()
+        self.send_response(status)
+        self.send_header('Content-Type', 'application/json')
+        self.send_header('Content-Length', str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def body(self):
+        """The request body, sent with Content-Length or chunked (as .NET's JsonContent sends it)."""
+        if 'chunked' not in (self.headers.get('Transfer-Encoding') or '').lower():
+            return self.rfile.read(int(self.headers.get('Content-Length') or 0))
+        data = b''
+        while True:
+            size = int(self.rfile.readline().split(b';')[0].strip() or b'0', 16)
+            if size == 0:
+                while self.rfile.readline() not in (b'\r\n', b'\n', b''):
+                    pass
+                return data
+            data += self.rfile.read(size)
+            self.rfile.readline()
+
+    def do_POST(self):
+        try:
+            req = json.loads(self.body() or b'{}')
+        except json.JSONDecodeError:
+            return self.answer(400, {'error': 'Request body is not JSON.'})
+        if 'sharedSecret' in req and ARGS.shared_secret and req['sharedSecret'] != ARGS.shared_secret:
+            return self.answer(403, {'error': 'Invalid shared secret.'})
+        route = {'/register': self.register, '/verify-local': self.verify,
+                 '/workspace-sync': self.sync, '/report-execution': self.report}.get(self.path)
+        if route is None:
+            return self.answer(404, {'error': f'No such route: {self.path}'})
+        with LOCK:
+            route(req)
+
+    def register(self, req):
+        email = (req.get('email') or '').strip().lower()
+        password = req.get('password') or ''
+        if not email or not password:
+            return self.answer(400, {'error': 'Email and password are required.'})
+        if email in ACCOUNTS:
+            return self.answer(400, {'error': 'Email already in use.'})
+        salt = os.urandom(16)
+        ACCOUNTS[email] = {'salt': salt, 'hash': hash_password(password, salt),
+                           'name': req.get('name') or '', 'lastName': req.get('lastName') or ''}
+        self.answer(200, {'message': 'Account created.'})
+
+    def verify(self, req):
+        acc = ACCOUNTS.get((req.get('email') or '').strip().lower())
+        ok = acc is not None and hmac.compare_digest(
+            acc['hash'], hash_password(req.get('password') or '', acc['salt']))
+        if not ok:
+            return self.answer(200, {'valid': False, 'name': None, 'lastName': None,
+                                     'reason': 'invalid_credentials'})
+        self.answer(200, {'valid': True, 'name': acc['name'], 'lastName': acc['lastName'], 'reason': None})
+
+    def sync(self, req):
+        owner = (req.get('ownerEmail') or '').strip().lower()
+        members = MEMBERS.setdefault(req.get('workspaceId') or '', {owner: owner})
+        member = req.get('member') or {}
+        email = (member.get('email') or '').strip().lower()
+        if req.get('action') == 'leave':
+            members.pop(email, None)
+        elif email:
+            members[email] = member.get('name') or email
+        count = len([m for m in members if m != owner])
+        self.answer(200, {'status': 'warning' if count > ARGS.collaborator_limit else 'ok',
+                          'collaboratorCount': count, 'limit': ARGS.collaborator_limit,
+                          'upgradeUrl': '', 'subscription': subscription(owner)})
+
+    def report(self, req):
+        owner = (req.get('ownerEmail') or '').strip().lower()
+        if not owner:
+            return self.answer(400, {'error': 'ownerEmail is required.'})
+        EXECUTIONS[owner] = EXECUTIONS.get(owner, 0) + int(req.get('count') or 0)
+        self.answer(200, {'executionCount': EXECUTIONS[owner],
+                          'executionLimit': ARGS.execution_limit, 'blockRun': False})
+
+
+def main():
+    global ARGS
+    ap = argparse.ArgumentParser(description='cloud account service stand-in')
+    ap.add_argument('--port', type=int, default=0)
+    ap.add_argument('--shared-secret', default='')
+    ap.add_argument('--execution-limit', type=int, default=1000)
+    ap.add_argument('--collaborator-limit', type=int, default=10)
+    ARGS = ap.parse_args()
+    server = ThreadingHTTPServer(('127.0.0.1', ARGS.port), Handler)
+    print(f'listening on http://127.0.0.1:{server.server_address[1]}', flush=True)
+    try:
+        server.serve_forever()
+    except KeyboardInterrupt:
+        pass
+
+
+if __name__ == '__main__':
+    main()
