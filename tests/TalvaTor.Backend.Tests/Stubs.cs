@@ -36,6 +36,7 @@ public sealed class StubServer : IDisposable
         Port = int.Parse(line[(line.LastIndexOf(':') + 1)..]);
     }
 
+    /// <summary>A port free on 127.0.0.1 now, for a listener a test opens itself.</summary>
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
@@ -81,7 +82,11 @@ public sealed class MailSink : IDisposable
         throw new TimeoutException($"no mail with {string.Join(", ", parts)} in {Dir}");
     }
 
-    public void Dispose() => _server.Dispose();
+    public void Dispose()
+    {
+        _server.Dispose();
+        Directory.Delete(Dir, recursive: true);
+    }
 }
 
 /// <summary>The backend with extra settings (stand-in addresses), otherwise as BackendFactory.</summary>
@@ -107,7 +112,7 @@ public class StubbedBackend(Dictionary<string, string> settings) : BackendFactor
     }
 
     /// <summary>Polls until the condition holds (bounded).</summary>
-    public static async Task<JsonElement> EventuallyAsync(Func<Task<JsonElement>> get, Func<JsonElement, bool> done)
+    private static async Task<JsonElement> EventuallyAsync(Func<Task<JsonElement>> get, Func<JsonElement, bool> done)
     {
         for (var i = 0; ; i++)
         {
