@@ -11,8 +11,8 @@ public class BotVersionRepository
     public BotVersionRepository(IDbConnectionFactory db) { _db = db; }
 
     /// <summary>
-    /// INSERT OR IGNORE silently skips a row that violates a uniqueness constraint, so saving an
-    /// existing version number may keep the earlier snapshot and report nothing.
+    /// ON CONFLICT DO NOTHING silently skips a row that violates a uniqueness constraint, so saving
+    /// an existing version number may keep the earlier snapshot and report nothing.
     /// </summary>
     public async Task SaveVersionAsync(string botId, string workspaceId, int version, string content,
         string? sessionContent = null, string? hash = null)
@@ -20,8 +20,9 @@ public class BotVersionRepository
         await using var conn = await _db.OpenAsync();
         await using var cmd  = conn.CreateCommand();
         cmd.CommandText = """
-            INSERT OR IGNORE INTO bot_versions (id, bot_id, workspace_id, version, content, session_content, saved_at, hash)
+            INSERT INTO bot_versions (id, bot_id, workspace_id, version, content, session_content, saved_at, hash)
             VALUES (@id, @bid, @wid, @ver, @content, @session, @sat, @hash)
+            ON CONFLICT DO NOTHING
             """;
         // The row id is generated here, not taken from any BotVersion, so each call produces a
         // fresh id.
