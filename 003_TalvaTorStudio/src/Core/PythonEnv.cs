@@ -44,10 +44,12 @@ public static class PythonEnv
         onLine("Creating Python virtual environment at ~/.config/TalvaTor/venv ...");
         // Only the parent folder is created here; the venv command itself creates the venv folder.
         Directory.CreateDirectory(Path.GetDirectoryName(VenvDir)!);
-        // Uses whichever "python" or "python3" is first on PATH to build the venv.
+        // Uses "python" on Windows; on Linux the system's /usr/bin/python3 when present (else the first
+        // "python3" on PATH), with its site packages, so distribution packages such as Debian's
+        // python3-pynput and python3-xlib are importable in the venv when pip cannot reach an index.
         var exit = await RunCapturedAsync(
-            OperatingSystem.IsWindows() ? "python" : "python3",
-            ["-m", "venv", VenvDir], onLine);
+            OperatingSystem.IsWindows() ? "python" : File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3",
+            ["-m", "venv", "--system-site-packages", VenvDir], onLine);
 
         if (exit != 0)
         {

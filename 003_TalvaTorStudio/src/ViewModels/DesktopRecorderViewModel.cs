@@ -92,6 +92,15 @@ public partial class DesktopRecorderViewModel : ViewModelBase
         // are assumed installed and no install runs.
         var requiredPkg = CurrentPlatform == DesktopPlatform.Windows ? "pywinauto" : "pynput";
 
+        // The venv is created first (with the system's site packages), so pip and distribution
+        // packages are there to probe and install into.
+        if (!await PythonEnv.EnsureAsync(s => Dispatcher.UIThread.Post(() => StatusMessage = s)))
+        {
+            StatusMessage = "Failed to create the Python environment (is python3-venv installed?).";
+            Step = DesktopRecordingStep.Idle;
+            return;
+        }
+
         var depsOk = await PythonEnv.IsInstalledAsync(requiredPkg);
         if (!depsOk)
         {
@@ -143,6 +152,7 @@ public partial class DesktopRecorderViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(BotName))
             BotName = "desktop_bot";
 
+        IsArmed = false;
         Step = DesktopRecordingStep.Done;
         StatusMessage = $"Recording finished -- {Steps.Count} step(s) captured. Review anchors below, then Publish.";
     }
@@ -171,20 +181,32 @@ public partial class DesktopRecorderViewModel : ViewModelBase
         var category = CurrentPlatform == DesktopPlatform.Windows ? "DesktopWindows" : "DesktopLinux";
 
         // A new bot is created on every publish; on either failure below the view stays in Done so
-        // the user can retry.
-        var created = await _botsApi.CreateAsync(BotName, null, category);
-        if (created == null)
+        // the user can retry. API errors (401 session expired, 400, no connection) end up there too.
+        BotDto? created = null;
+        try
         {
-            StatusMessage = "Failed to create bot.";
-            Step = DesktopRecordingStep.Done;
-            return;
-        }
+            created = await _botsApi.CreateAsync(BotName, null, category);
+            if (created == null)
+            {
+                StatusMessage = "Failed to create bot.";
+                Step = DesktopRecordingStep.Done;
+                return;
+            }
 
-        // Reaching this branch means the bot already exists on the service without a script.
-        var publishResult = await _botsApi.PublishAsync(created.Id, script, json);
-        if (publishResult == null)
+            // Reaching this branch means the bot already exists on the service without a script.
+            var publishResult = await _botsApi.PublishAsync(created.Id, script, json);
+            if (publishResult == null)
+            {
+                StatusMessage = "Bot created, but publishing the script failed -- check the connection and try again from the bot list.";
+                Step = DesktopRecordingStep.Done;
+                return;
+            }
+        }
+        catch (Exception ex)
         {
-            StatusMessage = "Bot created, but publishing the script failed -- check the connection and try again from the bot list.";
+            StatusMessage = created == null
+                ? $"Failed to create bot: {ex.Message}"
+                : $"Bot created, but publishing the script failed: {ex.Message}";
             Step = DesktopRecordingStep.Done;
             return;
         }
@@ -203,6 +225,7 @@ public partial class DesktopRecorderViewModel : ViewModelBase
         if (IsRecording)
             await _recorder.StopAsync();
         Step = DesktopRecordingStep.Idle;
+        IsArmed = false;
         Steps.Clear();
         BotName = string.Empty;
         StatusMessage = "Ready to record desktop interactions.";
