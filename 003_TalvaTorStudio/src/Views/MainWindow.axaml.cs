@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 
 namespace TalvaTor.Studio.Views;
 
@@ -13,4 +14,6 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
     }
+
+    private async void OnKeysClicked(object? sender, RoutedEventArgs e) => await new KeyVaultWindow().ShowDialog(this);
 }
