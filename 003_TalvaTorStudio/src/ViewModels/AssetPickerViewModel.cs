@@ -137,6 +137,7 @@ public partial class AssetPickerViewModel : ViewModelBase
 
         var asset = new BotAsset
         {
+            Id           = string.Empty,   // not on the server yet: the repository creates it
             Name         = AddFormName.ToUpperInvariant(),
             Group        = (string.IsNullOrWhiteSpace(AddFormGroup) ? "GLOBAL" : AddFormGroup).ToUpperInvariant(),
             IsCredential = AddFormIsCredential,

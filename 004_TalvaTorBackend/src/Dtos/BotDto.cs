@@ -6,7 +6,7 @@ namespace TalvaTor.Backend.Dtos
     /// Null AutomationKind means the caller did not choose one; the record itself supplies no
     /// value.
     /// </summary>
-    public record CreateBotRequest(string Name, string RunnerId, string? AutomationKind = null);
+    public record CreateBotRequest(string Name, string? RunnerId, string? AutomationKind = null);
 
     public record ImportBotRequest(string Name, string BotFilePath, string RunnerId);
 

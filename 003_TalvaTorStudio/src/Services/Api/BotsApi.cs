@@ -32,7 +32,7 @@ public class BotsApi
 
     /// <summary>Real platform call: PUT /api/bots/{id}/session.</summary>
     public Task UploadSessionAsync(string botId, string sessionJson, CancellationToken ct = default)
-        => _api.PutAsync<object>($"/api/bots/{botId}/session", new { sessionJson, includeInScript = true }, ct);
+        => _api.PutAsync<object>($"/api/bots/{botId}/session", new { json = sessionJson, available = true }, ct);
 
     /// <summary>Real platform call: GET /api/bots.</summary>
     public Task<List<BotDto>> ListAsync(CancellationToken ct = default)
@@ -44,7 +44,7 @@ public class BotsApi
 
     /// <summary>Real platform call: PUT /api/bots/{id}/session.</summary>
     public Task SaveSessionAsync(string botId, string sessionJson, CancellationToken ct = default)
-        => _api.PutAsync<object>($"/api/bots/{botId}/session", new { sessionJson, includeInScript = true }, ct);
+        => _api.PutAsync<object>($"/api/bots/{botId}/session", new { json = sessionJson, available = true }, ct);
 
     /// <summary>Real platform call: GET /api/bots/{id}/versions.</summary>
     public Task<List<BotVersionDto>> ListVersionsAsync(string botId, CancellationToken ct = default)
