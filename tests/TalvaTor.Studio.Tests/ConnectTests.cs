@@ -4,6 +4,7 @@ using TalvaTor.Tests.Common;
 
 namespace TalvaTor.Studio.Tests;
 
+[Collection(nameof(AppSession))]
 public class ConnectTests : IClassFixture<BackendProcess>
 {
     private readonly BackendProcess _backend;
