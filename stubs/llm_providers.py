@@ -7,7 +7,8 @@ Ai:AnthropicBaseUrl, Ai:OpenAIBaseUrl and Ai:GeminiBaseUrl = http://127.0.0.1:PO
 It answers each request in the provider's own response shape; the reply text is built from
 the request: when the system prompt asks for labelled lines ("DESCRIPTION: <...>", as the
 backend's error analysis does), one line per label carrying a digest of the user message;
-otherwise an echo of the user message. A request without an API key gets the provider's 401.
+when the prompt asks for valid JSON only, the JSON example the prompt gives; otherwise an echo
+of the user message. A request without an API key gets the provider's 401.
 
     python3 stubs/llm_providers.py [--port N]      (N = 0 or left out: a free port)
 
@@ -39,6 +40,14 @@ def reply_for(system, user):
     if len(digest) > 300:
         digest = digest[:300] + '...'
     labels = list(dict.fromkeys(LABEL.findall(system or '')))
+    # A prompt that asks for JSON only (the Studio's analysis and column mapping) gets the JSON
+    # example the prompt itself gives, from its first '{' to its last '}'.
+    for prompt in (system or '', user):
+        if 'valid json' in prompt.lower() and '{' in prompt:
+            try:
+                return json.dumps(json.loads(prompt[prompt.index('{'):prompt.rindex('}') + 1]))
+            except json.JSONDecodeError:
+                pass
     if labels:
         return '\n'.join(f'{label}: stand-in {label.lower()} of: {digest}' for label in labels)
     return f'Stand-in reply to: {user}'
