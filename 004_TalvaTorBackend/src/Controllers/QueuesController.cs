@@ -230,7 +230,8 @@ public class QueuesController : WorkspaceApiController
                 RunnerName      = i.RunnerName,
                 Order               = i.Order > 0 ? i.Order : idx + 1,
                 RetryCount          = i.RetryCount,
-                OnFailure           = Enum.TryParse<QueueOnFailure>(i.OnFailure, out var of) ? of : QueueOnFailure.StopQueue,
+                // The web sends "GoNext" for "Continue (parallel)".
+                OnFailure           = Enum.TryParse<QueueOnFailure>(i.OnFailure == "GoNext" ? nameof(QueueOnFailure.Continue) : i.OnFailure, out var of) ? of : QueueOnFailure.StopQueue,
                 DelayAfterSeconds   = i.DelayAfterSeconds
             }).ToList()
         };

@@ -48,8 +48,6 @@ public class TriggersController : WorkspaceApiController
         err = RequireRole("Dev"); if (err != null) return err;
         var t = FromRequest(req, workspaceId);
         await _repo.SaveAsync(t);
-        // Audit and version writes are not awaited, so the response does not wait for them and
-        // their failures do not reach the caller.
         await _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "CREATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
         await _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
         return CreatedAtAction(nameof(GetById), new { id = t.Id }, ToDto(t));

@@ -21,11 +21,11 @@ public class RunnerJobRepository : IRunnerJobRepository
             INSERT INTO runner_jobs
                 (id, runner_id, runner_group_id, runner_name, target_type, target_id, target_name, payload, status, created_at,
                  queue_execution_id, queue_item_order, attempt_number,
-                 workflow_execution_id, workflow_node_id, asset_environment, bot_version, payload_encrypted)
+                 workflow_execution_id, workflow_node_id, asset_environment, bot_version, payload_encrypted, is_dry_run)
             VALUES
                 (@id, @rid, @rgroup, @rname, @ttype, @tid, @tname, @payload, 'Pending', @cat,
                  @qexec, @qorder, @attempt,
-                 @wexec, @wnode, @assetEnv, @botVer, @penc)
+                 @wexec, @wnode, @assetEnv, @botVer, @penc, @dry)
             """;
 
         cmd.AddParam("@id", job.Id);
@@ -47,6 +47,7 @@ public class RunnerJobRepository : IRunnerJobRepository
         cmd.AddParam("@assetEnv", job.AssetEnvironment);
         cmd.AddParam("@botVer", job.BotVersion);
         cmd.AddParam("@penc", job.PayloadEncrypted ? 1 : 0);
+        cmd.AddParam("@dry", job.IsDryRun ? 1 : 0);
 
         await cmd.ExecuteNonQueryAsync();
         return job;
@@ -376,6 +377,8 @@ public class RunnerJobRepository : IRunnerJobRepository
         // A NULL flag is read as encrypted. Only an explicit 0 means plain text.
         if (HasColumn(r, "payload_encrypted"))
             job.PayloadEncrypted = r.IsDBNull(r.GetOrdinal("payload_encrypted")) || r.GetInt32(r.GetOrdinal("payload_encrypted")) == 1;
+        if (HasColumn(r, "is_dry_run"))
+            job.IsDryRun = r.GetInt32(r.GetOrdinal("is_dry_run")) == 1;
         if (HasColumn(r, "reported_hash"))
             job.ReportedHash = r.IsDBNull(r.GetOrdinal("reported_hash")) ? null : r.GetString(r.GetOrdinal("reported_hash"));
         if (HasColumn(r, "hash_matched"))
