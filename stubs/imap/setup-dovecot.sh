@@ -64,7 +64,8 @@ service imap-login {
 $PROCESS_USERS
 EOF
 
-dovecot -c "$DIR/dovecot.conf"
+# The daemon keeps no handle on the caller's output, so callers that read it are not held open.
+dovecot -c "$DIR/dovecot.conf" </dev/null >>"$DIR/dovecot.log" 2>&1
 
 # Wait until the port answers.
 for _ in $(seq 1 50); do
