@@ -40,4 +40,14 @@ public class AuthTests : IClassFixture<BackendFactory>
         (await client.PostAsync("/api/auth/web-logout", null)).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/auth/me")).StatusCode);
     }
+
+    [Fact]
+    public async Task Backend_serves_the_web_app_and_its_client_routes()
+    {
+        var client = _factory.CreateClient();
+        var index = await client.GetStringAsync("/login");
+        Assert.Contains("_framework/blazor.webassembly.js", index);
+        (await client.GetAsync("/_framework/blazor.webassembly.js")).EnsureSuccessStatusCode();
+        (await client.GetAsync("/api/health/db")).EnsureSuccessStatusCode();
+    }
 }

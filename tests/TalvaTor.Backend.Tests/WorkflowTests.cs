@@ -60,6 +60,7 @@ public class WorkflowTests : IClassFixture<BackendFactory>
         var history = await RunSetup.HistoryAsync(api, "wf-ok");
         Assert.Equal("Workflow", history.GetProperty("sourceType").GetString());
         Assert.Equal("Completed", history.GetProperty("status").GetString());
+        Assert.Equal(2, history.GetProperty("children").GetArrayLength());
     }
 
     [Fact]

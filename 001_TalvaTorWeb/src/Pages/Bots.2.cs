@@ -262,8 +262,12 @@ public partial class Bots : ComponentBase, IAsyncDisposable
         // it opens.
         _runModalKey++;
 
-        var versions = await Http.GetFromJsonAsync<List<BotVersionItem>>($"api/bots/{bot.Id}/versions");
-        _runVersions = versions ?? [];
+        try
+        {
+            var versions = await Http.GetFromJsonAsync<List<BotVersionItem>>($"api/bots/{bot.Id}/versions");
+            _runVersions = versions ?? [];
+        }
+        catch { /* without the list the modal still runs the live version */ }
     }
 
     private async Task ConfirmRunWithRunner()

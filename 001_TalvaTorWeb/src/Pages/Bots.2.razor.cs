@@ -1,4 +1,3 @@
-using TalvaTor.Web.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
@@ -8,8 +7,6 @@ using System.Text.Json.Nodes;
 
 namespace TalvaTor.Web.Pages;
 
-[Authorize]
-[Route("/bots")]
 public partial class Bots : ComponentBase, IAsyncDisposable
 {
     [Inject] private IJSRuntime Js { get; set; } = default!;
@@ -25,12 +22,11 @@ public partial class Bots : ComponentBase, IAsyncDisposable
         string AutomationKind = "Web", bool AiErrorAnalysisEnabled = false,
         string? AiErrorAnalysisKeyId = null);
 
-    private partial record RunnerItem(
+    private record RunnerItem(
         string Id, string Name, string Description, string WorkspaceId,
         string Status, string Hostname, string Platform, DateTime? LastSeenAt,
         int Port, string OsFamily = "Unknown");
 
-    private bool _busy;
     private List<RunnerItem> _runners = [];
     private List<RunnerGroupRef> _groups = [];
     private Dictionary<string, string> _runnerNames = new();
@@ -59,18 +55,10 @@ public partial class Bots : ComponentBase, IAsyncDisposable
     private string? _configRunnerId = "";
 
     // Map Edit state
-    private BotItem? _mapBot;
     private List<MapInteraction> _mapActions = [];
-    private string? _mapSessionMeta;
-    private bool _mapLoading;
-    private string? _mapMsg;
 
     // Assets state
-    private BotItem? _assetsBot;
     private List<BotAssetItem> _assetsList = [];
-    private bool _assetsLoading;
-    private bool _assetsAnalyzed;
-    private string? _assetsNote;
 
     // Private Assets state
     private string _paFormTitle = "New Asset";
@@ -189,8 +177,8 @@ public partial class Bots : ComponentBase, IAsyncDisposable
                 sessionJson = JsonSerializer.Serialize(new { interactions = _mapActions }, json);
             }
 
-            // MarkDirty is always sent as true here, on every save from the map editor.
-            var saveResp = await Http.PutAsJsonAsync($"api/bots/{_mapBot.Id}/session", new { JsonContent = sessionJson, MarkDirty = true });
+            // Available is always sent as true here, on every save from the map editor.
+            var saveResp = await Http.PutAsJsonAsync($"api/bots/{_mapBot.Id}/session", new { Json = sessionJson, Available = true });
             _mapMsg = saveResp.IsSuccessStatusCode ? "Saved." : "Save failed.";
         }
         catch { _mapMsg = "Error saving."; }

@@ -10,22 +10,6 @@ namespace TalvaTor.Web.Pages;
 /// </summary>
 public partial class Bots
 {
-    /// <summary>
-    /// Optional fields are nullable because a runner may not have reported them yet. Port and
-    /// OsFamily default to 5679 and "linux" when a payload omits them.
-    /// </summary>
-    private record RunnerItem(
-        string Id,
-        string Name,
-        string? Description,
-        string? WorkspaceId,
-        string Status,
-        string? Hostname,
-        string? Platform,
-        DateTime? LastSeenAt,
-        int Port = 5679,
-        string OsFamily = "linux");
-
     private record RunnerGroupRef(string Id, string Name);
 
     /// <summary>

@@ -3,9 +3,6 @@ using Blazor.Diagrams.Core.Geometry;
 using Blazor.Diagrams.Core.Models;
 using Blazor.Diagrams.Core.Models.Base;
 using Blazor.Diagrams.Core.PathGenerators;
-using TalvaTor.BotStudio;
-using TalvaTor.Web.Services;
-using TalvaTor.Web.Studio;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -13,8 +10,6 @@ using Microsoft.JSInterop;
 
 namespace TalvaTor.Web.Pages
 {
-    [Authorize]
-    [Route("/bots")]
     public partial class Bots : ComponentBase, IAsyncDisposable
     {
         // Bot + its prod-published version (null when never prod-published) + the

@@ -1,4 +1,3 @@
-using TalvaTor.Util;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
@@ -291,7 +290,7 @@ public partial class Bots : ComponentBase, IAsyncDisposable
                     __builder.OpenElement(156, "button");
                     // Dependencies toggles the panel and then closes the menu itself, because
                     // propagation to the page handler is stopped.
-                    __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(157, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { ToggleDeps(bot.Id); CloseMenu(); }));
+                    __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(157, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, async () => { var deps = ToggleDeps(bot.Id); CloseMenu(); await deps; }));
                     __builder.AddContent(158, "Dependencies");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(159, "\n                                    ");

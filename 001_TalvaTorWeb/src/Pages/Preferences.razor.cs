@@ -29,7 +29,7 @@ public class Preferences : ComponentBase
         string S3Endpoint, string S3Bucket, string S3AccessKey, bool HasS3SecretKey);
 
     private record LlmKeyItem(string Id, string Provider, string Label, DateTime CreatedAt);
-    private record TestEmailResult(bool Ok, string Message);
+    private record TestEmailResult(bool Success, string Message);
 
     private int _tab;
     /// <summary>
@@ -622,7 +622,7 @@ public class Preferences : ComponentBase
             var r = await res.Content.ReadFromJsonAsync<TestEmailResult>();
             // A success response with an empty or null body counts as success and shows "Done.".
             _testEmailMsg = r?.Message ?? "Done.";
-            _testEmailOk  = r?.Ok ?? true;
+            _testEmailOk  = r?.Success ?? true;
         }
         catch (Exception ex)
         {
@@ -654,7 +654,7 @@ public class Preferences : ComponentBase
             {
                 Provider = _newKeyProvider,
                 Label    = _newKeyLabel,
-                Key      = _newKeyValue,
+                ApiKey   = _newKeyValue,
             };
             var res = await Http.PostAsJsonAsync("api/preferences/llm-keys", body);
             if (res.IsSuccessStatusCode)

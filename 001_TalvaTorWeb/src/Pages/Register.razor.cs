@@ -203,7 +203,7 @@ public class Register : ComponentBase
         if (_inviteToken != null)
         {
             var res = await Http.PostAsJsonAsync("api/auth/invites/register",
-                new { token = _inviteToken, name = _model.Name, password = _model.Password });
+                new { inviteToken = _inviteToken, name = _model.Name, password = _model.Password });
             // Reset before the status is read, so the button comes back on both success and
             // failure; an exception thrown by the post skips this and leaves it disabled.
             _loading = false;

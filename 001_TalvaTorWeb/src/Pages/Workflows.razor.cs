@@ -165,7 +165,7 @@ namespace TalvaTor.Web.Pages
             {
                 // The list run uses the editor's environment selector, which stays at "Dev" until
                 // changed in an editor session.
-                var resp = await Http.PostAsJsonAsync($"api/workflows/{wf.Id}/run", new { wfEnv = _wfAssetEnv });
+                var resp = await Http.PostAsJsonAsync($"api/workflows/{wf.Id}/run", new { assetEnvironment = _wfAssetEnv });
                 var result = await resp.Content.ReadFromJsonAsync<WfRunResponse>();
                 // The server's message wins over its status; "Dispatched." shows only when both
                 // are null.
@@ -608,7 +608,7 @@ namespace TalvaTor.Web.Pages
                 // The canvas is saved before dispatch, so a run always executes what is on screen;
                 // for a new workflow this POST also replaces _workflowId with the server's id.
                 await SaveInternalAsync();
-                var resp = await Http.PostAsJsonAsync($"api/workflows/{_workflowId}/run", new { wfEnv = _wfAssetEnv }, ct);
+                var resp = await Http.PostAsJsonAsync($"api/workflows/{_workflowId}/run", new { assetEnvironment = _wfAssetEnv }, ct);
                 var result = await resp.Content.ReadFromJsonAsync<WfRunResponse>(ct);
 
                 // With no execution id there is nothing to poll; the server's message, if any, is
@@ -948,7 +948,7 @@ namespace TalvaTor.Web.Pages
         {
             [JsonPropertyName("executionId")] public string ExecutionId { get; set; } = "";
             [JsonPropertyName("status")]      public string Status { get; set; } = "";
-            [JsonPropertyName("message")]     public string? Message { get; set; }
+            [JsonPropertyName("error")]       public string? Message { get; set; }
         }
 
         private class WfExecStatus

@@ -163,8 +163,8 @@ public class AuthController : ControllerBase
         {
             user       = new { email = user.Email, displayName = user.DisplayName },
             workspaces = workspaces.Select(w => new { id = w.Workspace.Id, name = w.Workspace.Name, role = w.Role }),
-            wsOwnerEmail,
-            limitWarning,
+            collaboratorWarning = wsOwnerEmail,
+            trialWarning        = limitWarning,
         });
     }
 
@@ -518,8 +518,8 @@ public class AuthController : ControllerBase
             workspaceId   = invite.WorkspaceId,
             workspaceName = invite.WorkspaceName,
             role          = invite.Role,
-            wsOwnerEmail  = regOwnerEmail,
-            limitWarning  = regLimitWarning,
+            collaboratorWarning = regOwnerEmail,
+            trialWarning        = regLimitWarning,
         });
     }
 
@@ -554,8 +554,8 @@ public class AuthController : ControllerBase
             workspaceId   = invite.WorkspaceId,
             workspaceName = invite.WorkspaceName,
             role          = invite.Role,
-            wsOwnerEmail  = accOwnerEmail,
-            limitWarning  = accLimitWarning,
+            collaboratorWarning = accOwnerEmail,
+            trialWarning        = accLimitWarning,
         });
     }
 
@@ -728,6 +728,6 @@ public class AuthController : ControllerBase
         // ⑨ Sync join to cloud (same as login/select above) + capture owner email + limit warning
         var (wsSelOwnerEmail, wsSelLimitWarning) = await SyncWorkspaceJoinAsync(ws.Id, email, name);
 
-        return Ok(new { id = ws.Id, name = ws.Name, role, wsOwnerEmail = wsSelOwnerEmail, limitWarning = wsSelLimitWarning });
+        return Ok(new { id = ws.Id, name = ws.Name, role, collaboratorWarning = wsSelOwnerEmail, trialWarning = wsSelLimitWarning });
     }
 }

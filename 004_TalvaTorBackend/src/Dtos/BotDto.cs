@@ -8,7 +8,7 @@ namespace TalvaTor.Backend.Dtos
     /// </summary>
     public record CreateBotRequest(string Name, string? RunnerId, string? AutomationKind = null);
 
-    public record ImportBotRequest(string Name, string BotFilePath, string RunnerId);
+    public record ImportBotRequest(string Name, string BotFilePath, string? RunnerId);
 
     /// <summary>
     /// Nullable fields are optional in an update: null carries no new value, unlike Name and
