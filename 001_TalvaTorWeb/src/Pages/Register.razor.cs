@@ -182,16 +182,17 @@ public class Register : ComponentBase
     private async Task HandleRegister()
     {
         // These checks run after the data annotations pass. With no annotations on RegisterModel,
-        // here mismatch and a minimum of 6 characters are the only password rules; "abcde" (5) is
-        // rejected.
+        // here mismatch and the backend's minimum length are the only password rules: 6 characters
+        // for an invite registration, 8 for a new cloud account.
         if (_model.Password != _model.Confirm)
         {
             _error = "Passwords do not match.";
             return;
         }
-        if (_model.Password.Length < 6)
+        var minLength = _inviteToken != null ? 6 : 8;
+        if (_model.Password.Length < minLength)
         {
-            _error = "Password must be at least 6 characters.";
+            _error = $"Password must be at least {minLength} characters.";
             return;
         }
 
