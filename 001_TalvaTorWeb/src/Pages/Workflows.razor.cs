@@ -83,6 +83,7 @@ namespace TalvaTor.Web.Pages
         private bool _isRunning;
         private int _logTab; // 0=Log, 1=Variables
         private CancellationTokenSource? _pollCts;
+        private string? _runningExecId;
 
         // ── lifecycle ─────────────────────────────────────────────
 
@@ -623,6 +624,7 @@ namespace TalvaTor.Web.Pages
 
                 // Fire-and-forget: the poll loop outlives this handler and redraws through
                 // InvokeAsync, and only the token stops it.
+                _runningExecId = result.ExecutionId;
                 _ = PollExecutionAsync(result.ExecutionId, ct);
             }
             catch (OperationCanceledException) { _isRunning = false; }
@@ -681,12 +683,14 @@ namespace TalvaTor.Web.Pages
             await InvokeAsync(StateHasChanged);
         }
 
-        private void StopCanvas()
+        private async Task StopCanvas()
         {
-            // Only client-side monitoring stops; no request is sent to halt the execution.
+            // Monitoring stops and the backend is asked to cancel the running execution.
             _pollCts?.Cancel();
             _isRunning = false;
             _runLog += "[INFO] Monitoring stopped.\n";
+            if (_runningExecId != null)
+                await Http.PostAsync($"api/workflows/executions/{_runningExecId}/cancel", null);
         }
 
         private void ClearLog() { _runLog = string.Empty; _runStatus = string.Empty; }
