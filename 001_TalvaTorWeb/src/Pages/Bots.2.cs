@@ -292,7 +292,7 @@ public partial class Bots : ComponentBase, IAsyncDisposable
         _liveLogs.Remove(botId);
         try
         {
-            await Http.PostAsJsonAsync($"api/bots/{botId}/run", new { runnerId, dryRun, assetEnvironment, overrideVersion });
+            await Http.PostAsJsonAsync($"api/bots/{botId}/run", new { runnerId, isDryRun = dryRun, assetEnvironment, overrideVersion });
             var fresh = await Http.GetFromJsonAsync<List<BotItem>>("api/bots");
             if (fresh is not null) _bots = fresh;
             // This starts polling when the new run shows up as Running or Pending in the refreshed
