@@ -24,9 +24,9 @@ import hashlib
 import hmac
 import json
 import os
-import sys
 import threading
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+from json_http import JsonHandler, serve
 
 ARGS = None
 LOCK = threading.Lock()
@@ -45,31 +45,8 @@ def subscription(owner):
             'blockRun': False}
 
 
-class Handler(BaseHTTPRequestHandler):
-    def log_message(self, fmt, *args):
-        sys.stderr.write('cloud-stub: ' + (fmt % args) + '\n')
-
-    def answer(self, status, body):
-        data = json.dumps(body).encode()
-        self.send_response(status)
-        self.send_header('Content-Type', 'application/json')
-        self.send_header('Content-Length', str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
-
-    def body(self):
-        """The request body, sent with Content-Length or chunked (as .NET's JsonContent sends it)."""
-        if 'chunked' not in (self.headers.get('Transfer-Encoding') or '').lower():
-            return self.rfile.read(int(self.headers.get('Content-Length') or 0))
-        data = b''
-        while True:
-            size = int(self.rfile.readline().split(b';')[0].strip() or b'0', 16)
-            if size == 0:
-                while self.rfile.readline() not in (b'\r\n', b'\n', b''):
-                    pass
-                return data
-            data += self.rfile.read(size)
-            self.rfile.readline()
+class Handler(JsonHandler):
+    log_prefix = 'cloud-stub'
 
     def do_POST(self):
         try:
@@ -137,12 +114,7 @@ def main():
     ap.add_argument('--execution-limit', type=int, default=1000)
     ap.add_argument('--collaborator-limit', type=int, default=10)
     ARGS = ap.parse_args()
-    server = ThreadingHTTPServer(('127.0.0.1', ARGS.port), Handler)
-    print(f'listening on http://127.0.0.1:{server.server_address[1]}', flush=True)
-    try:
-        server.serve_forever()
-    except KeyboardInterrupt:
-        pass
+    serve(Handler, ARGS.port)
 
 
 if __name__ == '__main__':

@@ -17,10 +17,10 @@ Prints "listening on http://127.0.0.1:PORT" when ready. Standard library only.
 import argparse
 import json
 import re
-import sys
 import time
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
+
+from json_http import JsonHandler, serve
 
 LABEL = re.compile(r'^\s*([A-Z][A-Z_ ]*[A-Z]):\s*<', re.MULTILINE)
 GEMINI = re.compile(r'^/v1beta/models/([^/:]+):generateContent$')
@@ -53,31 +53,8 @@ def reply_for(system, user):
     return f'Stand-in reply to: {user}'
 
 
-class Handler(BaseHTTPRequestHandler):
-    def log_message(self, fmt, *args):
-        sys.stderr.write('llm-stub: ' + (fmt % args) + '\n')
-
-    def answer(self, status, body):
-        data = json.dumps(body).encode()
-        self.send_response(status)
-        self.send_header('Content-Type', 'application/json')
-        self.send_header('Content-Length', str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
-
-    def body(self):
-        """The request body, sent with Content-Length or chunked (as .NET's JsonContent sends it)."""
-        if 'chunked' not in (self.headers.get('Transfer-Encoding') or '').lower():
-            return self.rfile.read(int(self.headers.get('Content-Length') or 0))
-        data = b''
-        while True:
-            size = int(self.rfile.readline().split(b';')[0].strip() or b'0', 16)
-            if size == 0:
-                while self.rfile.readline() not in (b'\r\n', b'\n', b''):
-                    pass
-                return data
-            data += self.rfile.read(size)
-            self.rfile.readline()
+class Handler(JsonHandler):
+    log_prefix = 'llm-stub'
 
     def do_POST(self):
         url = urlparse(self.path)
@@ -141,12 +118,7 @@ def main():
     ap = argparse.ArgumentParser(description='LLM provider stand-in')
     ap.add_argument('--port', type=int, default=0)
     args = ap.parse_args()
-    server = ThreadingHTTPServer(('127.0.0.1', args.port), Handler)
-    print(f'listening on http://127.0.0.1:{server.server_address[1]}', flush=True)
-    try:
-        server.serve_forever()
-    except KeyboardInterrupt:
-        pass
+    serve(Handler, args.port)
 
 
 if __name__ == '__main__':
