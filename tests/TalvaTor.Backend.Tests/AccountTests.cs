@@ -104,10 +104,10 @@ public sealed class AccountTests : IDisposable
     {
         var client = await Api.SignInAsync(_factory);
         var runner = await FakeRunner.RegisterAsync(_factory, client, "usage-runner");
-        var botId = await Jobs.CreateBotAsync(client, "Usage bot", runner.Id);
+        var botId = await RunSetup.BotAsync(client, runner, "Usage bot");
         Assert.Equal(JsonValueKind.Null, (await (await client.GetAsync("/api/auth/me")).JsonAsync()).GetProperty("usageWarning").ValueKind);
 
-        await Jobs.RunAsync(client, runner, botId, new { exitCode = 0, logTail = "ok" });
+        await RunSetup.RunAsync(client, runner, botId, new { exitCode = 0, logTail = "ok" });
 
         var me = await _factory.RunWorkerUntilAsync<UsageReportWorker>(
             async () => await (await client.GetAsync("/api/auth/me")).JsonAsync(),

@@ -56,12 +56,12 @@ public sealed class AiTests : IDisposable
         var client = await Api.SignInAsync(_factory);
         await AddKeyAsync(client, "Anthropic", "sk-analysis");
         var runner = await FakeRunner.RegisterAsync(_factory, client, "ai-runner");
-        var botId = await Jobs.CreateBotAsync(client, "Login bot", runner.Id);
+        var botId = await RunSetup.BotAsync(client, runner, "Login bot");
         (await client.PutAsJsonAsync($"/api/bots/{botId}",
             new { name = "Login bot", runnerId = runner.Id, aiErrorAnalysisEnabled = true })).EnsureSuccessStatusCode();
 
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3];
-        var jobId = await Jobs.RunAsync(client, runner, botId, new
+        var jobId = await RunSetup.RunAsync(client, runner, botId, new
         {
             exitCode = 1, logTail = "Traceback ...",
             errorCapture = new

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using TalvaTor.Tests.Common;
 
 namespace TalvaTor.Backend.Tests;
 
@@ -52,7 +53,7 @@ public class PreferencesMailTests : IClassFixture<BackendFactory>
     {
         using var mail = new MailSink();
         using var hook = new HttpListener();
-        var hookPort = StubServer.FreePort();
+        var hookPort = BackendProcess.FreePort();
         hook.Prefixes.Add($"http://127.0.0.1:{hookPort}/hook/");
         hook.Start();
         var posts = new System.Collections.Concurrent.ConcurrentQueue<JsonElement>();
@@ -69,7 +70,7 @@ public class PreferencesMailTests : IClassFixture<BackendFactory>
         var client = await Api.SignInAsync(_factory);
         (await client.PutAsJsonAsync("/api/preferences", Prefs(mail.Port))).EnsureSuccessStatusCode();
         var runner = await FakeRunner.RegisterAsync(_factory, client, "notify-runner");
-        var botId = await Jobs.CreateBotAsync(client, "Notify bot", runner.Id);
+        var botId = await RunSetup.BotAsync(client, runner, "Notify bot");
         (await client.PutAsJsonAsync($"/api/bots/{botId}/notifications", new
         {
             notifyOnStart = true, notifyOnSuccess = true, notifyOnError = true,
@@ -78,8 +79,8 @@ public class PreferencesMailTests : IClassFixture<BackendFactory>
             successEmailTo = "done@talvator.test", successEmailSubject = "Bot went fine",
         })).EnsureSuccessStatusCode();
 
-        await Jobs.RunAsync(client, runner, botId, new { exitCode = 0, logTail = "all good" });
-        await Jobs.RunAsync(client, runner, botId, new { exitCode = 1, logTail = "it broke" });
+        await RunSetup.RunAsync(client, runner, botId, new { exitCode = 0, logTail = "all good" });
+        await RunSetup.RunAsync(client, runner, botId, new { exitCode = 1, logTail = "it broke" });
 
         await mail.WaitForAsync("start@talvator.test", "Notify bot — Started");
         await mail.WaitForAsync("done@talvator.test", "Bot went fine");

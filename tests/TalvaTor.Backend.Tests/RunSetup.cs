@@ -4,7 +4,7 @@ using TalvaTor.Shared.Models;
 
 namespace TalvaTor.Backend.Tests;
 
-/// <summary>Bots, an asset, waits and history look-ups shared by the trigger, queue and workflow tests.</summary>
+/// <summary>Bots, an asset, runs, waits and history look-ups shared by the job tests.</summary>
 public static class RunSetup
 {
     public static async Task<string> BotAsync(HttpClient api, FakeRunner runner, string name)
@@ -31,4 +31,15 @@ public static class RunSetup
     public static async Task<JsonElement> HistoryAsync(HttpClient api, string name)
         => (await (await api.GetAsync("/api/history")).JsonAsync()).EnumerateArray()
             .First(i => i.GetProperty("name").GetString() == name);
+
+    /// <summary>Starts the bot on the runner and reports its end with the given result body.</summary>
+    public static async Task<string> RunAsync(HttpClient client, FakeRunner runner, string botId, object result)
+    {
+        var run = await (await client.PostAsJsonAsync($"/api/bots/{botId}/run", new { runnerId = runner.Id })).JsonAsync();
+        var jobId = run.GetProperty("jobId").GetString()!;
+        var polled = await runner.PollAsync();
+        Assert.Equal(jobId, polled?.Id);
+        await runner.RunAsync(jobId, 0, extra: result);
+        return jobId;
+    }
 }

@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,16 +32,6 @@ public sealed class StubServer : IDisposable
         var line = _process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).Result
                    ?? throw new InvalidOperationException($"{script} did not start");
         Port = int.Parse(line[(line.LastIndexOf(':') + 1)..]);
-    }
-
-    /// <summary>A port free on 127.0.0.1 now, for a listener a test opens itself.</summary>
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     public void Dispose()
@@ -120,26 +108,5 @@ public class StubbedBackend(Dictionary<string, string> settings) : BackendFactor
             if (done(value) || i == 100) return value;
             await Task.Delay(100);
         }
-    }
-}
-
-/// <summary>Creates bots and runs them on a fake runner through the web API.</summary>
-public static class Jobs
-{
-    public static async Task<string> CreateBotAsync(HttpClient client, string name, string runnerId)
-    {
-        var bot = await (await client.PostAsJsonAsync("/api/bots", new { name, runnerId })).JsonAsync();
-        return bot.GetProperty("id").GetString()!;
-    }
-
-    /// <summary>Starts the bot on the runner and reports its end with the given result body.</summary>
-    public static async Task<string> RunAsync(HttpClient client, FakeRunner runner, string botId, object result)
-    {
-        var run = await (await client.PostAsJsonAsync($"/api/bots/{botId}/run", new { runnerId = runner.Id })).JsonAsync();
-        var jobId = run.GetProperty("jobId").GetString()!;
-        var polled = await runner.PollAsync();
-        Assert.Equal(jobId, polled?.Id);
-        await runner.RunAsync(jobId, 0, extra: result);
-        return jobId;
     }
 }
