@@ -12,12 +12,15 @@ public class JobTests : IClassFixture<RunnerHarness>
     [Fact]
     public async Task Saved_script_runs_and_its_output_and_exit_code_reach_the_job()
     {
-        var ok = await _h.CreateBotAsync("ok-bot", "print('hello from bot')\n");
+        var ok = await _h.CreateBotAsync("ok-bot", "print('hello from bot')\nprint('[NORDEREN:TALLY:{\"click\": 2, \"type\": 1}]')\n");
         var okJob = await _h.RunBotAsync(ok);
         await _h.NewPoller().TickAsync(CancellationToken.None);
         var done = await _h.JobAsync(ok, okJob);
         Assert.Equal("Completed", done.GetProperty("status").GetString());
         Assert.Contains("hello from bot", done.GetProperty("logTail").GetString());
+        // The action tally becomes the job's time saved: two clicks (2 s) and one typing (4 s).
+        var history = RunnerHarness.Json(await _h.Api.GetAsync("/api/history")).EnumerateArray().First(i => i.GetProperty("id").GetString() == okJob);
+        Assert.Equal(8.0, history.GetProperty("timeSavedSeconds").GetDouble());
 
         var bad = await _h.CreateBotAsync("bad-bot", "import sys\nprint('about to fail')\nsys.exit(1)\n");
         var badJob = await _h.RunBotAsync(bad);
