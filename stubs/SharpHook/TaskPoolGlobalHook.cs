@@ -89,12 +89,12 @@ public sealed class TaskPoolGlobalHook : IDisposable
 
                 X11Native.XQueryPointer(display, root, out _, out _, out var x, out var y, out _, out _, out var mask);
                 if (x != lastX || y != lastY)
-                    MouseMoved?.Invoke(this, new MouseHookEventArgs((short)x, (short)y, 0));
+                    MouseMoved?.Invoke(this, new MouseHookEventArgs());
                 // A click is reported when a button goes up.
                 var released = lastMask & ~mask & ButtonMaskAll;
                 for (ushort button = 1; button <= 5; button++)
                     if ((released & (1u << (button + 7))) != 0)
-                        MouseClicked?.Invoke(this, new MouseHookEventArgs((short)x, (short)y, button));
+                        MouseClicked?.Invoke(this, new MouseHookEventArgs());
                 (lastX, lastY, lastMask) = (x, y, mask);
             }
         }

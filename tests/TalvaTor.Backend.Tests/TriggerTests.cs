@@ -77,19 +77,19 @@ public class TriggerTests : IClassFixture<BackendFactory>
         Assert.Equal("staging-url", job?.Payload.EnvVars["NORDEREN_ASSET_APP_URL"]);
     }
 
-    [Fact]
-    public async Task Email_matching_the_subject_filter_starts_its_bot_once_and_is_marked_read()
+    [Theory, InlineData("Invoice"), InlineData("Invoice*2026")]
+    public async Task Email_matching_the_subject_filter_starts_its_bot_once_and_is_marked_read(string filter)
     {
         using var server = new ImapServer();
         var (api, runner, bot, items) = await BotAsync("mail");
         await CreateAsync(api, "Email", items, ("emailHost", "127.0.0.1"), ("emailPort", server.Port), ("emailUseSsl", false),
             ("emailUser", ImapServer.User), ("emailPassword", ImapServer.Password),
-            ("emailFilterSubject", "Invoice"), ("emailMarkAsRead", true));
+            ("emailFilterSubject", filter), ("emailMarkAsRead", true));
 
         using var imap = new ImapClient();
         await imap.ConnectAsync("127.0.0.1", server.Port, MailKit.Security.SecureSocketOptions.None);
         await imap.AuthenticateAsync(ImapServer.User, ImapServer.Password);
-        foreach (var subject in new[] { "Invoice 42", "Holiday photos" })
+        foreach (var subject in new[] { "Invoice March 2026", "Holiday photos" })
             await imap.Inbox.AppendAsync(new MimeMessage(new[] { MailboxAddress.Parse("a@example.com") },
                 new[] { MailboxAddress.Parse("b@example.com") }, subject, new TextPart("plain") { Text = "hi" }));
         await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
@@ -143,6 +143,8 @@ public class TriggerTests : IClassFixture<BackendFactory>
         await (await api.PutAsJsonAsync($"/api/triggers/{id}", new Dictionary<string, object?>
             { ["triggerType"] = "Cron", ["cronExpression"] = "0 2 * * *", ["items"] = items })).JsonAsync();
 
+        for (var i = 0; i < 50 && (await (await api.GetAsync($"/api/triggers/{id}/versions")).JsonAsync()).GetArrayLength() < 2; i++)
+            await Task.Delay(100);
         Assert.Equal(2, (await (await api.GetAsync($"/api/triggers/{id}/versions")).JsonAsync()).GetArrayLength());
         Assert.Contains("0 1 * * *", (await (await api.GetAsync($"/api/triggers/{id}/versions/1")).JsonAsync())
             .GetProperty("contentJson").GetString());

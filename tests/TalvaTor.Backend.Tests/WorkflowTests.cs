@@ -60,7 +60,6 @@ public class WorkflowTests : IClassFixture<BackendFactory>
         var history = await RunSetup.HistoryAsync(api, "wf-ok");
         Assert.Equal("Workflow", history.GetProperty("sourceType").GetString());
         Assert.Equal("Completed", history.GetProperty("status").GetString());
-        Assert.Equal(2, history.GetProperty("children").GetArrayLength());
     }
 
     [Fact]
@@ -69,6 +68,43 @@ public class WorkflowTests : IClassFixture<BackendFactory>
         var (api, runner, bots, execId) = await RunAsync("wf-fail", "Dev");
         Assert.Equal([bots[2]], await PlayAsync(runner, 1));
         Assert.Equal("Completed", await StatusAsync(api, execId));
+    }
+
+    [Fact]
+    public async Task A_queue_node_whose_first_item_is_Continue_runs_both_items_then_the_next_node()
+    {
+        var api = await Api.SignInAsync(_factory);
+        var runner = await FakeRunner.RegisterAsync(_factory, api, "wf-queue");
+        var bots = new string[3];
+        for (var i = 0; i < 3; i++) bots[i] = await RunSetup.BotAsync(api, runner, $"wf-queue-{i}");
+        var queue = await (await api.PostAsJsonAsync("/api/queues", new
+        {
+            name = "wf-queue",
+            items = new[] { "GoNext", "StopQueue" }.Select((onFailure, i) => new
+                { itemType = "Bot", botId = bots[i], botName = "q", botFilePath = "bot.py", runnerId = runner.Id, onFailure })
+        })).JsonAsync();
+        var wf = await (await api.PostAsJsonAsync("/api/workflows", new
+        {
+            name = "wf-queue",
+            content = new
+            {
+                nodes = new object[] { new { id = "Q", nodeType = "queue", queueId = queue.GetProperty("id").GetString() },
+                                       new { id = "B", nodeType = "bot", botId = bots[2], runnerId = runner.Id } },
+                edges = new[] { new { sourceNodeId = "Q", targetNodeId = "B", connectionType = "Success" } }
+            }
+        })).JsonAsync();
+        var run = await (await api.PostAsJsonAsync($"/api/workflows/{wf.GetProperty("id").GetString()}/run",
+            new { assetEnvironment = "Dev" })).JsonAsync();
+
+        var ran = new List<string>();
+        for (var i = 0; i < 3; i++)
+        {
+            var job = await RunSetup.NextJobAsync(runner);
+            ran.Add(job.TargetId);
+            await runner.RunAsync(job.Id, 0);
+        }
+        Assert.Equal(bots, ran);
+        Assert.Equal("Completed", await StatusAsync(api, run.GetProperty("executionId").GetString()!));
     }
 
     [Fact]

@@ -54,15 +54,10 @@ public class HistoryController : WorkspaceApiController
         // Every source is already capped at limit and ordered newest first, so merging, re-sorting
         // by StartedAt and taking limit again yields the newest limit entries overall. With four
         // sources up to four times limit rows are sorted before trimming.
-        // A workflow's bot jobs are nested under its execution, like a queue's items.
-        var workflowIds = workflowList.Select(w => w.Id).ToHashSet();
-        var workflowJobs = jobList.Where(j => j.WorkflowExecutionId is { } w && workflowIds.Contains(w))
-            .ToLookup(j => j.WorkflowExecutionId!, j => FromJob(j, reportIds.GetValueOrDefault(j.Id)));
         var items = queueList.Select(q => FromQueue(q, ApplyReportIds(queueJobsByExec.GetValueOrDefault(q.Id), reportIds)))
             .Concat(triggerList.Select(FromTriggerExec))
-            .Concat(workflowList.Select(w => FromWorkflow(w) with { Children = workflowJobs[w.Id].ToList() }))
-            .Concat(jobList.Where(j => !workflowJobs.Contains(j.WorkflowExecutionId ?? ""))
-                           .Select(j => FromJob(j, reportIds.GetValueOrDefault(j.Id))))
+            .Concat(workflowList.Select(FromWorkflow))
+            .Concat(jobList.Select(j => FromJob(j, reportIds.GetValueOrDefault(j.Id))))
             .OrderByDescending(i => i.StartedAt)
             .Take(limit)
             .ToList();

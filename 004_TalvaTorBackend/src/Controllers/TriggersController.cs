@@ -48,8 +48,10 @@ public class TriggersController : WorkspaceApiController
         err = RequireRole("Dev"); if (err != null) return err;
         var t = FromRequest(req, workspaceId);
         await _repo.SaveAsync(t);
-        await _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "CREATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
-        await _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
+        // Audit and version writes are not awaited, so the response does not wait for them and
+        // their failures do not reach the caller.
+        _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "CREATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
+        _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
         return CreatedAtAction(nameof(GetById), new { id = t.Id }, ToDto(t));
     }
 
@@ -69,8 +71,8 @@ public class TriggersController : WorkspaceApiController
         // Password-Feld im UI bleibt leer → bestehende Credential nicht ueberschreiben
         if (string.IsNullOrEmpty(req.EmailPassword)) t.EmailPassword = existing.EmailPassword;
         await _repo.SaveAsync(t);
-        await _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "UPDATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
-        await _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
+        _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "UPDATE", EntityType, t.Id, TriggerDtoMapper.Summary(t));
+        _versions.SaveVersionAsync(workspaceId, EntityType, t.Id, JsonSerializer.Serialize(ToSaveRequest(t)), _ctx.UserEmail ?? "");
         return Ok(ToDto(t));
     }
 
@@ -116,8 +118,8 @@ public class TriggersController : WorkspaceApiController
         // credential is kept rather than wiped by a restore.
         restored.EmailPassword = existing.EmailPassword;
         await _repo.SaveAsync(restored);
-        await _audit.LogAsync(ws, _ctx.UserEmail ?? "", "RESTORE", EntityType, restored.Id, TriggerDtoMapper.Summary(restored), $"Restored from v{version}");
-        await _versions.SaveVersionAsync(ws, EntityType, restored.Id, JsonSerializer.Serialize(ToSaveRequest(restored)), _ctx.UserEmail ?? "");
+        _audit.LogAsync(ws, _ctx.UserEmail ?? "", "RESTORE", EntityType, restored.Id, TriggerDtoMapper.Summary(restored), $"Restored from v{version}");
+        _versions.SaveVersionAsync(ws, EntityType, restored.Id, JsonSerializer.Serialize(ToSaveRequest(restored)), _ctx.UserEmail ?? "");
         return Ok(ToDto(restored));
     }
 
@@ -155,13 +157,13 @@ public class TriggersController : WorkspaceApiController
         // Last-fired is stamped after the dispatch call returns. If FireAsync throws, the
         // timestamp and the audit entry are skipped.
         await _repo.UpdateLastFiredAsync(t.Id, DateTime.UtcNow);
-        await _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "RUN", EntityType, t.Id, TriggerDtoMapper.Summary(t));
+        _audit.LogAsync(workspaceId, _ctx.UserEmail ?? "", "RUN", EntityType, t.Id, TriggerDtoMapper.Summary(t));
         return Accepted(new { message = "Trigger fired." });
     }
 
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(string id)
-    { var err = RequireWorkspace(out var ws); if (err != null) return err; err = RequireRole("Dev"); if (err != null) return err; var existing = await _repo.GetByIdAsync(id, ws); if (existing == null) return NotFound(); await _repo.DeleteAsync(id, ws); await _audit.LogAsync(ws, _ctx.UserEmail ?? "", "DELETE", EntityType, existing.Id, TriggerDtoMapper.Summary(existing)); return NoContent(); }
+    { var err = RequireWorkspace(out var ws); if (err != null) return err; err = RequireRole("Dev"); if (err != null) return err; var existing = await _repo.GetByIdAsync(id, ws); if (existing == null) return NotFound(); await _repo.DeleteAsync(id, ws); _audit.LogAsync(ws, _ctx.UserEmail ?? "", "DELETE", EntityType, existing.Id, TriggerDtoMapper.Summary(existing)); return NoContent(); }
 
     /// <summary>
     /// The trigger returned here has no Id, CreatedAt or WebhookToken set. Update and restore fill

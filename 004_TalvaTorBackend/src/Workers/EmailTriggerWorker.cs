@@ -105,7 +105,7 @@ public class EmailTriggerWorker : BackgroundService
         if (!string.IsNullOrWhiteSpace(trigger.EmailFilterBody))
             query = query.And(SearchQuery.BodyContains(StripWildcards(trigger.EmailFilterBody)));
 
-        // The server search is only a coarse prefilter on the pattern with its '*' removed;
+        // The server search is only a coarse prefilter on the pattern's first part between '*'s;
         // MatchesFilter below decides the match.
         var uids = await inbox.SearchAsync(query, ct);
         var fired = false;
@@ -148,9 +148,9 @@ public class EmailTriggerWorker : BackgroundService
     /// <summary>Strip wildcard chars for IMAP SEARCH (IMAP doesn't support *).</summary>
     private static string StripWildcards(string pattern)
     {
-        // "*invoice*" becomes "invoice"; a pattern of only '*' becomes empty, which the server is
-        // still asked to search for.
-        return pattern.Replace("*", string.Empty).Trim();
+        // "*invoice*" and "invoice*2026" become "invoice"; a pattern of only '*' becomes empty,
+        // which the server is still asked to search for.
+        return pattern.Split('*', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim() ?? "";
     }
 
     /// <summary>

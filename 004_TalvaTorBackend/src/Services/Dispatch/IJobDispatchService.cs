@@ -15,6 +15,11 @@ namespace TalvaTor.Backend.Services.Dispatch
         /// Called when a runner reports that a job has finished.
         /// </summary>
         Task OnJobCompletedAsync(RunnerJob job);
+        /// <summary>
+        /// Dispatches a queue run from the first item at or after fromOrder; a started queue run
+        /// and a workflow's queue node both begin here.
+        /// </summary>
+        Task DispatchCascadeAsync(QueueExecution exec, BotQueue queue, int fromOrder);
 
         /// <summary>
         /// Returns null when no job was created. inlineScript and overrideVersion replace the
@@ -25,7 +30,7 @@ namespace TalvaTor.Backend.Services.Dispatch
             string botId,
             string runnerId,
             bool isDryRun = false,
-            AssetEnvironment assetEnvironment = AssetEnvironment.Dev,
+            AssetEnvironment assetEnvironment = AssetEnvironment.Prod,
             string? inlineScript = null,
             int? overrideVersion = null);
 
@@ -36,7 +41,7 @@ namespace TalvaTor.Backend.Services.Dispatch
             string workspaceId,
             string botId,
             string? runnerId,
-            AssetEnvironment assetEnvironment = AssetEnvironment.Dev);
+            AssetEnvironment assetEnvironment = AssetEnvironment.Prod);
 
         /// <summary>
         /// Despacha un dry-run con --hash-check al runner indicado.

@@ -243,7 +243,7 @@ public class JobDispatchService : IJobDispatchService
         }
     }
 
-    private async Task DispatchCascadeAsync(QueueExecution exec, BotQueue queue, int fromOrder)
+    public async Task DispatchCascadeAsync(QueueExecution exec, BotQueue queue, int fromOrder)
     {
         // This takes the first item at or after fromOrder rather than exactly fromOrder, so gaps
         // in the order numbers are skipped.

@@ -13,7 +13,7 @@ namespace TalvaTor.Backend.Services.Workflows
         Task<WorkflowExecution> StartAsync(
             WorkflowDefinition wf,
             string workspaceId,
-            AssetEnvironment assetEnvironment = AssetEnvironment.Dev);
+            AssetEnvironment assetEnvironment = AssetEnvironment.Prod);
 
         /// <summary>
         /// Called when a node finishes; success picks which way the workflow goes next.

@@ -24,6 +24,7 @@ public class WorkflowExecutorService : IWorkflowExecutorService
     private IQueueExecutionRepository _queueExecs;
     private JobPayloadBuilder _payloadBuilder;
     private ILogger<WorkflowExecutorService> _logger;
+    private IServiceProvider _services;
 
     public WorkflowExecutorService(
         IWorkflowExecutionRepository executions,
@@ -34,11 +35,12 @@ public class WorkflowExecutorService : IWorkflowExecutorService
         IQueueRepository queues,
         IQueueExecutionRepository queueExecs,
         JobPayloadBuilder payloadBuilder,
-        ILogger<WorkflowExecutorService> logger)
+        ILogger<WorkflowExecutorService> logger,
+        IServiceProvider services)
     {
         _executions = executions; _jobs = jobs; _bots = bots;
         _runners = runners; _runnerGroups = runnerGroups; _queues = queues; _queueExecs = queueExecs;
-        _payloadBuilder = payloadBuilder; _logger = logger;
+        _payloadBuilder = payloadBuilder; _logger = logger; _services = services;
     }
 
     // ── Public API ────────────────────────────────────────────────────────────
@@ -365,84 +367,15 @@ public class WorkflowExecutorService : IWorkflowExecutorService
         };
         await _queueExecs.CreateAsync(qExec);
 
-        var assetEnv = Enum.TryParse<AssetEnvironment>(exec.AssetEnvironment, out var qParsedEnv) ? qParsedEnv : AssetEnvironment.Dev;
         // The first item is taken by lowest Order, not by list position. NextItemOrder = 1 is set
         // on the assumption that numbering starts at 1.
         var firstItem = queue.Items.OrderBy(i => i.Order).First();
-        // If the first item cannot be dispatched (missing bot, runner or group), no job is created
-        // and no failure is reported back. The queue execution stays in place and the workflow is
-        // not advanced.
-        await DispatchQueueItemJobAsync(qExec, queue, firstItem, attempt: 1, assetEnvironment: assetEnv);
+        // The run starts as a queue run does (JobDispatchService.StartQueueAsync), with the queue's
+        // environment; the dispatch service is resolved here because it depends on this service.
+        await _services.GetRequiredService<IJobDispatchService>().DispatchCascadeAsync(qExec, queue, firstItem.Order);
         await Log(exec.Id, $"[RUN] Queue '{label}' started ({queue.Items.Count} items, exec {qExec.Id[..8]})");
         _logger.LogInformation("Workflow {Exec}: started queue execution {QExec} for '{Queue}'",
             exec.Id[..8], qExec.Id[..8], label);
-    }
-
-    /// <summary>
-    /// Creates one runner job for a queue item attempt. Missing configuration, bot, group or runner
-    /// returns quietly without a job. Workflow variables are not passed to queue item payloads.
-    /// </summary>
-    private async Task DispatchQueueItemJobAsync(QueueExecution queueExec, BotQueue queue,
-        QueueItem item, int attempt,
-        AssetEnvironment assetEnvironment = AssetEnvironment.Dev)
-    {
-        var useRunner = !string.IsNullOrEmpty(item.RunnerId);
-        var hasGroup = !string.IsNullOrEmpty(item.RunnerGroupId);
-        if ((!useRunner && !hasGroup) || string.IsNullOrEmpty(item.BotId))
-        {
-            _logger.LogWarning("Workflow queue item order={Order} missing runner/group or bot.", item.Order);
-            return;
-        }
-
-        var bot = await _bots.GetByIdAsync(item.BotId, queueExec.WorkspaceId);
-        if (bot is null) return;
-
-        string payload;
-        if (hasGroup)
-        {
-            var group = await _runnerGroups.GetByIdAsync(item.RunnerGroupId!, queueExec.WorkspaceId, default);
-            if (group is null) return;
-            payload = await _payloadBuilder.BuildPlainPayloadAsync(
-                queueExec.WorkspaceId, bot, assetEnvironment: assetEnvironment);
-            var groupJob = new RunnerJob
-            {
-                RunnerId = null,
-                RunnerGroupId = group.Id,
-                RunnerName = $"Group: {group.Name}",
-                TargetType = "Bot",
-                TargetId = bot.Id,
-                TargetName = bot.Name,
-                Payload = payload,
-                PayloadEncrypted = false,
-                QueueExecutionId = queueExec.Id,
-                QueueItemOrder = item.Order,
-                AttemptNumber = attempt,
-                AssetEnvironment = assetEnvironment.ToString(),
-            };
-            await _jobs.CreateAsync(groupJob);
-            return;
-        }
-
-        var runner = await _runners.GetByIdAsync(item.RunnerId!, queueExec.WorkspaceId);
-        if (runner is null) return;
-
-        payload = await _payloadBuilder.BuildEncryptedPayloadAsync(
-            queueExec.WorkspaceId, bot, runner.ApiKeyHash, assetEnvironment: assetEnvironment);
-
-        var job = new RunnerJob
-        {
-            RunnerId = runner.Id,
-            RunnerName = runner.Name,
-            TargetType = "Bot",
-            TargetId = bot.Id,
-            TargetName = bot.Name,
-            Payload = payload,
-            QueueExecutionId = queueExec.Id,
-            QueueItemOrder = item.Order,
-            AttemptNumber = attempt,
-            AssetEnvironment = assetEnvironment.ToString(),
-        };
-        await _jobs.CreateAsync(job);
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────────
