@@ -378,6 +378,73 @@ public class WorkflowExecutorService : IWorkflowExecutorService
             exec.Id[..8], qExec.Id[..8], label);
     }
 
+    /// <summary>
+    /// Creates one runner job for a queue item attempt. Missing configuration, bot, group or runner
+    /// returns quietly without a job. Workflow variables are not passed to queue item payloads.
+    /// </summary>
+    private async Task DispatchQueueItemJobAsync(QueueExecution queueExec, BotQueue queue,
+        QueueItem item, int attempt,
+        AssetEnvironment assetEnvironment = AssetEnvironment.Dev)
+    {
+        var useRunner = !string.IsNullOrEmpty(item.RunnerId);
+        var hasGroup = !string.IsNullOrEmpty(item.RunnerGroupId);
+        if ((!useRunner && !hasGroup) || string.IsNullOrEmpty(item.BotId))
+        {
+            _logger.LogWarning("Workflow queue item order={Order} missing runner/group or bot.", item.Order);
+            return;
+        }
+
+        var bot = await _bots.GetByIdAsync(item.BotId, queueExec.WorkspaceId);
+        if (bot is null) return;
+
+        string payload;
+        if (hasGroup)
+        {
+            var group = await _runnerGroups.GetByIdAsync(item.RunnerGroupId!, queueExec.WorkspaceId, default);
+            if (group is null) return;
+            payload = await _payloadBuilder.BuildPlainPayloadAsync(
+                queueExec.WorkspaceId, bot, assetEnvironment: assetEnvironment);
+            var groupJob = new RunnerJob
+            {
+                RunnerId = null,
+                RunnerGroupId = group.Id,
+                RunnerName = $"Group: {group.Name}",
+                TargetType = "Bot",
+                TargetId = bot.Id,
+                TargetName = bot.Name,
+                Payload = payload,
+                PayloadEncrypted = false,
+                QueueExecutionId = queueExec.Id,
+                QueueItemOrder = item.Order,
+                AttemptNumber = attempt,
+                AssetEnvironment = assetEnvironment.ToString(),
+            };
+            await _jobs.CreateAsync(groupJob);
+            return;
+        }
+
+        var runner = await _runners.GetByIdAsync(item.RunnerId!, queueExec.WorkspaceId);
+        if (runner is null) return;
+
+        payload = await _payloadBuilder.BuildEncryptedPayloadAsync(
+            queueExec.WorkspaceId, bot, runner.ApiKeyHash, assetEnvironment: assetEnvironment);
+
+        var job = new RunnerJob
+        {
+            RunnerId = runner.Id,
+            RunnerName = runner.Name,
+            TargetType = "Bot",
+            TargetId = bot.Id,
+            TargetName = bot.Name,
+            Payload = payload,
+            QueueExecutionId = queueExec.Id,
+            QueueItemOrder = item.Order,
+            AttemptNumber = attempt,
+            AssetEnvironment = assetEnvironment.ToString(),
+        };
+        await _jobs.CreateAsync(job);
+    }
+
     // ── Helpers ───────────────────────────────────────────────────────────────
 
     private async Task FinishAsync(WorkflowExecution exec, string status, string? error)
