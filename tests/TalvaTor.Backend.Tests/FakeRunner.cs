@@ -54,6 +54,9 @@ public class FakeRunner
         return (job.GetProperty("id").GetString()!, job.GetProperty("targetId").GetString()!, payload);
     }
 
+    /// <summary>The bot's script as the runner downloads it before a run.</summary>
+    public Task<string> ArtifactAsync(string botId) => _http.GetStringAsync($"/api/runners/bots/{botId}/artifact");
+
     /// <summary>Starts the job and reports its end with the given exit code and output.</summary>
     public async Task RunAsync(string jobId, int exitCode, string log = "", object? extra = null)
     {

@@ -10,13 +10,14 @@ public class PreferencesMailTests : IClassFixture<BackendFactory>
     private readonly BackendFactory _factory;
     public PreferencesMailTests(BackendFactory factory) => _factory = factory;
 
-    private static object Prefs(int smtpPort, string webhook = "") => new
+    /// <summary>The Preferences page's save body; an S3 endpoint picks S3 storage with s3rver's bucket and keys.</summary>
+    private static object Prefs(int smtpPort, string webhook = "", string s3Endpoint = "") => new
     {
         BotOutputFolder = "", DefaultAiProvider = "OpenAI", Language = "en", FindRetries = 3,
         DefaultWebhookUrl = webhook, EmailSmtpHost = "127.0.0.1", EmailSmtpPort = smtpPort,
         EmailSmtpUser = "robot@talvator.test", EmailSmtpPassword = "smtp-secret", EmailUseTls = false,
-        DefaultArtifactBackend = "Filesystem", FilesystemRoot = "", S3Endpoint = "", S3Bucket = "",
-        S3AccessKey = "", S3SecretKey = (string?)null,
+        DefaultArtifactBackend = s3Endpoint == "" ? "Filesystem" : "S3", FilesystemRoot = "", S3Endpoint = s3Endpoint,
+        S3Bucket = S3Server.Bucket, S3AccessKey = "S3RVER", S3SecretKey = "S3RVER",
     };
 
     [Fact]
@@ -46,6 +47,26 @@ public class PreferencesMailTests : IClassFixture<BackendFactory>
         })).JsonAsync();
         Assert.False(empty.GetProperty("success").GetBoolean());
         Assert.Contains("SMTP host and user are required", empty.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task With_S3_storage_a_published_bot_is_in_the_bucket_and_the_runner_downloads_it()
+    {
+        using var s3 = new S3Server();
+        var client = await Api.SignInAsync(_factory);
+        (await client.PutAsJsonAsync("/api/preferences", Prefs(587, s3Endpoint: s3.Url))).EnsureSuccessStatusCode();
+        var runner = await FakeRunner.RegisterAsync(_factory, client, "s3-runner");
+        var botId = await RunSetup.BotAsync(client, runner, "S3 bot");
+
+        const string script = "print('from the bucket')\n";
+        var published = await (await client.PostAsJsonAsync($"/api/bots/{botId}/publish",
+            new { scriptContent = script, sessionJson = "{\"steps\":[]}" })).JsonAsync();
+        Assert.Equal("S3", published.GetProperty("artifactBackend").GetString());
+        // s3rver keeps each object's content in <folder>/<bucket>/<key>._S3rver_object.
+        var stored = Path.Combine(s3.Dir, S3Server.Bucket, "ws-dev", "bots", botId);
+        Assert.Equal(script, File.ReadAllText(Path.Combine(stored, "bot.py._S3rver_object")));
+        Assert.Equal("{\"steps\":[]}", File.ReadAllText(Path.Combine(stored, "session.json._S3rver_object")));
+        Assert.Equal(script, await runner.ArtifactAsync(botId));
     }
 
     [Fact]

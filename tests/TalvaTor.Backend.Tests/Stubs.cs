@@ -8,8 +8,9 @@ using Microsoft.Extensions.Hosting;
 namespace TalvaTor.Backend.Tests;
 
 /// <summary>
-/// One of the scripts in stubs/ (LLM providers, cloud account service, SMTP sink), started on a
-/// free 127.0.0.1 port; Url/Port are what it printed when ready. Stopped on dispose.
+/// One of the scripts in stubs/ (LLM providers, cloud account service, SMTP sink), or another
+/// program on PATH (s3rver), started on a free 127.0.0.1 port; Url/Port are what it printed when
+/// ready. Stopped on dispose.
 /// </summary>
 public sealed class StubServer : IDisposable
 {
@@ -17,21 +18,29 @@ public sealed class StubServer : IDisposable
     public int Port { get; }
     public string Url => $"http://127.0.0.1:{Port}";
 
-    public StubServer(string script, params string[] args)
+    public StubServer(string script, params string[] args) : this(Python(script), args) { }
+
+    public StubServer(ProcessStartInfo psi, params string[] args)
+    {
+        psi.RedirectStandardOutput = psi.RedirectStandardError = true;
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        _process = Process.Start(psi)!;
+        _process.ErrorDataReceived += (_, _) => { };
+        _process.BeginErrorReadLine();
+        string line; // s3rver prints a blank line before its address
+        do line = _process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).Result
+                  ?? throw new InvalidOperationException($"{psi.FileName} {string.Join(' ', psi.ArgumentList)} did not start");
+        while (line == "");
+        Port = int.Parse(line[(line.LastIndexOf(':') + 1)..]);
+    }
+
+    private static ProcessStartInfo Python(string script)
     {
         var dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "stubs", script))) dir = Path.GetDirectoryName(dir)!;
         // Debian's python3 holds python3-aiosmtpd; a python3 earlier in PATH may not.
         var python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
-        var psi = new ProcessStartInfo(python) { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(dir, "stubs", script));
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        _process = Process.Start(psi)!;
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginErrorReadLine();
-        var line = _process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).Result
-                   ?? throw new InvalidOperationException($"{script} did not start");
-        Port = int.Parse(line[(line.LastIndexOf(':') + 1)..]);
+        return new ProcessStartInfo(python) { ArgumentList = { Path.Combine(dir, "stubs", script) } };
     }
 
     public void Dispose()
@@ -69,6 +78,27 @@ public sealed class MailSink : IDisposable
         }
         throw new TimeoutException($"no mail with {string.Join(", ", parts)} in {Dir}");
     }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        Directory.Delete(Dir, recursive: true);
+    }
+}
+
+/// <summary>
+/// s3rver (npm, installed by .ci/run) with a folder of its own and one bucket; its default keys
+/// are S3RVER / S3RVER.
+/// </summary>
+public sealed class S3Server : IDisposable
+{
+    private readonly StubServer _server;
+    public const string Bucket = "talvator";
+    public string Dir { get; } = Directory.CreateTempSubdirectory("talvator-s3-").FullName;
+    public string Url => _server.Url;
+
+    public S3Server() => _server = new StubServer(new ProcessStartInfo("s3rver"),
+        "--silent", "--directory", Dir, "--address", "127.0.0.1", "--port", "0", "--configure-bucket", Bucket);
 
     public void Dispose()
     {
