@@ -262,12 +262,8 @@ public partial class Bots : ComponentBase, IAsyncDisposable
         // it opens.
         _runModalKey++;
 
-        try
-        {
-            var versions = await Http.GetFromJsonAsync<List<BotVersionItem>>($"api/bots/{bot.Id}/versions");
-            _runVersions = versions ?? [];
-        }
-        catch { /* without the list the modal still runs the live version */ }
+        var versions = await Http.GetFromJsonAsync<List<BotVersionItem>>($"api/bots/{bot.Id}/versions");
+        _runVersions = versions ?? [];
     }
 
     private async Task ConfirmRunWithRunner()

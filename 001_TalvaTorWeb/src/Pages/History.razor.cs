@@ -106,8 +106,11 @@ public partial class History : ComponentBase
         _errorReport = null;
     }
 
+    [SupplyParameterFromQuery(Name = "source")] private string? QueueName { get; set; }
+
     protected override async Task OnInitializedAsync()
     {
+        if (QueueName is not null) { _search = QueueName; _source = "Fila"; }
         await LoadAsync();
     }
 

@@ -83,7 +83,6 @@ namespace TalvaTor.Web.Pages
         private bool _isRunning;
         private int _logTab; // 0=Log, 1=Variables
         private CancellationTokenSource? _pollCts;
-        private string? _runningExecId;
 
         // ── lifecycle ─────────────────────────────────────────────
 
@@ -324,7 +323,7 @@ namespace TalvaTor.Web.Pages
             _historyLoading = true; _historyError = null;
             try { _historyVersions = await Http.GetFromJsonAsync<List<EntityVersionDto>>($"api/workflows/{_historyItem.Id}/versions") ?? new(); }
             catch (Exception ex) { _historyError = ex.Message; }
-            finally { _historyLoading = false; }
+            finally { _historyLoading = false; StateHasChanged(); }
         }
 
         private async Task PreviewHistoryVersion(int version)
@@ -377,12 +376,12 @@ namespace TalvaTor.Web.Pages
 
         // ── canvas ────────────────────────────────────────────────
 
-        private void BackToList()
+        private async Task BackToList()
         {
             // Only polling stops; a run already dispatched goes on running on the server.
             _pollCts?.Cancel();
             _inEditor = false;
-            _ = LoadListAsync();
+            await LoadListAsync();
         }
 
         private void AddNode(string type)
@@ -624,7 +623,6 @@ namespace TalvaTor.Web.Pages
 
                 // Fire-and-forget: the poll loop outlives this handler and redraws through
                 // InvokeAsync, and only the token stops it.
-                _runningExecId = result.ExecutionId;
                 _ = PollExecutionAsync(result.ExecutionId, ct);
             }
             catch (OperationCanceledException) { _isRunning = false; }
@@ -683,14 +681,12 @@ namespace TalvaTor.Web.Pages
             await InvokeAsync(StateHasChanged);
         }
 
-        private async Task StopCanvas()
+        private void StopCanvas()
         {
-            // Monitoring stops and the backend is asked to cancel the running execution.
+            // Only client-side monitoring stops; no request is sent to halt the execution.
             _pollCts?.Cancel();
             _isRunning = false;
             _runLog += "[INFO] Monitoring stopped.\n";
-            if (_runningExecId != null)
-                await Http.PostAsync($"api/workflows/executions/{_runningExecId}/cancel", null);
         }
 
         private void ClearLog() { _runLog = string.Empty; _runStatus = string.Empty; }
