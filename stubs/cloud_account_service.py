@@ -1,20 +1,28 @@
 #!/usr/bin/env python3
 """Stand-in for the cloud account service (backend settings CloudAuth:ApiUrl and
-CloudAuth:SharedSecret), answering the four calls the backend makes:
+CloudAuth:SharedSecret), which also holds each owner's plan, answering the four calls the backend
+makes and one that only tests make:
 
   POST /register          {email, password, name, lastName}          -> 200 {} | 400 {error}
   POST /verify-local      {email, password, sharedSecret}            -> {valid, name, lastName, reason}
   POST /workspace-sync    {sharedSecret, ownerEmail, workspaceId, member{email,name}, action}
                           -> {status, collaboratorCount, limit, upgradeUrl, subscription{...}}
   POST /report-execution  {sharedSecret, ownerEmail, count}          -> {executionCount, executionLimit, blockRun}
+  POST /test/set-paid     {email}                                    -> 200 {}  (tests only: plan "active")
 
 It keeps, in memory, the accounts registered through it (passwords as salted PBKDF2 hashes,
 usable at once: no confirmation mail), the members each workspace was told to have
-(action "join" adds, "leave" removes) and the executions reported per owner. The limits it
-answers are its options; it never sets blockRun and never decides for the backend, whose own
-checks stay in force. With --shared-secret, calls that carry a sharedSecret must match it (403).
+(action "join" adds, "leave" removes) and the executions reported per owner. Every owner is
+unpaid: its subscription is status "trial" for --trial-days from its registration here (an owner
+never seen before: from its first call), with daysLeft and trialEndsAt to match, then "expired"
+(daysLeft 0). Only POST /test/set-paid makes an owner "active" (no trialEndsAt/daysLeft); no
+option does. blockRun, in /workspace-sync's subscription and /report-execution's answer, is true
+once the owner's reported executions reach --execution-limit; an expired trial alone does not
+block, as the backend's own text for it ("Upgrade to keep your workspace running long-term")
+has the workspace still running. The limits are its options. With --shared-secret, calls that
+carry a sharedSecret must match it (403).
 
-    python3 stubs/cloud_account_service.py [--port N] [--shared-secret S]
+    python3 stubs/cloud_account_service.py [--port N] [--shared-secret S] [--trial-days N]
                                           [--execution-limit N] [--collaborator-limit N]
 
 Prints "listening on http://127.0.0.1:PORT" when ready. Standard library only.
@@ -23,8 +31,10 @@ import argparse
 import hashlib
 import hmac
 import json
+import math
 import os
 import threading
+from datetime import datetime, timedelta, timezone
 
 from json_http import JsonHandler, serve
 
@@ -33,6 +43,8 @@ LOCK = threading.Lock()
 ACCOUNTS = {}    # email -> {salt, hash, name, lastName}
 MEMBERS = {}     # workspaceId -> {email: name}
 EXECUTIONS = {}  # owner email -> count
+TRIALS = {}      # owner email -> when its trial started (registration or first call)
+PAID = set()     # owner emails a test set paid
 
 
 def hash_password(password, salt):
@@ -40,9 +52,16 @@ def hash_password(password, salt):
 
 
 def subscription(owner):
-    return {'status': 'active', 'trialEndsAt': None, 'daysLeft': None,
-            'executionLimit': ARGS.execution_limit, 'executionCount': EXECUTIONS.get(owner, 0),
-            'blockRun': False}
+    status, ends, days = 'active', None, None
+    if owner not in PAID:
+        now = datetime.now(timezone.utc)
+        ends = TRIALS.setdefault(owner, now) + timedelta(days=ARGS.trial_days)
+        days = max(0, math.ceil((ends - now) / timedelta(days=1)))
+        status, ends = 'trial' if days > 0 else 'expired', ends.isoformat()
+    count = EXECUTIONS.get(owner, 0)
+    return {'status': status, 'trialEndsAt': ends, 'daysLeft': days,
+            'executionLimit': ARGS.execution_limit, 'executionCount': count,
+            'blockRun': count >= ARGS.execution_limit}
 
 
 class Handler(JsonHandler):
@@ -56,7 +75,8 @@ class Handler(JsonHandler):
         if 'sharedSecret' in req and ARGS.shared_secret and req['sharedSecret'] != ARGS.shared_secret:
             return self.answer(403, {'error': 'Invalid shared secret.'})
         route = {'/register': self.register, '/verify-local': self.verify,
-                 '/workspace-sync': self.sync, '/report-execution': self.report}.get(self.path)
+                 '/workspace-sync': self.sync, '/report-execution': self.report,
+                 '/test/set-paid': self.set_paid}.get(self.path)
         if route is None:
             return self.answer(404, {'error': f'No such route: {self.path}'})
         with LOCK:
@@ -72,6 +92,7 @@ class Handler(JsonHandler):
         salt = os.urandom(16)
         ACCOUNTS[email] = {'salt': salt, 'hash': hash_password(password, salt),
                            'name': req.get('name') or '', 'lastName': req.get('lastName') or ''}
+        TRIALS.setdefault(email, datetime.now(timezone.utc))
         self.answer(200, {'message': 'Account created.'})
 
     def verify(self, req):
@@ -102,8 +123,13 @@ class Handler(JsonHandler):
         if not owner:
             return self.answer(400, {'error': 'ownerEmail is required.'})
         EXECUTIONS[owner] = EXECUTIONS.get(owner, 0) + int(req.get('count') or 0)
-        self.answer(200, {'executionCount': EXECUTIONS[owner],
-                          'executionLimit': ARGS.execution_limit, 'blockRun': False})
+        sub = subscription(owner)
+        self.answer(200, {'executionCount': sub['executionCount'],
+                          'executionLimit': sub['executionLimit'], 'blockRun': sub['blockRun']})
+
+    def set_paid(self, req):
+        PAID.add((req.get('email') or '').strip().lower())
+        self.answer(200, {})
 
 
 def main():
@@ -111,6 +137,7 @@ def main():
     ap = argparse.ArgumentParser(description='cloud account service stand-in')
     ap.add_argument('--port', type=int, default=0)
     ap.add_argument('--shared-secret', default='')
+    ap.add_argument('--trial-days', type=float, default=14)
     ap.add_argument('--execution-limit', type=int, default=1000)
     ap.add_argument('--collaborator-limit', type=int, default=10)
     ARGS = ap.parse_args()

@@ -100,9 +100,10 @@ public sealed class AccountTests : IDisposable
     }
 
     [Fact]
-    public async Task A_completed_job_is_reported_to_the_cloud_and_me_shows_the_synced_usage()
+    public async Task A_completed_job_is_reported_to_the_cloud_and_runs_past_the_limit_are_refused_with_the_trial_warning()
     {
-        var client = await Api.SignInAsync(_factory);
+        var client = _factory.CreateClient();
+        var login = await (await client.PostAsJsonAsync("/api/auth/web-login", new { email = "dev@devseed.example", password = "dev123" })).JsonAsync();
         var runner = await FakeRunner.RegisterAsync(_factory, client, "usage-runner");
         var botId = await RunSetup.BotAsync(client, runner, "Usage bot");
         Assert.Equal(JsonValueKind.Null, (await (await client.GetAsync("/api/auth/me")).JsonAsync()).GetProperty("usageWarning").ValueKind);
@@ -113,5 +114,14 @@ public sealed class AccountTests : IDisposable
             async () => await (await client.GetAsync("/api/auth/me")).JsonAsync(),
             m => m.GetProperty("usageWarning").ValueKind == JsonValueKind.String);
         Assert.StartsWith("You've used 1 of 1 executions", me.GetProperty("usageWarning").GetString());
+        var refused = await client.PostAsJsonAsync($"/api/bots/{botId}/run", new { runnerId = runner.Id });
+        Assert.Equal(HttpStatusCode.NotFound, refused.StatusCode);
+
+        var select = () => client.PostAsJsonAsync("/api/auth/web-select-workspace", new { WorkspaceId = "ws-dev" });
+        foreach (var body in new[] { login, await (await select()).JsonAsync() })
+            Assert.StartsWith("Your free trial ends in 14 day(s).", body.GetProperty("trialWarning").GetString());
+        using var test = new HttpClient();
+        (await test.PostAsJsonAsync($"{_cloud.Url}/test/set-paid", new { email = "dev@devseed.example" })).EnsureSuccessStatusCode();
+        Assert.Equal(JsonValueKind.Null, (await (await select()).JsonAsync()).GetProperty("trialWarning").ValueKind);
     }
 }
