@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
 using System.Text.Json;
 using TalvaTor.Studio.Modules.Recorder.Models;
 using TalvaTor.Studio.Services;
@@ -47,8 +49,27 @@ public class MapEditTests : IClassFixture<BackendProcess>
         return vm;
     }
 
+    private static void MakeClientsCsv(DataSourceViewModel ds, string path)
+    {
+        ds.SetKindCsvCommand.Execute(null);
+        ds.Name = "clients";
+        ds.PathOrConnection = path;
+        ds.Separator = ",";
+    }
+
     private static async Task<RecordedSession> StoredSessionAsync(string botId) =>
         JsonSerializer.Deserialize<RecordedSession>((await AppServices.Get<BotsApi>().GetSessionAsync(botId)).Json)!;
+
+    [Fact]
+    public async Task Desktop_bots_are_left_out_of_the_bot_list()
+    {
+        var webBotId = await PublishFixtureBotAsync();
+        var desktop = await AppServices.Get<BotsApi>().CreateAsync("map_edit_desktop", "", "DesktopLinux");
+        var vm = new MapEditViewModel();
+        await vm.LoadBotsAsync();
+        Assert.Contains(vm.Bots, b => b.Id == webBotId);
+        Assert.DoesNotContain(vm.Bots, b => b.Id == desktop.Id);
+    }
 
     [Fact]
     public async Task Edited_steps_are_saved_as_the_bots_session()
@@ -79,10 +100,7 @@ public class MapEditTests : IClassFixture<BackendProcess>
         Assert.Equal("Name is required.", ds.NameError);
         Assert.Empty((await StoredSessionAsync(botId)).DataSources);
 
-        ds.SetKindCsvCommand.Execute(null);
-        ds.Name = "clients";
-        ds.PathOrConnection = "/data/clients.csv";
-        ds.Separator = ",";
+        MakeClientsCsv(ds, "/data/clients.csv");
         ds.Columns.Add("NAME");
         ds.Columns.Add("EMAIL");
         await vm.SaveCommand.ExecuteAsync(null);
@@ -92,5 +110,43 @@ public class MapEditTests : IClassFixture<BackendProcess>
                      JsonSerializer.Serialize(reopened.DataSources.Single().ToDefinition()));
         Assert.Equal(DataSourceKind.Csv, reopened.DataSources.Single().Kind);
         Assert.Contains(reopened.DataColumns, c => c.Token == "{DATA.CLIENTS.EMAIL}");
+    }
+
+    [Fact]
+    public async Task A_loop_over_a_data_source_republishes_a_bot_that_runs_each_row()
+    {
+        var botId = await PublishFixtureBotAsync();
+        var vm = await OpenAsync(botId);
+        await vm.AddDataSourceCommand.ExecuteAsync(null);
+        var dir = Directory.CreateTempSubdirectory("talvator-loop-").FullName;
+        await File.WriteAllTextAsync(Path.Combine(dir, "clients.csv"), "NAME\nada\n");
+        MakeClientsCsv(vm.DataSources.Single(), Path.Combine(dir, "clients.csv"));
+        vm.Actions[1].Value = "{DATA.CLIENTS.NAME}";
+        vm.Actions[1].LoopMenuItems.Single(o => o.Label == "Loop over: CLIENTS").Command.Execute(null);
+        vm.AppendStepCommand.Execute("end_loop");
+        await vm.RepublishCommand.ExecuteAsync(null);
+        Assert.StartsWith("Published v", vm.StatusMessage);
+
+        using var http = await _backend.SignInAsync();
+        var script = (await http.GetFromJsonAsync<JsonElement>($"/api/bots/{botId}/script")).GetProperty("content").GetString()!;
+        await File.WriteAllTextAsync(Path.Combine(dir, "bot.py"), script);
+        // The bot's main with a dummy Playwright whose page prints what is typed.
+        const string harness = """
+            import runpy, sys, types
+            class Page:
+                def __getattr__(self, name): return self
+                def __call__(self, *a, **k): return self
+                def __enter__(self): return self
+                def __exit__(self, *a): return False
+                def fill(self, value): print('fill', value)
+            sys.modules['playwright'] = types.ModuleType('playwright')
+            sys.modules['playwright.sync_api'] = types.SimpleNamespace(sync_playwright=Page)
+            runpy.run_path('bot.py', run_name='__main__')
+            """;
+        using var python = Process.Start(new ProcessStartInfo("python3", ["-c", harness]) { WorkingDirectory = dir, RedirectStandardOutput = true })!;
+        var output = await python.StandardOutput.ReadToEndAsync();
+        await python.WaitForExitAsync();
+        Assert.Contains("fill ada", output);
+        Assert.Equal(0, python.ExitCode);
     }
 }

@@ -35,15 +35,8 @@ public partial class DataSourceViewModel : ViewModelBase
     /// </summary>
     public Dictionary<string, string> PlaybookRow { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>
-    /// Confirms the fields (they are kept as typed); a wrong name shows its error instead.
-    /// </summary>
     [RelayCommand]
-    private void Save()
-    {
-        NameError = ValidateName?.Invoke(Name, this) ?? "";
-        SaveStatus = NameError.Length == 0 ? "✓ Saved" : "";
-    }
+    private void Save() => SaveStatus = "✓ Saved";
 
     /// <summary>
     /// Set by DataSourcePanelView code-behind — opens the Excel grid modal for this single dataset.

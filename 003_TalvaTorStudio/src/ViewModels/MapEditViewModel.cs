@@ -72,8 +72,8 @@ public partial class MapEditViewModel : ViewModelBase
     public string BotTitle => OpenBot is null ? "" : $"{OpenBot.Name}  (v{OpenBot.ArtifactVersion})";
 
     /// <summary>
-    /// Replaces <see cref="Bots"/> with the workspace's bots from the backend and keeps the
-    /// selected bot selected.
+    /// Replaces <see cref="Bots"/> with the workspace's web bots from the backend (desktop bots are
+    /// not web sessions, so they are left out) and keeps the selected bot selected.
     /// </summary>
     [RelayCommand]
     public async Task LoadBotsAsync()
@@ -83,7 +83,7 @@ public partial class MapEditViewModel : ViewModelBase
             var keepId = SelectedBot?.Id ?? OpenBot?.Id;
             var bots = await _botsApi.ListAsync();
             Bots.Clear();
-            foreach (var bot in bots)
+            foreach (var bot in bots.Where(b => b.AutomationKind == "Web"))
                 Bots.Add(bot);
             SelectedBot = Bots.FirstOrDefault(b => b.Id == keepId);
             if (!HasBot) StatusMessage = $"{Bots.Count} bot(s). Pick one to edit its map.";

@@ -65,6 +65,7 @@ public class BotDto
     public string Name { get; set; } = "";
     public string ArtifactBackend { get; set; } = "";
     public string RunnerId { get; set; } = "";
+    public string AutomationKind { get; set; } = "";
     /// <summary>
     /// Not set by anything shown here; it comes only from the server's response.
     /// </summary>

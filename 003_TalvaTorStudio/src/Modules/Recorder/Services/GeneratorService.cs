@@ -197,7 +197,7 @@ def _wait_hidden(page, selectors, timeout=30000):
 
         string? primaryAlias   = null;
         List<string>? secondaryNamesList = null;
-        if (dataSources != null)
+        if (dataSources != null && !hasInlineLoop)
         {
             var primary     = dataSources.FirstOrDefault(d => d.IsPrimary) ?? dataSources[0];
             var secondaries = dataSources.Where(d => d != primary).ToList();
