@@ -140,12 +140,19 @@ public class TriggerTests : IClassFixture<BackendFactory>
     {
         var (api, _, _, items) = await BotAsync("versions");
         var (id, _) = await CreateAsync(api, "Cron", items, ("isEnabled", false), ("cronExpression", "0 1 * * *"));
+        // Version writes are not awaited by the controller: wait for each before the next save.
+        async Task<int> VersionsAsync(int want)
+        {
+            var n = 0;
+            for (var i = 0; i < 50 && (n = (await (await api.GetAsync($"/api/triggers/{id}/versions")).JsonAsync()).GetArrayLength()) < want; i++)
+                await Task.Delay(100);
+            return n;
+        }
+        await VersionsAsync(1);
         await (await api.PutAsJsonAsync($"/api/triggers/{id}", new Dictionary<string, object?>
             { ["triggerType"] = "Cron", ["cronExpression"] = "0 2 * * *", ["items"] = items })).JsonAsync();
 
-        for (var i = 0; i < 50 && (await (await api.GetAsync($"/api/triggers/{id}/versions")).JsonAsync()).GetArrayLength() < 2; i++)
-            await Task.Delay(100);
-        Assert.Equal(2, (await (await api.GetAsync($"/api/triggers/{id}/versions")).JsonAsync()).GetArrayLength());
+        Assert.Equal(2, await VersionsAsync(2));
         Assert.Contains("0 1 * * *", (await (await api.GetAsync($"/api/triggers/{id}/versions/1")).JsonAsync())
             .GetProperty("contentJson").GetString());
         var restored = await (await api.PostAsync($"/api/triggers/{id}/versions/1/restore", null)).JsonAsync();
