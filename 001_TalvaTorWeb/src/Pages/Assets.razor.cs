@@ -618,7 +618,8 @@ public class Assets : ComponentBase
         _busy = true;
         try
         {
-            await Http.DeleteAsync($"api/assets/{id}");
+            var resp = await Http.DeleteAsync($"api/assets/{id}");
+            if (!resp.IsSuccessStatusCode) { _loadError = $"Failed ({(int)resp.StatusCode})."; return; }
             // The asset is removed from the local list and counts are rebuilt without a second
             // fetch. Its group stays in the selector even if it is now empty, because
             // RebuildGroups keeps existing entries.
