@@ -46,6 +46,7 @@ public class Audit : ComponentBase
     private string              _action        = "All";
     private DateTime?           _fromDate;
     private DateTime?           _toDate;
+    private int                 _loadVersion;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -290,6 +291,7 @@ public class Audit : ComponentBase
         // Setting the flag before the request disables Refresh and replaces the list with the
         // loading text. The finally clears it on both success and failure.
         _loading = true;
+        var version = ++_loadVersion;
         // A previous error is cleared so that a successful reload shows the list again.
         _error   = null;
         try
@@ -309,7 +311,9 @@ public class Audit : ComponentBase
             using var resp = await Http.GetAsync(query);
             resp.EnsureSuccessStatusCode();
             // A null JSON body becomes an empty list so the render code never sees null.
-            _items       = await resp.Content.ReadFromJsonAsync<List<AuditLogEntry>>() ?? [];
+            List<AuditLogEntry> items = await resp.Content.ReadFromJsonAsync<List<AuditLogEntry>>() ?? [];
+            if (version != _loadVersion) return;
+            _items       = items;
             // With no X-Total-Count header, or one that is not an integer, the total falls back to
             // this page's item count, which disables Next once the page is shown.
             _totalCount  = resp.Headers.TryGetValues("X-Total-Count", out var vals)
@@ -327,15 +331,17 @@ public class Audit : ComponentBase
                     $"&userEmail={Uri.EscapeDataString(_search)}");
                 using var resp2 = await Http.GetAsync(userQuery);
                 resp2.EnsureSuccessStatusCode();
-                _items      = await resp2.Content.ReadFromJsonAsync<List<AuditLogEntry>>() ?? [];
+                List<AuditLogEntry> items2 = await resp2.Content.ReadFromJsonAsync<List<AuditLogEntry>>() ?? [];
+                if (version != _loadVersion) return;
+                _items      = items2;
                 // The total shown is the user-search count, so paging after a fallback walks the
                 // userEmail results, and each page load repeats the name query first.
                 _totalCount = resp2.Headers.TryGetValues("X-Total-Count", out var vals2)
                     && int.TryParse(vals2.FirstOrDefault(), out var tc2) ? tc2 : _items.Count;
             }
         }
-        catch (Exception ex) { _error = ex.Message; }
-        finally { _loading = false; }
+        catch (Exception ex) { if (version == _loadVersion) _error = ex.Message; }
+        finally { if (version == _loadVersion) _loading = false; }
     }
 
     /// <summary>
