@@ -189,7 +189,7 @@ public class Login : ComponentBase
         {
             try
             {
-                var inviteResp = await Http.PostAsync($"api/auth/invites/{_inviteToken}/accept", content: null);
+                var inviteResp = await Http.PostAsync($"api/auth/invites/{Uri.EscapeDataString(_inviteToken)}/accept", content: null);
                 if (inviteResp.IsSuccessStatusCode)
                 {
                     try
