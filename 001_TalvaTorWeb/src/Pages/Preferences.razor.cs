@@ -57,6 +57,7 @@ public class Preferences : ComponentBase
     // General form
     private string _botOutputFolder = "";
     private string _language = "en-US";
+    private string _defaultAiProvider = "OpenAI";
     private int _findRetries = 2;
     private string _artifactBackend = "Filesystem";
     private string _filesystemRoot = "";
@@ -500,6 +501,7 @@ public class Preferences : ComponentBase
     {
         _botOutputFolder       = p.BotOutputFolder ?? "";
         _language              = p.Language ?? "en-US";
+        _defaultAiProvider     = p.DefaultAiProvider ?? "OpenAI";
         // Not clamped here. Only the spinner buttons and the input's min/max keep it within 0..10.
         _findRetries           = p.FindRetries;
         _artifactBackend       = p.DefaultArtifactBackend ?? "Filesystem";
@@ -560,7 +562,7 @@ public class Preferences : ComponentBase
             var body = new
             {
                 BotOutputFolder        = _botOutputFolder,
-                DefaultAiProvider      = "OpenAI",
+                DefaultAiProvider      = _defaultAiProvider,
                 Language               = _language,
                 FindRetries            = _findRetries,
                 DefaultWebhookUrl      = _webhookUrl,
