@@ -37,6 +37,8 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
     private List<string> _formMemberIds = new();
     private string _formAddRunnerId = "";
     private string? _editingId;
+    // Member ids the group had on the server when the form opened
+    private HashSet<string> _formOriginalMemberIds = new();
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -374,6 +376,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
     }
 
     private CancellationTokenSource? _pollCts;
+    private bool _disposed;
 
     private async Task LoadAsync()
     {
@@ -396,7 +399,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
         // Only one poll loop may run at a time. LoadAsync calls this on every successful load,
         // including manual refreshes and reloads after a save, so without this guard each call
         // would start another loop.
-        if (_pollCts is not null) return;
+        if (_pollCts is not null || _disposed) return;
         _pollCts = new CancellationTokenSource();
         _ = PollLoop(_pollCts.Token);
     }
@@ -428,6 +431,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
     {
         // Cancelling wakes the pending delay or request, which ends the loop through its catch
         // block.
+        _disposed = true;
         _pollCts?.Cancel();
         _pollCts?.Dispose();
         return ValueTask.CompletedTask;
@@ -441,6 +445,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
         _formTitle = "Add Group";
         _formName = _formDesc = "";
         _formMemberIds = new List<string>();
+        _formOriginalMemberIds = new HashSet<string>();
         _formAddRunnerId = "";
         _formError = null;
         _formVisible = true;
@@ -455,6 +460,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
         // A new list of ids is built, so adding or removing in the form never changes g.Members,
         // which the edit diff relies on.
         _formMemberIds = g.Members.Select(m => m.Id).ToList();
+        _formOriginalMemberIds = g.Members.Select(m => m.Id).ToHashSet();
         _formAddRunnerId = "";
         _formError = null;
         _formVisible = true;
@@ -500,10 +506,13 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
 
     private async Task SaveForm()
     {
+        if (_busy) return;
+        _busy = true;
         await Log($"SaveForm start. editingId={_editingId ?? "(new)"} name='{_formName}' memberIds=[{string.Join(",", _formMemberIds)}]");
         if (string.IsNullOrWhiteSpace(_formName))
         {
             _formError = "Name is required.";
+            _busy = false;
             await Log("Aborted: name is blank.");
             return;
         }
@@ -534,6 +543,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
                     await Log("Failed to deserialize created group response.");
                     return;
                 }
+                _editingId = created.Id;
 
                 // The group already exists by this point. Members are posted one per call, in form
                 // order, and the first failure leaves the group with only the members added before
@@ -550,6 +560,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
                         await LoadAsync();
                         return;
                     }
+                    _formOriginalMemberIds.Add(runnerId);
                 }
             }
             else
@@ -566,8 +577,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
                 }
 
                 // Reconcile membership diff against the member list we loaded when the form opened
-                var current = _groups?.FirstOrDefault(g => g.Id == _editingId)?.Members.Select(m => m.Id).ToHashSet()
-                    ?? new HashSet<string>();
+                var current = new HashSet<string>(_formOriginalMemberIds);
                 var desired = _formMemberIds.ToHashSet();
                 await Log($"Member diff: current=[{string.Join(",", current)}] desired=[{string.Join(",", desired)}]");
 
