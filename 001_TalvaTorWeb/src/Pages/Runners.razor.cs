@@ -16,6 +16,7 @@ public class Runners : ComponentBase, IAsyncDisposable
     [Inject] private HttpClient     Http { get; set; } = default!;
 
     private CancellationTokenSource? _pollCts;
+    private bool                     _disposed;
 
     private List<RunnerItem>? _runners;
     private bool              _loading = true;
@@ -327,6 +328,7 @@ public class Runners : ComponentBase, IAsyncDisposable
     {
         // Cancelling stops the poll loop at its next await so it no longer touches a disposed
         // component.
+        _disposed = true;
         _pollCts?.Cancel();
         _pollCts?.Dispose();
         return ValueTask.CompletedTask;
@@ -352,7 +354,7 @@ public class Runners : ComponentBase, IAsyncDisposable
     {
         // Only one poll loop may run at a time; LoadAsync calls this on every successful load,
         // including manual refreshes and saves.
-        if (_pollCts != null) return;
+        if (_pollCts != null || _disposed) return;
         _pollCts = new CancellationTokenSource();
         // The poll task is deliberately not awaited so initialization can finish and the page can
         // render.
@@ -368,7 +370,9 @@ public class Runners : ComponentBase, IAsyncDisposable
                 // The delay comes first, so the first background refresh happens ten seconds after
                 // the initial load rather than right after it.
                 await Task.Delay(10_000, ct);
-                var updated = await Http.GetFromJsonAsync<List<RunnerItem>>("api/runners", ct);
+                List<RunnerItem>? updated;
+                try { updated = await Http.GetFromJsonAsync<List<RunnerItem>>("api/runners", ct); }
+                catch (Exception) when (!ct.IsCancellationRequested) { continue; }
                 // A null body keeps the previous list instead of blanking the page.
                 if (updated != null) _runners = updated;
                 // The loop runs outside any event handler, so the render has to be requested
