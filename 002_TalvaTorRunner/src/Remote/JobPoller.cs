@@ -138,6 +138,7 @@ public class JobPoller
         string? capturedErrorMessage = null;
         string? capturedScreenshotPath = null;   // temp file path — NOT the base64
         string? capturedPageSourcePath = null;   // temp file path — NOT the text
+        bool lockAcquired = false;
 
         try
         {
@@ -146,8 +147,11 @@ public class JobPoller
             if (!StationLock.TryAcquire($"job:{job.TargetName}"))
             {
                 _logger.LogWarning("[{Id}] Station busy — skipping job.", job.Id[..8]);
-                return;
+                logTail = "Station busy.";
+                exitCode = 1;
+                goto reportResult;
             }
+            lockAcquired = true;
 
             _logger.LogInformation("[{Id}] Lock acquired. Decrypting payload...", job.Id[..8]);
 
@@ -423,8 +427,11 @@ public class JobPoller
         }
         finally
         {
-            StationLock.Release();
-            _logger.LogInformation("[{Id}] Station lock released.", job.Id[..8]);
+            if (lockAcquired)
+            {
+                StationLock.Release();
+                _logger.LogInformation("[{Id}] Station lock released.", job.Id[..8]);
+            }
         }
 
         // Every goto in the try lands here only after the finally block has run, so the station
