@@ -49,10 +49,14 @@ public class ArtifactCache
         using var resp = await http.GetAsync(url, ct);
         resp.EnsureSuccessStatusCode();
 
-        // The file is created before copying, so a failed copy leaves a partial file that the
-        // exists check will later reuse.
-        await using var fs = File.Create(localPath);
-        await resp.Content.CopyToAsync(fs, ct);
+        // The download goes to a temporary file that is moved into place only after the copy
+        // completes, so the exists check never sees a partial file.
+        var tmpPath = localPath + ".tmp";
+        await using (var fs = File.Create(tmpPath))
+        {
+            await resp.Content.CopyToAsync(fs, ct);
+        }
+        File.Move(tmpPath, localPath, true);
         return localPath;
     }
 }
