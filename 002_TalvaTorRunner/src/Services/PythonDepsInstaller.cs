@@ -130,8 +130,10 @@ public class PythonDepsInstaller
         {
             // Approved packages in one batch share a single pip run and succeed or fail together.
             using var proc = Process.Start(psi)!;
-            var stdout = await proc.StandardOutput.ReadToEndAsync(ct);
-            var stderr = await proc.StandardError.ReadToEndAsync(ct);
+            var stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
+            var stderrTask = proc.StandardError.ReadToEndAsync(ct);
+            var stdout = await stdoutTask;
+            var stderr = await stderrTask;
             await proc.WaitForExitAsync(ct);
 
             if (proc.ExitCode == 0)
