@@ -14,6 +14,8 @@ public sealed class ProcessTriggerWatcher
     private readonly RemoteConfig _config;
     private readonly ILogger _logger;
     private readonly HashSet<string> _fired = [];
+    // Stopped triggers whose window title was seen matching while their process ran.
+    private readonly HashSet<string> _titleSeen = [];
 
     public ProcessTriggerWatcher(TriggerSyncClient sync, RemoteConfig config, ILogger logger)
     {
@@ -31,6 +33,14 @@ public sealed class ProcessTriggerWatcher
             await Task.Delay(TimeSpan.FromSeconds(5), ct);
 
             var current = GetRunningProcessNames();
+            // An exited process has no window left, so a Stopped trigger's title is matched while it runs.
+            foreach (var t in _sync.GetTriggers())
+                if (t.IsEnabled && string.Equals(t.TriggerType, "Process", StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(t.ProcessEvent, "Stopped", StringComparison.OrdinalIgnoreCase)
+                    && !string.IsNullOrWhiteSpace(t.ProcessName) && !string.IsNullOrWhiteSpace(t.WindowTitle)
+                    && !_titleSeen.Contains(t.Id) && current.Contains(t.ProcessName.ToLowerInvariant())
+                    && WindowTitleMatches(t.ProcessName, t.WindowTitle))
+                    _titleSeen.Add(t.Id);
             // Names are lowercased, so started/stopped hold lowercase names; a process already
             // running at startup never counts as started.
             var started = current.Except(previous).ToHashSet();
@@ -56,7 +66,8 @@ public sealed class ProcessTriggerWatcher
                 if (!matched) continue;
 
                 // Optional window title check
-                if (!string.IsNullOrWhiteSpace(trigger.WindowTitle) && !WindowTitleMatches(trigger.ProcessName, trigger.WindowTitle))
+                if (!string.IsNullOrWhiteSpace(trigger.WindowTitle)
+                    && (targetSet == started ? !WindowTitleMatches(trigger.ProcessName, trigger.WindowTitle) : !_titleSeen.Remove(trigger.Id)))
                     continue;
 
                 // The key embeds the process name so the cleanup below can find it by ":name:".
