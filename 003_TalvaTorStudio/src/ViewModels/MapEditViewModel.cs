@@ -263,7 +263,8 @@ public partial class MapEditViewModel : ViewModelBase
         if (OpenBot is null || string.IsNullOrEmpty(historyId)) return;
         foreach (var turn in new[] { new AiHistoryTurn("user", prompt, DateTime.UtcNow), new AiHistoryTurn("assistant", vm.Value, DateTime.UtcNow) })
         {
-            await _aiHistory.AppendTurnAsync(OpenBot.Id, historyId, turn);
+            try { await _aiHistory.AppendTurnAsync(OpenBot.Id, historyId, turn); }
+            catch (Exception ex) { vm.AiError = $"AI history could not be saved: {ex.Message}"; return; }
             vm.AiHistory.Add(turn);
         }
     }

@@ -20,7 +20,9 @@ public class AiHistoryStore : IAiHistoryStore
 
     public async Task<List<AiHistoryTurn>> GetTurnsAsync(string botId, string historyId)
     {
-        var all = await LoadAsync(botId);
+        Dictionary<string, List<AiHistoryTurn>> all;
+        try { all = await LoadAsync(botId); }
+        catch { return new(); }
         return all.TryGetValue(historyId, out var turns) ? turns : new();
     }
 
@@ -45,12 +47,8 @@ public class AiHistoryStore : IAiHistoryStore
     {
         var path = FilePath(botId);
         if (!File.Exists(path)) return new();
-        try
-        {
-            var json = await File.ReadAllTextAsync(path);
-            return JsonSerializer.Deserialize<Dictionary<string, List<AiHistoryTurn>>>(json) ?? new();
-        }
-        catch { return new(); }
+        var json = await File.ReadAllTextAsync(path);
+        return JsonSerializer.Deserialize<Dictionary<string, List<AiHistoryTurn>>>(json) ?? new();
     }
 
     private async Task SaveAsync(string botId, Dictionary<string, List<AiHistoryTurn>> all)
