@@ -11,6 +11,7 @@ public class BotConfigService : IBotConfigService
 {
     private readonly string _filePath;
     private List<BotConfig> _configs = new();
+    private bool _loadFailed;
 
     public BotConfigService()
     {
@@ -86,12 +87,18 @@ public class BotConfigService : IBotConfigService
         catch
         {
             _configs = [];
+            _loadFailed = true;
         }
     }
 
     private async Task PersistAsync()
     {
         var json = JsonSerializer.Serialize(_configs, new JsonSerializerOptions { WriteIndented = true });
+        if (_loadFailed && File.Exists(_filePath))
+        {
+            File.Copy(_filePath, $"{_filePath}.{DateTime.UtcNow:yyyyMMddHHmmss}.bak", overwrite: true);
+            _loadFailed = false;
+        }
         await File.WriteAllTextAsync(_filePath, json);
     }
 }
