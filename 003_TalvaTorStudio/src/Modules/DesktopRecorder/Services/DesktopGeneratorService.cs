@@ -101,7 +101,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
                 break;
 
             case "wait":
-                lines.Add($"    time.sleep({WaitSeconds(step):F1})");
+                lines.Add(FormattableString.Invariant($"    time.sleep({WaitSeconds(step):F1})"));
                 break;
 
             default:
@@ -111,7 +111,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
 
         // Wait steps already used DelayMs as their sleep, so it is not added twice.
         if (step.DelayMs > 0 && step.Type != "wait")
-            lines.Add($"    time.sleep({step.DelayMs / 1000.0:F1})");
+            lines.Add(FormattableString.Invariant($"    time.sleep({step.DelayMs / 1000.0:F1})"));
         lines.Add(string.Empty);
         // Lines are joined with \n whatever the host newline.
         return string.Join("\n", lines);
@@ -259,7 +259,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
                 break;
 
             case "wait":
-                lines.Add($"    time.sleep({WaitSeconds(step):F1})");
+                lines.Add(FormattableString.Invariant($"    time.sleep({WaitSeconds(step):F1})"));
                 break;
 
             default:
@@ -268,7 +268,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
         }
 
         if (step.DelayMs > 0 && step.Type != "wait")
-            lines.Add($"    time.sleep({step.DelayMs / 1000.0:F1})");
+            lines.Add(FormattableString.Invariant($"    time.sleep({step.DelayMs / 1000.0:F1})"));
         lines.Add(string.Empty);
         return string.Join("\n", lines);
     }
@@ -334,7 +334,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
     {
         var label = step.ActionLabel != null ? $" ({step.ActionLabel})" : "";
         var win = step.WindowTitle != null ? $" -- {step.WindowTitle}" : "";
-        return $"    # [{index}] {step.Type}{win}{label}";
+        return $"    # [{index}] {step.Type}{win}{label}".Replace("\r", " ").Replace("\n", " ");
     }
 
     private static double WaitSeconds(DesktopInteraction step)
@@ -344,10 +344,10 @@ public class DesktopGeneratorService : IDesktopGeneratorService
     }
 
     /// <summary>
-    /// Only backslash and single quote are escaped; a newline inside the value would break the
-    /// single-quoted Python literal.
+    /// Backslash, single quote, carriage return and newline are escaped for the single-quoted
+    /// Python literal.
     /// </summary>
-    private static string PyEsc(string? value) => (value ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+    private static string PyEsc(string? value) => (value ?? "").Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r").Replace("\n", "\\n");
 
     /// <summary>
     /// Null becomes Python None so helper checks like "if title:" skip it.
