@@ -40,10 +40,15 @@ public class DesktopRecorderService : IDesktopRecorderService, IDisposable
         // depends on which one runs.
         string script = platform == DesktopPlatform.Windows ? WindowsScript : LinuxScript;
 
-        // The file name is fixed, so two recorders running at once overwrite each other's script
-        // file.
-        _scriptPath = Path.Combine(Path.GetTempPath(), "norderen_desktop_recorder.py");
-        await File.WriteAllTextAsync(_scriptPath, script, cancellationToken);
+        // Each run gets its own newly created script file, so two recorders running at once do not
+        // share one.
+        if (_scriptPath != null) { try { File.Delete(_scriptPath); } catch { } }
+        _scriptPath = Path.Combine(Path.GetTempPath(), $"norderen_desktop_recorder_{Guid.NewGuid():N}.py");
+        await using (var fs = new FileStream(_scriptPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        await using (var writer = new StreamWriter(fs))
+        {
+            await writer.WriteAsync(script.AsMemory(), cancellationToken);
+        }
 
         var startInfo = new ProcessStartInfo
         {
