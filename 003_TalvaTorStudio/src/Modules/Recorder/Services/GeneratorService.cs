@@ -166,8 +166,9 @@ def _wait_hidden(page, selectors, timeout=30000):
         effectiveTaskName  = analysis.TaskName;
 
         var generatedAt    = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        // The datetime import is added only when a recorded selector contains a "{hoje" token.
-        bool hasDateSelectors = session.Interactions.SelectMany(i => i.Selectors)
+        // The datetime import is added only when a recorded selector, value or URL contains a "{hoje" token.
+        bool hasDateSelectors = session.Interactions.SelectMany(i => i.Selectors
+                                        .Append(i.Value ?? "").Append(i.Url ?? "").Append(i.UrlTemplate ?? ""))
                                     .Any(s => s.Contains("{hoje"));
 
         // Check if hidden wait is needed
@@ -187,10 +188,10 @@ def _wait_hidden(page, selectors, timeout=30000):
         var hasExtracts        = extracts.Count > 0;
         var hasOutput          = config.OutputTarget != OutputTargetType.None;
         var outputMappedExtracts = extracts.Where(e => !string.IsNullOrEmpty(e.OutputColumn) && !string.IsNullOrEmpty(e.VariableName)).ToList();
-        // Column write-back applies only to Excel, CSV or text sources, and only when some extract
+        // Column write-back applies only to Excel or CSV sources, and only when some extract
         // names both an output column and a variable.
         var hasColumnWriteBack = outputMappedExtracts.Count > 0
-            && config.SourceType is DataSourceType.Excel or DataSourceType.Csv or DataSourceType.Text;
+            && config.SourceType is DataSourceType.Excel or DataSourceType.Csv;
         // When column write-back is used, results go back into the source file from main, so no
         // separate save_output is emitted.
         var outputSaver        = hasColumnWriteBack ? "" : BuildOutputSaver(config, extracts);
@@ -343,7 +344,7 @@ if __name__ == "__main__":
         {
             var returnEntries = extracts
                 .Where(e => !string.IsNullOrWhiteSpace(e.VariableName))
-                .Select(e => "\"" + PySanitizeId(e.VariableName) + "\": " + PySanitizeId(e.VariableName))
+                .Select(e => "\"" + PySanitizeId(e.VariableName) + "\": locals().get(\"" + PySanitizeId(e.VariableName) + "\", \"\")")
                 .Distinct()
                 .ToList();
             if (returnEntries.Count > 0)
@@ -370,6 +371,7 @@ if __name__ == "__main__":
             // from.
             var assignLines = string.Join("\n                ",
                 mappedExtracts.Select(e => $"ws_out.cell(row=i, column=col_map.get(\"{PyEsc(e.OutputColumn)}\", 0)).value = result.get(\"{PySanitizeId(e.VariableName)}\", \"\")"));
+            var outCols = string.Join(", ", mappedExtracts.Select(e => $"\"{PyEsc(e.OutputColumn)}\"").Distinct());
             return $$"""
 def main():
     data = load_data()
@@ -382,6 +384,10 @@ def main():
     ws_out = wb_out[sheet_name] if sheet_name and sheet_name in wb_out.sheetnames else wb_out.active
     headers_out = [c.value for c in next(ws_out.iter_rows(max_row=1))]
     col_map = {h: idx + 1 for idx, h in enumerate(headers_out) if h}
+    for _h in [{{outCols}}]:
+        if _h not in col_map:
+            col_map[_h] = ws_out.max_column + 1
+            ws_out.cell(row=1, column=col_map[_h]).value = _h
     with sync_playwright() as p:
         browser = p.chromium.launch(headless=False)
         page = browser.new_page()
@@ -428,6 +434,7 @@ def main():
             return $"""
 def main():
     data = load_data()
+    _all_data = data
     if os.environ.get('NORDEREN_DRY_RUN') == '1':
         data = data[:1]
         print('[INFO] Dry-run: processing only the first row.', flush=True)
@@ -467,9 +474,9 @@ def main():
             _norderen_print_tally()
     import csv
     with open("{filePath}", "w", newline="", encoding="utf-8") as f:
-        writer = csv.DictWriter(f, fieldnames=data[0].keys() if data else [], delimiter="{sep}")
+        writer = csv.DictWriter(f, fieldnames=_all_data[0].keys() if _all_data else [], delimiter="{sep}")
         writer.writeheader()
-        writer.writerows(data)
+        writer.writerows(_all_data)
     logging.info(str(len(data)) + " record(s) updated in {filePath}")
     logging.info("Bot finished.")
 """;
@@ -1007,7 +1014,7 @@ def load_data():
     import csv
     rows = []
     with open("{PyEsc(config.FilePath)}", encoding="utf-8") as f:
-        for row in csv.DictReader(f, delimiter="{PyEsc(config.Separator)}"):
+        for row in csv.DictReader(f, delimiter="{PyEsc(string.IsNullOrEmpty(config.Separator) ? ";" : config.Separator)}"):
             # Stop at the first row where all values are empty
             if all(not v or not str(v).strip() for v in row.values()):
                 break
