@@ -74,6 +74,14 @@ internal static class RecorderScript
         _pendingHoverTimer = setTimeout(function() { _pendingHover = null; _pendingHoverTimer = null; }, 3000);
     }, true);
 
+    function _emitPendingHover(clickEl) {
+        if (_pendingHover && _isHoverRelated(_pendingHover.el, clickEl)) {
+            klog({ type: 'hover', url: window.location.href, title: document.title, timestamp: _pendingHover.timestamp, element: _pendingHover.info });
+        }
+        _pendingHover = null;
+        if (_pendingHoverTimer) { clearTimeout(_pendingHoverTimer); _pendingHoverTimer = null; }
+    }
+
     function escapeAttr(str) {
         return (str || '').replace(/\\/g, '\\\\').replace(/"/g, '\\"');
     }
@@ -190,7 +198,7 @@ internal static class RecorderScript
         try { console.log('[norderen-event]' + JSON.stringify(data)); } catch(e) {}
         // Updates the local panel immediately — without depending on the C# → EvaluateAsync round-trip
         try {
-            if (window.__kp_steps_buf) {
+            if (window.__kp_steps_buf && data.type !== 'delete_step') {
                 const _sid = data.timestamp || Date.now();
                 if (!window.__kp_steps_buf.some(function(x) { return x.step_id === _sid; })) {
                     const _ei = data.element || null;
@@ -340,6 +348,7 @@ internal static class RecorderScript
                 window.__kp_armed = null;
                 window.__kp_disarm && window.__kp_disarm();
             } else if (!_armed) {
+                _emitPendingHover(el);
                 klog({ type: 'click', url: window.location.href, title: document.title, timestamp: Date.now(), element: getInfo(el) });
             }
             _pendingHover = null;
@@ -353,6 +362,7 @@ internal static class RecorderScript
         if (tag === 'input' && ['checkbox','radio','file'].includes(t)) return;
         if (tag === 'textarea') return;
         if (el === _focusedEl) return;
+        _emitPendingHover(el);
         klog({
             type: 'click',
             url: window.location.href,
