@@ -1,6 +1,7 @@
 using TalvaTor.Studio.Modules.Recorder.Models;
 using Microsoft.Playwright;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace TalvaTor.Studio.Modules.Recorder.Services;
 
@@ -279,7 +280,16 @@ public class RecorderService : IRecorderService
                 if (!msg.Text.StartsWith("[norderen-event]")) return;
                 try
                 {
-                    var interaction = ParseInteraction(msg.Text["[norderen-event]".Length..]);
+                    var json = msg.Text["[norderen-event]".Length..];
+                    using var doc = JsonDocument.Parse(json);
+                    if (JsonElementExtensions.GetStringOrDefault(doc.RootElement, "type") == "delete_step")
+                    {
+                        var stepId = JsonElementExtensions.GetLongOrDefault(doc.RootElement, "step_id");
+                        lock (session.Interactions)
+                            session.Interactions.RemoveAll(i => i.Timestamp == stepId);
+                        return;
+                    }
+                    var interaction = ParseInteraction(json);
                     if (interaction != null)
                     {
                         AddInteraction(session, interaction);
@@ -624,7 +634,7 @@ public class RecorderService : IRecorderService
                             {
                                 if (matchCounts.TryGetValue("_cls_" + cls, out var cc) && cc == 1)
                                 {
-                                    var sel = "." + cls;
+                                    var sel = "." + Regex.Replace(cls, @"([!""#$%&'()*+,./:;<=>?@\[\\\]^`{|}~])", @"\$1");
                                     selectors.Add(sel);
                                     // Each generated selector is also stored in MatchCounts with a
                                     // count of 1, so later consumers can look up its uniqueness by
@@ -1452,7 +1462,7 @@ public class RecorderService : IRecorderService
                             del.className = 'sbt del'; del.title = 'Delete step'; del.textContent = '✕';
                             del.addEventListener('click', function(e) {
                                 e.stopPropagation(); e.preventDefault();
-                                klog({ type: 'delete_step', step_id: s.step_id });
+                                try { console.log('[norderen-event]' + JSON.stringify({ type: 'delete_step', step_id: s.step_id })); } catch(_) {}
                                 window.__kp_steps_buf.splice(idx, 1);
                                 _saveSteps();
                                 renderContent(); updateBadge();
