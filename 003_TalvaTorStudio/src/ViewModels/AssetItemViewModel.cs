@@ -13,7 +13,7 @@ public partial class AssetItemViewModel : ViewModelBase
     private Action? _onEdit;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DisplayValue), nameof(ValueForeground))]
+    [NotifyPropertyChangedFor(nameof(DisplayValue), nameof(ValueForeground), nameof(EyeIcon))]
     private bool _isValueVisible;
 
     public BotAsset Source { get; }
