@@ -1258,21 +1258,29 @@ public partial class RecorderViewModel : ViewModelBase
 
         StatusMessage = "Generating bot file...";
 
-        var outputFolder = _prefs.Current.BotOutputFolder;
-        var path = await _generator.GenerateAsync(_session, _analysis, _pendingConfig, outputFolder);
-        GeneratedBotPath = path;
-        _pendingConfig.BotFilePath = GeneratedBotPath;
-
-        await _configs.SaveAsync(_pendingConfig);
-
-        var map = new BotMap
+        try
         {
-            BotConfigId = _pendingConfig.Id,
-            Session     = _session,
-            Config      = _pendingConfig,
-            Analysis    = _analysis
-        };
-        await _botMaps.SaveAsync(map, GeneratedBotPath);
+            var outputFolder = _prefs.Current.BotOutputFolder;
+            var path = await _generator.GenerateAsync(_session, _analysis, _pendingConfig, outputFolder);
+            GeneratedBotPath = path;
+            _pendingConfig.BotFilePath = GeneratedBotPath;
+
+            await _configs.SaveAsync(_pendingConfig);
+
+            var map = new BotMap
+            {
+                BotConfigId = _pendingConfig.Id,
+                Session     = _session,
+                Config      = _pendingConfig,
+                Analysis    = _analysis
+            };
+            await _botMaps.SaveAsync(map, GeneratedBotPath);
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Error: {ex.Message}";
+            return;
+        }
 
         StatusMessage = "Bot generated successfully!";
         // Step is set to Done before the dependency check, so the generated result is shown even
