@@ -111,10 +111,10 @@ public partial class SelectorAttributeViewModel : ViewModelBase
             if (Name == "_innerText")
                 return IsTemplate ? $"text={EditableValue}" : $"text=\"{EditableValue.Replace("\"", "\\\"")}\"";
 
-            // Template values go out unquoted, so the braces reach the locator as typed. Plain
+            // Template values are wrapped in single quotes, so the braces reach the locator as typed. Plain
             // values are wrapped in double quotes with inner quotes escaped, so a"b becomes
             // [id="a\"b"].
-            return IsTemplate ? $"[{Name}={EditableValue}]" : $"[{Name}=\"{EditableValue.Replace("\"", "\\\"")}\"]";
+            return IsTemplate ? $"[{Name}='{EditableValue.Replace("'", "\\'")}']" : $"[{Name}=\"{EditableValue.Replace("\"", "\\\"")}\"]";
         }
     }
 
