@@ -202,9 +202,13 @@ namespace TalvaTor.Studio.ViewModels
             if (endIdx < 0) return;
 
             // Look for an existing else_branch between this if_* and its matching end_if
+            int depth = 0;
             for (int i = idx + 1; i < endIdx; i++)
             {
-                if (_owner[i].ActionType == "else_branch")
+                var at = _owner[i].ActionType;
+                if (at is "if_element_exists" or "if_value_equals" or "if_custom") depth++;
+                else if (at == "end_if") depth--;
+                else if (at == "else_branch" && depth == 0)
                 {
                     _owner.RemoveAt(i);
                     return;
