@@ -379,6 +379,10 @@ public class AuthController : ControllerBase
         // Owner can never be demoted through this endpoint.
         if (target.Role == "Owner") return BadRequest(new { error = "Cannot change the Owner's role." });
 
+        // Admin cannot change the role of someone at Admin or above
+        if (callerRole < RoleLevel("Owner") && RoleLevel(target.Role) >= RoleLevel("Admin"))
+            return Forbid();
+
         await _workspaces.UpdateMemberRoleAsync(id, memberEmail, req.Role);
         return Ok(new { success = true });
     }
