@@ -1016,9 +1016,11 @@ public class BotsController : WorkspaceApiController
             return NotFound();
 
         var prefs = await _prefsRepo.GetOrCreateAsync(workspaceId);
-        // The RunnerLocal check runs after the backend is replaced from workspace preferences.
-        // Whether an upload is refused depends on the workspace default, not on the bot's previous
-        // backend or origin.
+        // The bot's stored backend is checked first, then the backend is replaced from workspace
+        // preferences and checked again, so an upload is refused for an imported bot or when the
+        // workspace default is RunnerLocal.
+        if (bot.ArtifactBackend == ArtifactBackend.RunnerLocal)
+            return BadRequest(new { error = "Imported bots use RunnerLocal; upload not applicable." });
         bot.ArtifactBackend = Enum.TryParse<ArtifactBackend>(prefs.DefaultArtifactBackend, out var uploadBackend)
             ? uploadBackend
             : ArtifactBackend.Cloudflare;
