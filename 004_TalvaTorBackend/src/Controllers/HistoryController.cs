@@ -92,7 +92,7 @@ public class HistoryController : WorkspaceApiController
             FROM runner_jobs j
             INNER JOIN queue_executions qe ON j.queue_execution_id = qe.id
             WHERE qe.workspace_id = @wid
-            ORDER BY j.queue_execution_id, j.queue_item_order, j.attempt_number
+            ORDER BY qe.started_at DESC, j.queue_execution_id, j.queue_item_order, j.attempt_number
             LIMIT @limit
             """;
         cmd.AddParam("@wid", workspaceId);
