@@ -213,6 +213,14 @@ public class RunnerApiController : ControllerBase
             return Ok(new OkResponse(true));
         }
 
+        // A repeated result post for a job that is already finished is acknowledged
+        // without running the completion path again.
+        if (job.Status == "Completed" || job.Status == "Failed")
+        {
+            await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow, null, null);
+            return Ok(new OkResponse(true));
+        }
+
         // Job was cancelled while the runner was executing: keep the
         // Cancelled status and record the runtime results only.
         if (job.Status == "Cancelled")
