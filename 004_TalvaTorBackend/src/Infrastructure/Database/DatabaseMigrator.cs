@@ -143,7 +143,12 @@ public class DatabaseMigrator
     workflow_node_id      TEXT,
     is_dry_run            INTEGER NOT NULL DEFAULT 0,
     asset_environment     TEXT NOT NULL DEFAULT 'Dev',
-    bot_version           INTEGER NOT NULL DEFAULT 0
+    bot_version           INTEGER NOT NULL DEFAULT 0,
+    payload_encrypted     INTEGER NOT NULL DEFAULT 1,
+    reported_hash         TEXT,
+    hash_matched          INTEGER,
+    action_tally_json     TEXT,
+    time_saved_seconds    REAL
 )", ct);
         // Columns are named explicitly on both sides, so the copy works even when the old table's
         // column order differs from the new one. Every column named in the SELECT has to exist on
@@ -151,11 +156,13 @@ public class DatabaseMigrator
         await ExecAsync(conn, @"INSERT INTO runner_jobs
     (id, runner_id, runner_group_id, runner_name, target_type, target_id, target_name, payload, status,
      created_at, started_at, finished_at, exit_code, log_tail, queue_execution_id, queue_item_order,
-     attempt_number, workflow_execution_id, workflow_node_id, is_dry_run, asset_environment, bot_version)
+     attempt_number, workflow_execution_id, workflow_node_id, is_dry_run, asset_environment, bot_version,
+     payload_encrypted, reported_hash, hash_matched, action_tally_json, time_saved_seconds)
 SELECT
     id, runner_id, runner_group_id, runner_name, target_type, target_id, target_name, payload, status,
     created_at, started_at, finished_at, exit_code, log_tail, queue_execution_id, queue_item_order,
-    attempt_number, workflow_execution_id, workflow_node_id, is_dry_run, asset_environment, bot_version
+    attempt_number, workflow_execution_id, workflow_node_id, is_dry_run, asset_environment, bot_version,
+    payload_encrypted, reported_hash, hash_matched, action_tally_json, time_saved_seconds
 FROM runner_jobs_old", ct);
         // Drop the old table only after the copy succeeds. If the insert throws, runner_jobs_old
         // is kept with all its rows.
