@@ -70,15 +70,18 @@ public class OwnerUsageRepository : IOwnerUsageRepository
         if (ids.Count == 0) return [];
 
         // Delete claimed entries
+        await using var tx = await conn.BeginTransactionAsync();
         foreach (var id in ids)
         {
-            // Each delete runs on its own with no transaction; if one fails partway, rows already
-            // deleted are gone while the caller gets no list, so those counts are lost.
+            // All deletes run in one transaction; if one fails partway, none are kept and the rows
+            // stay in the outbox for the next claim.
             await using var deleteCmd = conn.CreateCommand();
+            deleteCmd.Transaction = tx;
             deleteCmd.CommandText = "DELETE FROM usage_report_outbox WHERE id = @id";
             deleteCmd.AddParam("@id", id);
             await deleteCmd.ExecuteNonQueryAsync();
         }
+        await tx.CommitAsync();
 
         return counts.Select(kv => new PendingUsageReport(kv.Key, kv.Value)).ToList();
     }
