@@ -147,7 +147,7 @@ public class JobDispatchService : IJobDispatchService
         if (success)
         {
             exec.CompletedItems++;
-            exec.NextItemOrder++;
+            exec.NextItemOrder = item.Order + 1;
             exec.CurrentAttempt  = 1;
             await _queueExecs.UpdateAsync(exec);
             await ContinueQueueAsync(exec, queue, item.DelayAfterSeconds);
@@ -256,13 +256,16 @@ public class JobDispatchService : IJobDispatchService
             return;
         }
 
-        if (item.OnFailure == QueueOnFailure.Continue)
+        if (item.OnFailure == QueueOnFailure.Continue && item.ItemType != QueueItemType.Workflow)
         {
             // Dispatch asincrono: lancia e continua subito
             await DispatchQueueItemAsync(exec, queue, item, 1, queue.AssetEnvironment);
-            // DispatchQueueItemAsync can finish this same object as Failed, for example when the
-            // bot is missing. The cascade must not advance a finished run.
-            if (exec.Status != "Running") return;
+            // DispatchQueueItemAsync can finish the run as Failed, for example when the bot is
+            // missing, sometimes through a reloaded copy. The stored state is re-read so the
+            // cascade does not advance a finished run and keeps counters changed meanwhile.
+            var current = await _queueExecs.GetByIdAsync(exec.Id);
+            if (current is null || current.Status != "Running") return;
+            exec = current;
             // The counter is raised only after a dispatch that left the run Running. It is lowered
             // by the -1 in OnJobCompletedAsync.
             exec.PendingAsyncJobs++;
