@@ -83,7 +83,7 @@ public class LibraryRepository : ILibraryRepository
         return lib;
     }
 
-    public async Task SetStatusAsync(string id, string status, string approvedBy, CancellationToken ct = default)
+    public async Task SetStatusAsync(string id, string status, string? approvedBy, CancellationToken ct = default)
     {
         await using var conn = await _db.OpenAsync(ct);
         await using var cmd = conn.CreateCommand();
@@ -91,7 +91,7 @@ public class LibraryRepository : ILibraryRepository
         // raises no error.
         cmd.CommandText = "UPDATE python_libraries SET status = @status, approved_by = @by WHERE id = @id AND is_system = 0";
         cmd.AddParam("@status", status);
-        cmd.AddParam("@by",     approvedBy);
+        cmd.AddParam("@by",     approvedBy ?? "");
         cmd.AddParam("@id",     id);
         await cmd.ExecuteNonQueryAsync(ct);
     }
