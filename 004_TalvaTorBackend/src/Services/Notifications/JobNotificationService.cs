@@ -174,7 +174,9 @@ public class JobNotificationService
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"Bot: {botName}");
         sb.AppendLine($"Status: {status}");
-        if (duration.HasValue) sb.AppendLine($"Duration: {duration.Value:mm\\:ss}");
+        if (duration.HasValue) sb.AppendLine(duration.Value.TotalHours >= 1
+            ? $"Duration: {(int)duration.Value.TotalHours}:{duration.Value:mm\\:ss}"
+            : $"Duration: {duration.Value:mm\\:ss}");
         if (!string.IsNullOrWhiteSpace(logTail))
         {
             sb.AppendLine();
