@@ -179,7 +179,7 @@ public class QueueRepository : IQueueRepository
             hard.CommandText = "DELETE FROM queues WHERE id = @id AND workspace_id = @wid";
             hard.AddParam("@id",  id);
             hard.AddParam("@wid", workspaceId);
-            await hard.ExecuteNonQueryAsync();
+            if (await hard.ExecuteNonQueryAsync() == 0) return;
 
             await using var delItems = conn.CreateCommand();
             delItems.CommandText = "DELETE FROM queue_items WHERE queue_id = @id";
