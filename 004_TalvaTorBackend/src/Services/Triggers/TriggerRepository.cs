@@ -270,7 +270,9 @@ public class TriggerRepository : ITriggerRepository
 
     private static async Task SaveItemsAsync(System.Data.Common.DbConnection conn, Trigger t)
     {
+        await using var tx = await conn.BeginTransactionAsync();
         await using var del = conn.CreateCommand();
+        del.Transaction = tx;
         del.CommandText = "DELETE FROM trigger_bots WHERE trigger_id = @tid";
         del.AddParam("@tid", t.Id);
         // All existing rows for the trigger are deleted before the inserts, so item ids can be
@@ -281,6 +283,7 @@ public class TriggerRepository : ITriggerRepository
         foreach (var item in t.Items.OrderBy(i => i.Order))
         {
             await using var ins = conn.CreateCommand();
+            ins.Transaction = tx;
             ins.CommandText = """
                 INSERT INTO trigger_bots (id, trigger_id, item_type, bot_id, bot_name, bot_file_path,
                     queue_id, queue_name, runner_id, runner_group_id, runner_name, exec_order, run_in_background, stop_on_error)
@@ -302,6 +305,7 @@ public class TriggerRepository : ITriggerRepository
             ins.AddParam("@ord",    item.Order);
             await ins.ExecuteNonQueryAsync();
         }
+        await tx.CommitAsync();
     }
 
     /// <summary>
