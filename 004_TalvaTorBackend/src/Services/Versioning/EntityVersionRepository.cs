@@ -9,6 +9,7 @@ namespace TalvaTor.Backend.Services.Versioning;
 public class EntityVersionRepository : IEntityVersionRepository
 {
     private readonly IDbConnectionFactory _db;
+    private static readonly SemaphoreSlim _saveLock = new(1, 1);
     public EntityVersionRepository(IDbConnectionFactory db) => _db = db;
 
     /// <summary>
@@ -20,38 +21,46 @@ public class EntityVersionRepository : IEntityVersionRepository
     {
         await using var conn = await _db.OpenAsync(ct);
 
-        // Get next version number
-        await using var maxCmd = conn.CreateCommand();
-        // Read-then-insert on one connection with no transaction, so two concurrent saves can read
-        // the same maximum and both compute the same next number.
-        maxCmd.CommandText = """
-            SELECT COALESCE(MAX(version), 0) FROM entity_versions
-            WHERE workspace_id = @wid AND entity_type = @etype AND entity_id = @eid
-            """;
-        maxCmd.AddParam("@wid", workspaceId);
-        maxCmd.AddParam("@etype", entityType);
-        maxCmd.AddParam("@eid", entityId);
-        var maxVer = Convert.ToInt32(await maxCmd.ExecuteScalarAsync(ct));
-        // With existing versions 1..4 this gives 5.
-        var nextVersion = maxVer + 1;
+        await _saveLock.WaitAsync(ct);
+        try
+        {
+            // Get next version number
+            await using var maxCmd = conn.CreateCommand();
+            // Read-then-insert runs under _saveLock, so concurrent saves in this process cannot read
+            // the same maximum.
+            maxCmd.CommandText = """
+                SELECT COALESCE(MAX(version), 0) FROM entity_versions
+                WHERE workspace_id = @wid AND entity_type = @etype AND entity_id = @eid
+                """;
+            maxCmd.AddParam("@wid", workspaceId);
+            maxCmd.AddParam("@etype", entityType);
+            maxCmd.AddParam("@eid", entityId);
+            var maxVer = Convert.ToInt32(await maxCmd.ExecuteScalarAsync(ct));
+            // With existing versions 1..4 this gives 5.
+            var nextVersion = maxVer + 1;
 
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = """
-            INSERT INTO entity_versions (id, workspace_id, entity_type, entity_id, version, content_json, created_by, created_at)
-            VALUES (@id, @wid, @etype, @eid, @ver, @content, @by, @cat)
-            """;
-        // Row id is independent of the version number; lookups go by version.
-        cmd.AddParam("@id", Guid.NewGuid().ToString());
-        cmd.AddParam("@wid", workspaceId);
-        cmd.AddParam("@etype", entityType);
-        cmd.AddParam("@eid", entityId);
-        cmd.AddParam("@ver", nextVersion);
-        cmd.AddParam("@content", contentJson);
-        cmd.AddParam("@by", createdBy);
-        cmd.AddParam("@cat", DateTime.UtcNow.ToString("O"));
-        await cmd.ExecuteNonQueryAsync(ct);
+            await using var cmd = conn.CreateCommand();
+            cmd.CommandText = """
+                INSERT INTO entity_versions (id, workspace_id, entity_type, entity_id, version, content_json, created_by, created_at)
+                VALUES (@id, @wid, @etype, @eid, @ver, @content, @by, @cat)
+                """;
+            // Row id is independent of the version number; lookups go by version.
+            cmd.AddParam("@id", Guid.NewGuid().ToString());
+            cmd.AddParam("@wid", workspaceId);
+            cmd.AddParam("@etype", entityType);
+            cmd.AddParam("@eid", entityId);
+            cmd.AddParam("@ver", nextVersion);
+            cmd.AddParam("@content", contentJson);
+            cmd.AddParam("@by", createdBy);
+            cmd.AddParam("@cat", DateTime.UtcNow.ToString("O"));
+            await cmd.ExecuteNonQueryAsync(ct);
 
-        return nextVersion;
+            return nextVersion;
+        }
+        finally
+        {
+            _saveLock.Release();
+        }
     }
 
     /// <summary>
