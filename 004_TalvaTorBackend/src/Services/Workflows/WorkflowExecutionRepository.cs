@@ -76,8 +76,7 @@ public class WorkflowExecutionRepository : IWorkflowExecutionRepository
                 status          = @status,
                 current_node_id = @nodeId,
                 finished_at     = @finish,
-                error_message   = @error,
-                log_tail        = @log
+                error_message   = @error
             WHERE id = @id
             """;
 
@@ -85,9 +84,6 @@ public class WorkflowExecutionRepository : IWorkflowExecutionRepository
         cmd.AddParam("@nodeId", (object?)exec.CurrentNodeId ?? DBNull.Value);
         cmd.AddParam("@finish", (object?)exec.FinishedAt?.ToString("O") ?? DBNull.Value);
         cmd.AddParam("@error",  (object?)exec.ErrorMessage  ?? DBNull.Value);
-        // This overwrites log_tail with the caller's copy, replacing anything AppendLogAsync added
-        // since that copy was read.
-        cmd.AddParam("@log",    (object?)exec.LogTail       ?? DBNull.Value);
         cmd.AddParam("@id",     exec.Id);
 
         await cmd.ExecuteNonQueryAsync();
