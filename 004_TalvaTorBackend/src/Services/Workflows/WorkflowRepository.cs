@@ -75,6 +75,7 @@ public class WorkflowRepository : IWorkflowRepository
                 name         = excluded.name,
                 content_json = excluded.content_json,
                 updated_at   = excluded.updated_at
+            WHERE workflows.workspace_id = excluded.workspace_id
             """;
         cmd.AddParam("@id", workflow.Id);
         cmd.AddParam("@wid", workflow.WorkspaceId);
