@@ -36,20 +36,27 @@ public class CronSchedulerWorker : BackgroundService
                 var now = DateTime.UtcNow;
                 foreach (var t in enabled)
                 {
-                    if (CronScheduleHelper.IsDue(t, now))
+                    try
                     {
-                        // t.Id[..8] throws if an id is shorter than 8 characters; the catch below
-                        // then abandons the rest of this tick.
-                        _logger.LogInformation("Firing cron trigger {Id} ({Expr})", t.Id[..8], t.CronExpression);
-                        // The last fire time is written only after dispatch returns; if dispatch
-                        // throws, it is not recorded and the trigger is evaluated again next tick.
-                        await dispatch.FireAsync(t, "Cron");
-                        await triggers.UpdateLastFiredAsync(t.Id, now);
-                        if (t.IsOneShot)
+                        if (CronScheduleHelper.IsDue(t, now))
                         {
-                            // Agendamento único: desativa depois de disparar.
-                            await triggers.SetEnabledAsync(t.Id, false);
+                            // t.Id[..8] throws if an id is shorter than 8 characters; the catch below
+                            // then skips only this trigger for this tick.
+                            _logger.LogInformation("Firing cron trigger {Id} ({Expr})", t.Id[..8], t.CronExpression);
+                            // The last fire time is written only after dispatch returns; if dispatch
+                            // throws, it is not recorded and the trigger is evaluated again next tick.
+                            await dispatch.FireAsync(t, "Cron");
+                            await triggers.UpdateLastFiredAsync(t.Id, now);
+                            if (t.IsOneShot)
+                            {
+                                // Agendamento único: desativa depois de disparar.
+                                await triggers.SetEnabledAsync(t.Id, false);
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Cron trigger {Id} failed.", t.Id);
                     }
                 }
             }
