@@ -145,10 +145,9 @@ public partial class Bots : ComponentBase, IAsyncDisposable
         _paBusy = true;
         try
         {
-            await Http.DeleteAsync($"api/bots/{_privateAssetsBot.Id}/private-assets/{id}");
-            // The row is removed locally whatever status the delete returns; only an exception
-            // keeps it.
-            _privateAssets.RemoveAll(a => a.Id == id);
+            var resp = await Http.DeleteAsync($"api/bots/{_privateAssetsBot.Id}/private-assets/{id}");
+            // The row is removed locally only when the server confirms the delete.
+            if (resp.IsSuccessStatusCode) _privateAssets.RemoveAll(a => a.Id == id);
         }
         catch {}
         finally { _paBusy = false; }
@@ -318,7 +317,8 @@ public partial class Bots : ComponentBase, IAsyncDisposable
         _busy = true;
         try
         {
-            await Http.DeleteAsync($"api/bots/{id}");
+            var resp = await Http.DeleteAsync($"api/bots/{id}");
+            if (!resp.IsSuccessStatusCode) return;
             _bots?.RemoveAll(b => b.Id == id);
             // Cached dependency state for the deleted bot is dropped along with it.
             _expandedDeps.Remove(id);
