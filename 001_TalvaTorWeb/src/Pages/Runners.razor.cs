@@ -485,10 +485,9 @@ public class Runners : ComponentBase, IAsyncDisposable
         _busy = true;
         try
         {
-            // The response status is not checked, so the row is removed locally even when the
-            // server refuses; the next poll restores it if it still exists.
-            await Http.DeleteAsync($"api/runners/{id}");
-            _runners?.RemoveAll(r => r.Id == id);
+            // The row is removed locally only when the server confirms the delete.
+            var resp = await Http.DeleteAsync($"api/runners/{id}");
+            if (resp.IsSuccessStatusCode) _runners?.RemoveAll(r => r.Id == id);
         }
         catch { }
         finally { _busy = false; }
