@@ -158,7 +158,7 @@ public class Login : ComponentBase
             _inviteToken = Invite;
             try
             {
-                _invitePreview = await Http.GetFromJsonAsync<InvitePreview>($"api/auth/invites/{Invite}");
+                _invitePreview = await Http.GetFromJsonAsync<InvitePreview>($"api/auth/invites/{Uri.EscapeDataString(Invite)}");
                 // The email field is prefilled with the invitee's address, so the invited account
                 // is the one that signs in.
                 if (_invitePreview?.InviteeEmail is not null)
