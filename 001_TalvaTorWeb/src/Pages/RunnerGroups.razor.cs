@@ -413,8 +413,14 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
                 // The delay comes first, so the first refresh lands ten seconds after the load
                 // that started polling, not immediately after it.
                 await Task.Delay(10000, ct);
-                var freshGroups = await Http.GetFromJsonAsync<List<RunnerGroupItem>>("api/runner-groups", ct);
-                var freshRunners = await Http.GetFromJsonAsync<List<RunnerItem>>("api/runners", ct);
+                List<RunnerGroupItem>? freshGroups;
+                List<RunnerItem>? freshRunners;
+                try
+                {
+                    freshGroups = await Http.GetFromJsonAsync<List<RunnerGroupItem>>("api/runner-groups", ct);
+                    freshRunners = await Http.GetFromJsonAsync<List<RunnerItem>>("api/runners", ct);
+                }
+                catch (Exception) when (!ct.IsCancellationRequested) { continue; }
                 // A null body keeps the previous list rather than blanking the page.
                 if (freshGroups is not null) _groups = freshGroups;
                 if (freshRunners is not null) _runners = freshRunners;
@@ -423,7 +429,7 @@ public class RunnerGroups : ComponentBase, IAsyncDisposable
                 await InvokeAsync(StateHasChanged);
             }
         }
-        catch { /* disposed or network lost */ }
+        catch { /* disposed */ }
         finally { _pollCts = null; }
     }
 
