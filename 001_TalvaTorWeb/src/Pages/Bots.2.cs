@@ -155,9 +155,12 @@ public partial class Bots : ComponentBase, IAsyncDisposable
 
     protected override async Task OnInitializedAsync() => await LoadAsync();
 
+    private bool _disposed;
+
     public ValueTask DisposeAsync()
     {
         // Cancelling makes the pending Task.Delay throw, which ends PollLoop.
+        _disposed = true;
         _pollCts?.Cancel();
         _pollCts?.Dispose();
         return ValueTask.CompletedTask;
@@ -195,7 +198,7 @@ public partial class Bots : ComponentBase, IAsyncDisposable
         // A loop starts only when some bot is Running or Pending and no loop is already running;
         // the null token source is what stops a second loop from starting.
         if (_bots?.Any(b => IsActiveStatus(b.ActiveJobStatus)) == true
-            && _pollCts is null)
+            && _pollCts is null && !_disposed)
         {
             _pollCts = new CancellationTokenSource();
             _ = PollLoop(_pollCts.Token);
