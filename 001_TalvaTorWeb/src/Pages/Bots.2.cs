@@ -218,7 +218,9 @@ public partial class Bots : ComponentBase, IAsyncDisposable
                 await Task.Delay(2000, ct);
 
                 // Refresh the bot list
-                var fresh = await Http.GetFromJsonAsync<List<BotItem>>("api/bots", ct);
+                List<BotItem>? fresh;
+                try { fresh = await Http.GetFromJsonAsync<List<BotItem>>("api/bots", ct); }
+                catch (Exception) when (!ct.IsCancellationRequested) { continue; }
                 if (fresh is not null) _bots = fresh;
 
                 // Poll any bot that still shows an active job
