@@ -169,7 +169,7 @@ public class Register : ComponentBase
                 // A failed lookup or a bad token leaves _invitePreview null, so the banner is
                 // hidden and the email field stays editable, but _inviteToken is already set and
                 // submitting still uses the invite endpoint.
-                _invitePreview = await Http.GetFromJsonAsync<InvitePreview>($"api/auth/invites/{Invite}");
+                _invitePreview = await Http.GetFromJsonAsync<InvitePreview>($"api/auth/invites/{Uri.EscapeDataString(Invite)}");
                 // A null invitee email leaves the field as typed; the invite endpoint does not get
                 // the email, so that value is only for display.
                 if (_invitePreview?.InviteeEmail != null)
