@@ -48,11 +48,13 @@ public class TriggerTests : IClassFixture<RunnerHarness>
         var procName = "talvaproc" + Random.Shared.Next(1000, 9999);
         File.Copy("/bin/sleep", Path.Combine(procDir, procName));
         File.SetUnixFileMode(Path.Combine(procDir, procName), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        File.Copy(Path.Combine(procDir, procName), Path.Combine(procDir, procName + "s"));
 
         var bots = new Dictionary<string, string>
         {
             ["FileWatch"] = await TriggerAsync("FileWatch", new { watchFolder = folder, fileFilter = "*.csv" }),
             ["Process"]   = await TriggerAsync("Process", new { processName = procName, processEvent = "Started" }),
+            ["Stopped"]   = await TriggerAsync("Process", new { processName = procName + "s", processEvent = "Stopped", windowTitle = "*" }),
             ["Idle"]      = await TriggerAsync("Idle", new { idleMinutes = 0 }),
             ["Hotkey"]    = await TriggerAsync("Hotkey", new { hotkeyKey1 = "VcLeftControl", hotkeyKey2 = "VcLeftAlt", hotkeyKey3 = "VcH" }),
         };
@@ -64,6 +66,7 @@ public class TriggerTests : IClassFixture<RunnerHarness>
         await File.WriteAllTextAsync(Path.Combine(folder, "ignored.txt"), "x");
         await File.WriteAllTextAsync(Path.Combine(folder, "new1.csv"), "a,b");
         using var proc = Start(Path.Combine(procDir, procName), "30");
+        using var shortProc = Start(Path.Combine(procDir, procName + "s"), "8");
         foreach (var step in new[] { "keydown ctrl", "keydown alt", "keydown h" })
             Start("xdotool", step.Split(' ')).WaitForExit();
         await Task.Delay(400);
