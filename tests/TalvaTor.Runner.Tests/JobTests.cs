@@ -77,4 +77,27 @@ public class JobTests : IClassFixture<RunnerHarness>
         Assert.DoesNotContain("should not run", done.GetProperty("logTail").GetString());
         Assert.True(StationLock.IsAvailable);
     }
+
+    [Fact]
+    public async Task Pip_failure_with_long_error_output_fails_the_job_with_its_message()
+    {
+        var lib = "talvalib" + Random.Shared.Next(1000, 9999);
+        RunnerHarness.Json(await _h.Api.PostAsJsonAsync("/api/libraries", new { importName = lib, pipPackage = lib }));
+        var binDir = Directory.CreateTempSubdirectory().FullName;
+        var pip = Path.Combine(binDir, "pip3");
+        await File.WriteAllTextAsync(pip, "#!/bin/sh\nyes 'WARNING: retrying' | head -c 200000 >&2\necho 'ERROR: no matching distribution' >&2\nexit 1\n");
+        File.SetUnixFileMode(pip, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", binDir + ":" + path);
+        try
+        {
+            var bot = await _h.CreateBotAsync("pip-bot", $"import {lib}\n");
+            var job = await _h.RunBotAsync(bot);
+            await _h.NewPoller().TickAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(60));
+            var done = await _h.JobAsync(bot, job);
+            Assert.Equal("Failed", done.GetProperty("status").GetString());
+            Assert.Contains("ERROR: no matching distribution", done.GetProperty("logTail").GetString());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }
