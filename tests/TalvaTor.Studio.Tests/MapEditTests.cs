@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
+using TalvaTor.Studio.Modules.Config.Models;
+using TalvaTor.Studio.Modules.Config.Services;
 using TalvaTor.Studio.Modules.Recorder.Models;
+using TalvaTor.Studio.Modules.Recorder.Services;
 using TalvaTor.Studio.Services;
 using TalvaTor.Studio.Services.Api;
 using TalvaTor.Studio.ViewModels;
@@ -129,8 +132,15 @@ public class MapEditTests : IClassFixture<BackendProcess>
 
         using var http = await _backend.SignInAsync();
         var script = (await http.GetFromJsonAsync<JsonElement>($"/api/bots/{botId}/script")).GetProperty("content").GetString()!;
+        var (output, exitCode) = await RunBotAsync(dir, script);
+        Assert.Contains("fill ada", output);
+        Assert.Equal(0, exitCode);
+    }
+
+    /// <summary>Runs the bot's main with a dummy Playwright whose page prints what is typed and reads "v".</summary>
+    private static async Task<(string Output, int ExitCode)> RunBotAsync(string dir, string script, bool dryRun = false)
+    {
         await File.WriteAllTextAsync(Path.Combine(dir, "bot.py"), script);
-        // The bot's main with a dummy Playwright whose page prints what is typed.
         const string harness = """
             import runpy, sys, types
             class Page:
@@ -139,14 +149,60 @@ public class MapEditTests : IClassFixture<BackendProcess>
                 def __enter__(self): return self
                 def __exit__(self, *a): return False
                 def fill(self, value): print('fill', value)
+                def inner_text(self): return 'v'
             sys.modules['playwright'] = types.ModuleType('playwright')
             sys.modules['playwright.sync_api'] = types.SimpleNamespace(sync_playwright=Page)
             runpy.run_path('bot.py', run_name='__main__')
             """;
-        using var python = Process.Start(new ProcessStartInfo("python3", ["-c", harness]) { WorkingDirectory = dir, RedirectStandardOutput = true })!;
+        var start = new ProcessStartInfo("python3", ["-c", harness]) { WorkingDirectory = dir, RedirectStandardOutput = true };
+        if (dryRun) start.Environment["NORDEREN_DRY_RUN"] = "1";
+        using var python = Process.Start(start)!;
         var output = await python.StandardOutput.ReadToEndAsync();
         await python.WaitForExitAsync();
-        Assert.Contains("fill ada", output);
-        Assert.Equal(0, python.ExitCode);
+        return (output, python.ExitCode);
+    }
+
+    private static async Task<string> GenerateAsync(string dir, BotConfig config, params RecordedInteraction[] steps) =>
+        await File.ReadAllTextAsync(await new GeneratorService(new PreferencesService()).GenerateAsync(
+            new RecordedSession { Interactions = [.. steps] }, new SessionAnalysis { TaskName = "t" }, config, dir));
+
+    [Fact]
+    public async Task A_bot_typing_a_date_token_with_an_extract_in_setup_runs()
+    {
+        var dir = Directory.CreateTempSubdirectory("talvator-gen-").FullName;
+        var script = await GenerateAsync(dir, new BotConfig(),
+            new() { Type = "extract", Selectors = ["#total"], VariableName = "total", Phase = StructurePhase.Arrange, Timestamp = 1 },
+            new() { Type = "type", Selectors = ["#day"], Value = "{hoje}", Timestamp = 2 });
+        var (output, exitCode) = await RunBotAsync(dir, script);
+        Assert.Contains("fill " + DateTime.Now.ToString("dd/MM/yyyy"), output);
+        Assert.Equal(0, exitCode);
+    }
+
+    [Theory]
+    [InlineData(";")]
+    [InlineData("")]
+    public async Task Column_write_back_in_a_dry_run_keeps_every_csv_row(string separator)
+    {
+        var dir = Directory.CreateTempSubdirectory("talvator-gen-").FullName;
+        var csv = Path.Combine(dir, "clients.csv");
+        await File.WriteAllTextAsync(csv, "NAME;STATUS\nada;\nbob;\n");
+        var script = await GenerateAsync(dir, new BotConfig { SourceType = DataSourceType.Csv, FilePath = csv, Separator = separator },
+            new RecordedInteraction { Type = "extract", Selectors = ["#status"], VariableName = "status", OutputColumn = "STATUS", Timestamp = 1 });
+        var (_, exitCode) = await RunBotAsync(dir, script, dryRun: true);
+        Assert.Equal(0, exitCode);
+        Assert.Equal(["NAME;STATUS", "ada;v", "bob;"], (await File.ReadAllTextAsync(csv)).ReplaceLineEndings("\n").TrimEnd().Split('\n'));
+    }
+
+    [Fact]
+    public async Task Column_write_back_leaves_a_text_source_as_it_was()
+    {
+        var dir = Directory.CreateTempSubdirectory("talvator-gen-").FullName;
+        var txt = Path.Combine(dir, "lines.txt");
+        await File.WriteAllTextAsync(txt, "ada\nbob\n");
+        var script = await GenerateAsync(dir, new BotConfig { SourceType = DataSourceType.Text, FilePath = txt },
+            new RecordedInteraction { Type = "extract", Selectors = ["#status"], VariableName = "status", OutputColumn = "STATUS", Timestamp = 1 });
+        var (_, exitCode) = await RunBotAsync(dir, script);
+        Assert.Equal(0, exitCode);
+        Assert.Equal("ada\nbob\n", await File.ReadAllTextAsync(txt));
     }
 }
