@@ -73,6 +73,46 @@ public class WebBotTests : IClassFixture<BackendProcess>
         Assert.Contains("""_find(page, ["[id=\"send\"]", "xpath=//*[@id=\"send\"]"]).click()""", script);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Deleting_a_step_in_the_panel_removes_it_from_the_session(bool replayFirst)
+    {
+        var debugPort = BackendProcess.FreePort();
+        UseDebianChromium($"--headless=new --remote-debugging-port={debugPort}");
+        using var site = ServeFormPage(out var url);
+
+        var recorder = new RecorderService();
+        var ready = new TaskCompletionSource();
+        var clicks = new SemaphoreSlim(0);
+        recorder.DiagnosticLogged += msg => { if (msg.Contains("Recorder initialized")) ready.TrySetResult(); };
+        recorder.InteractionCaptured += i => { if (i.Type == "click") clicks.Release(); };
+        using var stop = new CancellationTokenSource();
+        var recording = replayFirst
+            ? recorder.ReplayAndRecordAsync(url, [], stop.Token)
+            : recorder.RecordAsync(url, RecordingMode.DataMining, stop.Token);
+
+        await ready.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        await Task.Delay(1500);
+        using var playwright = await Playwright.CreateAsync();
+        var browser = await playwright.Chromium.ConnectOverCDPAsync($"http://127.0.0.1:{debugPort}");
+        var page = browser.Contexts.SelectMany(c => c.Pages).Single(p => p.Url == url);
+        await page.ClickAsync("#send", new() { Modifiers = [KeyboardModifier.Alt] });
+        Assert.True(await clicks.WaitAsync(TimeSpan.FromSeconds(10)));
+        await page.ClickAsync("#pnl [data-tab=workflow]");
+        await page.Locator("#pnl .step", new() { HasText = "Send" }).Locator(".del").ClickAsync();
+        await page.ClickAsync("#name", new() { Modifiers = [KeyboardModifier.Alt] });
+        Assert.True(await clicks.WaitAsync(TimeSpan.FromSeconds(10)));
+        var panelSteps = await page.EvaluateAsync<string[]>("window.__kp_steps_buf.map(s => s.type)");
+        stop.Cancel();
+        var session = await recording;
+
+        Assert.Equal(["click"], panelSteps.Where(t => t != "navigate"));
+        var kept = Assert.Single(session.Interactions, i => i.Type != "navigate");
+        Assert.Equal("click", kept.Type);
+        Assert.Contains(kept.Selectors, s => s.Contains("name"));
+    }
+
     [Fact]
     public async Task Publishing_creates_the_bot_with_its_artifact_and_session()
     {
