@@ -205,4 +205,14 @@ public class MapEditTests : IClassFixture<BackendProcess>
         Assert.Equal(0, exitCode);
         Assert.Equal("ada\nbob\n", await File.ReadAllTextAsync(txt));
     }
+
+    [Fact]
+    public void Adding_an_else_to_an_outer_if_keeps_the_nested_ifs_else()
+    {
+        var items = new System.Collections.ObjectModel.ObservableCollection<StructureReviewItemViewModel>();
+        foreach (var type in new[] { "if_element_exists", "if_value_equals", "else_branch", "end_if", "end_if" })
+            items.Add(new StructureReviewItemViewModel(new RecordedInteraction { Type = type }, items));
+        items[0].ToggleElseCommand.Execute(null);
+        Assert.Equal(["if_element_exists", "if_value_equals", "else_branch", "end_if", "else_branch", "end_if"], items.Select(i => i.ActionType));
+    }
 }
