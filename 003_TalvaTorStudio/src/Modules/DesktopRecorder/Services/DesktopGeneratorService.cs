@@ -149,7 +149,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
             lines.Add("    win.set_focus()");
             // Unlike the Linux path, a missing window raises from _find_window instead of falling
             // back to screen coords.
-            lines.Add($"    win.{method}(coords=({step.WindowRelX}, {step.WindowRelY}))");
+            lines.Add(FormattableString.Invariant($"    win.{method}(coords=({step.WindowRelX}, {step.WindowRelY}))"));
             return;
         }
 
@@ -291,7 +291,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
             lines.Add("    if win_id:");
             lines.Add("        wx, wy = _window_origin(win_id)");
             // Example: origin (100, 50) and offset (20, 30) click at (120, 80).
-            lines.Add($"        pyautogui.{method}(wx + {step.WindowRelX}, wy + {step.WindowRelY})");
+            lines.Add(FormattableString.Invariant($"        pyautogui.{method}(wx + {step.WindowRelX}, wy + {step.WindowRelY})"));
             lines.Add("    else:");
             // Deeper indent puts the raw click inside the Python else block.
             EmitRawCoordinateClick(lines, step, "        ", method);
@@ -309,7 +309,7 @@ public class DesktopGeneratorService : IDesktopGeneratorService
         // click still uses recorded screen coords.
         if (step.SelectedTier == DesktopAnchorTier.ImageMatch && step.ElementScreenshotPath != null)
             lines.Add($"{indent}# Image-match fallback not bundled with the bot (recording-machine path: {step.ElementScreenshotPath}) -- using raw coordinates instead");
-        lines.Add($"{indent}pyautogui.{pyautoguiMethod}({step.ScreenX}, {step.ScreenY})");
+        lines.Add(FormattableString.Invariant($"{indent}pyautogui.{pyautoguiMethod}({step.ScreenX}, {step.ScreenY})"));
     }
 
     private static void Header(StringBuilder sb, string botName, string platform, DateTime recordedAt)
