@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using TalvaTor.Studio.Core;
@@ -46,6 +47,24 @@ public class DesktopRecorderTests : IClassFixture<BackendProcess>
         item.TitleExactMatch = true;
         await item.TestMatchCommand.ExecuteAsync(null);
         Assert.Equal("1 window matches (unique)", item.MatchCountLabel);
+    }
+
+    [Fact]
+    public async Task Generated_script_keeps_numbers_and_text_line_breaks_intact_under_a_decimal_comma_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+        try
+        {
+            var session = new DesktopSession { Platform = DesktopPlatform.Linux };
+            session.Interactions.Add(new DesktopInteraction { Type = "click", WindowTitle = "Notes\nrun()", SelectedTier = DesktopAnchorTier.Coordinates, ScreenX = -100, ScreenY = 20, DelayMs = 1500 });
+            session.Interactions.Add(new DesktopInteraction { Type = "type", Value = "line 1\nline 2" });
+            var script = await new DesktopGeneratorService().GenerateAsync(session, "bot");
+
+            Assert.Contains("    # [1] click -- Notes run()\n    pyautogui.click(-100, 20)\n    time.sleep(1.5)\n", script);
+            Assert.Contains("    pyautogui.typewrite('line 1\\nline 2', interval=0.05)\n", script);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
