@@ -208,7 +208,8 @@ public class RunnerApiController : ControllerBase
         {
             // Hash checks are settled here and return early: no usage count, notification,
             // workflow log or dispatch follows.
-            await HandleHashCheckResultAsync(job, result, runner.WorkspaceId);
+            if (job.Status != "Completed" && job.Status != "Failed")
+                await HandleHashCheckResultAsync(job, result, runner.WorkspaceId);
             await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow, null, null);
             return Ok(new OkResponse(true));
         }
