@@ -108,7 +108,8 @@ public sealed class AccountTests : IDisposable
         var botId = await RunSetup.BotAsync(client, runner, "Usage bot");
         Assert.Equal(JsonValueKind.Null, (await (await client.GetAsync("/api/auth/me")).JsonAsync()).GetProperty("usageWarning").ValueKind);
 
-        await RunSetup.RunAsync(client, runner, botId, new { exitCode = 0, logTail = "ok" });
+        var jobId = await RunSetup.RunAsync(client, runner, botId, new { exitCode = 0, logTail = "ok" });
+        await runner.ResultAsync(jobId, new { exitCode = 0, logTail = "ok" });
 
         var me = await _factory.RunWorkerUntilAsync<UsageReportWorker>(
             async () => await (await client.GetAsync("/api/auth/me")).JsonAsync(),

@@ -64,4 +64,8 @@ public class FakeRunner
         var body = extra ?? new { exitCode, logTail = log };
         await (await _http.PostAsJsonAsync($"/api/jobs/{jobId}/result", body)).JsonAsync();
     }
+
+    /// <summary>Posts only the result body, as the runner's retry of a timed-out result post does.</summary>
+    public async Task ResultAsync(string jobId, object body)
+        => await (await _http.PostAsJsonAsync($"/api/jobs/{jobId}/result", body)).JsonAsync();
 }
