@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
 using TalvaTor.Tests.Common;
 
 namespace TalvaTor.Backend.Tests;
@@ -112,5 +113,32 @@ public class PreferencesMailTests : IClassFixture<BackendFactory>
         var statuses = posts.Select(p => p.GetProperty("status").GetString()).Order().ToList();
         Assert.Equal(["completed", "failed", "started", "started"], statuses);
         hook.Stop();
+    }
+
+    [Fact]
+    public async Task A_job_that_ran_over_an_hour_mails_its_duration_with_the_hours()
+    {
+        using var mail = new MailSink();
+        var client = await Api.SignInAsync(_factory);
+        (await client.PutAsJsonAsync("/api/preferences", Prefs(mail.Port))).EnsureSuccessStatusCode();
+        var runner = await FakeRunner.RegisterAsync(_factory, client, "long-runner");
+        var botId = await RunSetup.BotAsync(client, runner, "Long bot");
+        (await client.PutAsJsonAsync($"/api/bots/{botId}/notifications",
+            new { notifyOnSuccess = true, successEmailTo = "long@talvator.test" })).EnsureSuccessStatusCode();
+        await (await client.PostAsJsonAsync($"/api/bots/{botId}/run", new { runnerId = runner.Id })).JsonAsync();
+        var job = (await runner.PollAsync())!.Value;
+
+        await using (var db = new SqliteConnection($"Data Source={Path.Combine(_factory.DataDir, "talvator.db")}"))
+        {
+            await db.OpenAsync();
+            await using var cmd = db.CreateCommand();
+            cmd.CommandText = "UPDATE runner_jobs SET status = 'Running', started_at = @at WHERE id = @id";
+            cmd.Parameters.AddWithValue("@at", DateTime.UtcNow.AddMinutes(-65).ToString("O"));
+            cmd.Parameters.AddWithValue("@id", job.Id);
+            await cmd.ExecuteNonQueryAsync();
+        }
+        await runner.ResultAsync(job.Id, new { exitCode = 0, logTail = "" });
+
+        await mail.WaitForAsync("long@talvator.test", "Duration: 1:05:0");
     }
 }
