@@ -57,6 +57,8 @@ public class WorkflowTests : IClassFixture<BackendFactory>
 
         Assert.Equal([bots[1]], await PlayAsync(runner, 0));
         Assert.Equal("Completed", await StatusAsync(api, execId));
+        var exec = await (await api.GetAsync($"/api/workflows/executions/{execId}")).JsonAsync();
+        Assert.Contains("[INFO] Workflow completed successfully.", exec.GetProperty("logTail").GetString());
         var history = await RunSetup.HistoryAsync(api, "wf-ok");
         Assert.Equal("Workflow", history.GetProperty("sourceType").GetString());
         Assert.Equal("Completed", history.GetProperty("status").GetString());
