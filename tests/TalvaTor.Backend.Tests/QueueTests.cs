@@ -72,6 +72,32 @@ public class QueueTests : IClassFixture<BackendFactory>
         Assert.Equal("Completed", await StatusAsync(api, "gonext"));
     }
 
+    [Theory]
+    [InlineData("Workflow", 1, "Completed")]
+    [InlineData("Bot", 0, "Failed")]
+    public async Task A_Continue_item_that_starts_no_job_lets_the_next_item_run_at_most_once(string middleType, int laterJobs, string status)
+    {
+        var api = await Api.SignInAsync(_factory);
+        var name = $"nojob-{middleType}";
+        var runner = await FakeRunner.RegisterAsync(_factory, api, name);
+        var gone = await FakeRunner.RegisterAsync(_factory, api, $"{name}-gone");
+        var bot = await RunSetup.BotAsync(api, runner, name);
+        object Item(string itemType, string runnerId, string onFailure)
+            => new { itemType, botId = bot, botName = name, botFilePath = "bot.py", runnerId, runnerName = name, onFailure };
+        var queue = await (await api.PostAsJsonAsync("/api/queues", new
+        {
+            name, items = new[] { Item("Bot", runner.Id, "StopQueue"), Item(middleType, gone.Id, "GoNext"), Item("Bot", runner.Id, "StopQueue") }
+        })).JsonAsync();
+        (await api.DeleteAsync($"/api/runners/{gone.Id}")).EnsureSuccessStatusCode();
+        (await api.PostAsync($"/api/queues/{queue.GetProperty("id").GetString()}/run", null)).EnsureSuccessStatusCode();
+
+        await runner.RunAsync((await RunSetup.NextJobAsync(runner)).Id, 0);
+        var later = 0;
+        while (await runner.PollAsync() is { } job) { later++; await runner.RunAsync(job.Id, 0); }
+        Assert.Equal(laterJobs, later);
+        Assert.Equal(status, await StatusAsync(api, name));
+    }
+
     [Fact]
     public async Task Cancel_stops_a_running_queue()
     {
