@@ -87,6 +87,7 @@ public class QueueRepository : IQueueRepository
                 is_enabled        = excluded.is_enabled,
                 asset_environment = excluded.asset_environment,
                 updated_at        = excluded.updated_at
+            WHERE queues.workspace_id = excluded.workspace_id
             """;
         upsert.AddParam("@id",       queue.Id);
         upsert.AddParam("@wid",      queue.WorkspaceId);
@@ -96,7 +97,7 @@ public class QueueRepository : IQueueRepository
         upsert.AddParam("@assetEnv", queue.AssetEnvironment.ToString());
         upsert.AddParam("@cat",      queue.CreatedAt.ToString("O"));
         upsert.AddParam("@uat",      queue.UpdatedAt.ToString("O"));
-        await upsert.ExecuteNonQueryAsync();
+        if (await upsert.ExecuteNonQueryAsync() == 0) return queue;
 
         // Replace items
         await using var del = conn.CreateCommand();
