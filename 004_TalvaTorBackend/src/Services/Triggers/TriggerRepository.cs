@@ -162,6 +162,7 @@ public class TriggerRepository : ITriggerRepository
                 hotkey_key1=@hk1, hotkey_key2=@hk2, hotkey_key3=@hk3,
                 process_name=@pname, window_title=@wtitle, process_event=@pevent,
                 idle_minutes=@idle, runner_id=@rid, asset_environment=@assetEnv, updated_at=@uat
+            WHERE triggers.workspace_id = excluded.workspace_id
             """;
         cmd.AddParam("@id", t.Id);
         cmd.AddParam("@wid", t.WorkspaceId);
@@ -206,7 +207,7 @@ public class TriggerRepository : ITriggerRepository
         // RoundtripKind. ORDER BY created_at compares these values as text.
         cmd.AddParam("@cat", t.CreatedAt.ToString("O"));
         cmd.AddParam("@uat", t.UpdatedAt.ToString("O"));
-        await cmd.ExecuteNonQueryAsync();
+        if (await cmd.ExecuteNonQueryAsync() == 0) return t;
         // The trigger row is written first, and then the child rows are fully replaced. Items
         // removed from t.Items disappear from the table.
         await SaveItemsAsync(conn, t);
