@@ -269,8 +269,9 @@ public class NotificationService : INotificationService
         sb.AppendLine($"Status: {status}");
         // A row count of zero is left out of the body.
         if (rowsProcessed > 0) sb.AppendLine($"Rows processed: {rowsProcessed}");
-        // The mm:ss format drops hours, so a run of 1 h 2 min 5 s shows "02:05".
-        if (duration.HasValue) sb.AppendLine($"Duration: {duration.Value:mm\\:ss}");
+        if (duration.HasValue) sb.AppendLine(duration.Value.TotalHours >= 1
+            ? $"Duration: {(int)duration.Value.TotalHours}:{duration.Value:mm\\:ss}"
+            : $"Duration: {duration.Value:mm\\:ss}");
         if (!string.IsNullOrWhiteSpace(errorMessage))
         {
             sb.AppendLine();
