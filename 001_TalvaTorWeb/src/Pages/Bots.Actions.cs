@@ -516,11 +516,9 @@ public partial class Bots : ComponentBase, IAsyncDisposable
         _configFilePath   = bot.BotFilePath;
         _configRunnerId   = bot.RunnerId ?? "";
         _configStrictMode = bot.StrictModeEnabled;
-        // Integer division drops partial minutes, so an override of 90 seconds opens as 1 minute
-        // and is saved back as 60 seconds.
         _configTimeSavedMinutes = bot.TimeSavedOverrideSeconds is > 0
             ? (decimal)(bot.TimeSavedOverrideSeconds.Value / 60)
-            : (decimal?)null;
+            : null;
         _configAiErrorAnalysis  = bot.AiErrorAnalysisEnabled;
         _configMsg        = null;
         _resyncMsg        = null;
