@@ -31,7 +31,7 @@ public partial class DataSourceViewModel : ViewModelBase
     /// <summary>
     /// Column values of the first DATA row of the loaded playbook, keyed by column name
     /// (uppercased). _[dataset].[column]_-style per-run override of the live DataSourceStore
-    /// value — consulted by the token resolver (issue #11 "playbook").
+    /// value — consulted by the token resolver.
     /// </summary>
     public Dictionary<string, string> PlaybookRow { get; } = new(StringComparer.OrdinalIgnoreCase);
 
@@ -317,7 +317,7 @@ public partial class DataSourceViewModel : ViewModelBase
 
     /// <summary>
     /// IMAP password — plaintext now, or a {SECRET.*}/{ASSET.*} token resolved from the
-    /// Secret Registry / Assets at test time (issue #13), e.g. {ASSET.MAIL_OUTLOOK.PASSWORD}.
+    /// Secret Registry / Assets at test time, e.g. {ASSET.MAIL_OUTLOOK.PASSWORD}.
     /// </summary>
     [ObservableProperty]
     private string _emailPassword = "";

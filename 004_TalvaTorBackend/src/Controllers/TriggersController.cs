@@ -226,7 +226,7 @@ public class TriggersController : WorkspaceApiController
 
     private TriggerDto ToDto(Trigger t)
     {
-        // WJ-001: Webhook-Token ist Betriebs-Geheimnis — nur Editoren sehen den Klartext
+        // Webhook-Token ist Betriebs-Geheimnis — nur Editoren sehen den Klartext
         var isEditor = WorkspaceApiController.RoleLevel(_ctx.Role) >= WorkspaceApiController.RoleLevel("Dev");
         // The flag is true only when a token exists and the caller is below Dev, so a trigger
         // without a token never shows as masked.

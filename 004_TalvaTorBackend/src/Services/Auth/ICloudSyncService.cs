@@ -3,7 +3,6 @@ namespace TalvaTor.Backend.Services.Auth
     /// <summary>
     /// Servicio background que sincroniza miembros de workspace/espacio personal con
     /// el cloud admin via API + outbox durable en DB (patrón Hangfire-like).
-    /// Ver PLAN_workspace_invites.md Fase 6.
     /// </summary>
     public interface ICloudSyncService
     {

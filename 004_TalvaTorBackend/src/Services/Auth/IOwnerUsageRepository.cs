@@ -5,7 +5,7 @@ namespace TalvaTor.Backend.Services.Auth
     /// <summary>
     /// Reportes de ejecución pendientes (cola local) y caché del estado de cupo del
     /// dueño del team. El cupo vivo se consulta al cloud-admin (repositorio separado);
-    /// aquí vive la cola que contabiliza durable aunque el cloud caiga (Fase 6).
+    /// aquí vive la cola que contabiliza durable aunque el cloud caiga.
     /// </summary>
     public interface IOwnerUsageRepository
     {

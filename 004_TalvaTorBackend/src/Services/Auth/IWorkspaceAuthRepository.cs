@@ -35,7 +35,7 @@ namespace TalvaTor.Backend.Services.Auth
         Task<bool> RemoveMemberAsync(string workspaceId, string email);
         Task<bool> UpdateMemberRoleAsync(string workspaceId, string email, string role);
 
-        // Invitaciones persistidas en DB (Fase 1 del plan workspace invites).
+        // Invitaciones persistidas en DB.
         // Un token opaco UUID identifica la invitación; el ownerToken ya no viaja en la URL.
         // accepted=true se usa cuando el destinatario ya está logueado en Norderen al abrir el link
         // (membresía inmediata · Requisito B); accepted=false para invitados nuevos que se

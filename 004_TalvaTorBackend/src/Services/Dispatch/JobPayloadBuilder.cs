@@ -38,7 +38,7 @@ public class JobPayloadBuilder
 
     /// <summary>
     /// Envelope criptografado pela chave do api key (usado enquanto o dispatch
-    /// via NATS/control-ws não está pronto — Phase 2 retoma o push).
+    /// via NATS/control-ws não está pronto).
     /// </summary>
     public async Task<string> BuildEncryptedPayloadAsync(
         string workspaceId, Bot bot, string? apiKeyHash,

@@ -123,7 +123,7 @@ WHERE id = @id";
     }
 
     /// <summary>
-    /// Fase 8.6: localiza o QueueRun da coordenadora de um Group (workflow_execution_id)
+    /// Localiza o QueueRun da coordenadora de um Group (workflow_execution_id)
     /// que NÃO está terminal. Usado pelo AutoCompletionTimer.
     /// </summary>
     public async Task<QueueExecution?> GetActiveByWorkflowExecutionAsync(string workflowExecutionId)
@@ -170,7 +170,7 @@ LIMIT 1";
         return e;
     }
 
-    // Compat com DBs antigos que ainda não receberam a migration do Phase 7.A.5.
+    // Compat com DBs antigos que ainda não receberam esta coluna.
     private static bool HasColumn(DbDataReader r, string name)
     {
         // Column names are compared case-insensitively.

@@ -1,7 +1,7 @@
 namespace TalvaTor.Studio.Modules.DesktopRecorder.Models;
 
 /// <summary>
-/// Jerarquía estricta de anclaje de escritorio (CONSTRAINT-DESKTOP_ANCHOR_STRATEGY).
+/// Jerarquía estricta de anclaje de escritorio.
 /// La inferencia JAMÁS omite Tier1 → Tier2 → Tier3 hacia Tier4.
 /// </summary>
 public enum DesktopAnchorTier

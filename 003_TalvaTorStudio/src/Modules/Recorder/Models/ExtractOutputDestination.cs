@@ -1,6 +1,6 @@
 namespace TalvaTor.Studio.Modules.Recorder.Models;
 
-/// <summary>Destino de un dato extraído durante la grabación (W3).</summary>
+/// <summary>Destino de un dato extraído durante la grabación.</summary>
 public enum ExtractOutputDestination
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace TalvaTor.Studio.Modules.Recorder.Models;
 
-/// <summary>Modo de grabación (CONSTRAINT-4 + §2.6). DataMining pide lista/CSV; InteractionMap solo clics/texto + screenshots.</summary>
+/// <summary>Modo de grabación. DataMining pide lista/CSV; InteractionMap solo clics/texto + screenshots.</summary>
 public enum RecordingMode
 {
     /// <summary>

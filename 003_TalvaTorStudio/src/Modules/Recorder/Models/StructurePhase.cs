@@ -1,6 +1,6 @@
 namespace TalvaTor.Studio.Modules.Recorder.Models;
 
-/// <summary>Fase estructural del flujo (R8.1b, constraint structural_2_0).</summary>
+/// <summary>Fase estructural del flujo.</summary>
 public enum StructurePhase
 {
     /// <summary>

@@ -4,7 +4,7 @@ using TalvaTor.Studio.Modules.Recorder.Models;
 namespace TalvaTor.Studio.Modules.Recorder.Services;
 
 /// <summary>
-/// R13.7/R13.8 — audit trail separado de cada bot (.bot.map.json): el mapa visual
+/// Audit trail separado de cada bot (.bot.map.json): el mapa visual
 /// de la grabación guardado junto al script. NO se empaqueta en el .klg (transporte
 /// agnóstico del código).
 /// </summary>
