@@ -38,8 +38,7 @@ public class LibraryApprovalClient(RemoteConfig config, ILogger logger)
                 var json    = await resp.Content.ReadAsStringAsync(ct);
                 // A JSON null body becomes an empty list, so the cache is never set to null from a
                 // successful response.
-                var result  = JsonSerializer.Deserialize<List<ApprovedLibrary>>(json, JsonOpts) ?? [];
-                _cache      = result;
+                _cache      = JsonSerializer.Deserialize<List<ApprovedLibrary>>(json, JsonOpts) ?? [];
                 // Only a successful response moves the expiry, so every call after a failure tries
                 // the server again.
                 _cacheExpiry = DateTime.UtcNow.Add(CacheTtl);

@@ -79,8 +79,7 @@ public class ConfirmDialog : Window
             return true;
 
         var dialog = new ConfirmDialog(title, message);
-        var result = await dialog.ShowDialog<bool>(mainWindow);
-        return result;
+        return await dialog.ShowDialog<bool>(mainWindow);
     }
 
     public static async Task<bool> ShowYesNoAsync(string message, string title)
