@@ -153,7 +153,7 @@ public class QueuesController : WorkspaceApiController
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(string id)
     {
-        if (RequireWorkspace(out var workspaceId) is { } wsErr2) return wsErr2;
+        if (RequireWorkspace(out var workspaceId) is { } wsErr) return wsErr;
         if (RequireRole("Dev") is { } rbacErr) return rbacErr;
         var existing = await _repo.GetByIdAsync(id, workspaceId!);
         if (existing == null)
@@ -168,7 +168,7 @@ public class QueuesController : WorkspaceApiController
     [HttpPost("{id}/run")]
     public async Task<IActionResult> Run(string id)
     {
-        if (RequireWorkspace(out var workspaceId) is { } wsErr2) return wsErr2;
+        if (RequireWorkspace(out var workspaceId) is { } wsErr) return wsErr;
         // Running needs the Runner role, while editing needs Dev.
         if (RequireRole("Runner") is { } rbacErr) return rbacErr;
         var q = await _repo.GetByIdAsync(id, workspaceId!);
@@ -185,7 +185,7 @@ public class QueuesController : WorkspaceApiController
     [HttpPost("executions/{execId}/resume")]
     public async Task<IActionResult> ResumeExecution(string execId)
     {
-        if (RequireWorkspace(out var workspaceId) is { } wsErr2) return wsErr2;
+        if (RequireWorkspace(out var workspaceId) is { } wsErr) return wsErr;
         if (RequireRole("Runner") is { } rbacErr) return rbacErr;
         // A false result covers both an unknown execution and one in the wrong state; the caller
         // gets 404 either way.
@@ -197,7 +197,7 @@ public class QueuesController : WorkspaceApiController
     [HttpPost("executions/{execId}/cancel")]
     public async Task<IActionResult> CancelExecution(string execId)
     {
-        if (RequireWorkspace(out var workspaceId) is { } wsErr2) return wsErr2;
+        if (RequireWorkspace(out var workspaceId) is { } wsErr) return wsErr;
         if (RequireRole("Runner") is { } rbacErr) return rbacErr;
         var ok = await _dispatch.CancelQueueExecutionAsync(execId, workspaceId!);
         if (!ok) return NotFound(new { error = "Execution not found or already finished." });
