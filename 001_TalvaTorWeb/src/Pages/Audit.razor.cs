@@ -329,15 +329,15 @@ public class Audit : ComponentBase
                 var userQuery = query.Replace(
                     $"&entityName={Uri.EscapeDataString(_search)}",
                     $"&userEmail={Uri.EscapeDataString(_search)}");
-                using var resp2 = await Http.GetAsync(userQuery);
-                resp2.EnsureSuccessStatusCode();
-                List<AuditLogEntry> items2 = await resp2.Content.ReadFromJsonAsync<List<AuditLogEntry>>() ?? [];
+                using var userResp = await Http.GetAsync(userQuery);
+                userResp.EnsureSuccessStatusCode();
+                List<AuditLogEntry> userItems = await userResp.Content.ReadFromJsonAsync<List<AuditLogEntry>>() ?? [];
                 if (version != _loadVersion) return;
-                _items      = items2;
+                _items      = userItems;
                 // The total shown is the user-search count, so paging after a fallback walks the
                 // userEmail results, and each page load repeats the name query first.
-                _totalCount = resp2.Headers.TryGetValues("X-Total-Count", out var vals2)
-                    && int.TryParse(vals2.FirstOrDefault(), out var tc2) ? tc2 : _items.Count;
+                _totalCount = userResp.Headers.TryGetValues("X-Total-Count", out var userVals)
+                    && int.TryParse(userVals.FirstOrDefault(), out var userTotal) ? userTotal : _items.Count;
             }
         }
         catch (Exception ex) { if (version == _loadVersion) _error = ex.Message; }
