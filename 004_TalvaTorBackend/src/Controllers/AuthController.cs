@@ -62,20 +62,20 @@ public class AuthController : ControllerBase
         if (string.IsNullOrWhiteSpace(req.Email) || string.IsNullOrWhiteSpace(req.Password))
             return BadRequest(new { error = "Email and password are required." });
 
-        // ② Password match?
+        // Password match?
         var passwordOk = await _users.VerifyPasswordAsync(req.Email, req.Password);
         if (!passwordOk) return Unauthorized(new { error = "Invalid email or password." });
 
-        // ③ Get user
+        // Get user
         var user = await _users.GetByEmailAsync(req.Email);
         // A passed password check with no matching user still returns 401, here with no error
         // body.
         if (user is null) return Unauthorized();
 
-        // ④ Generate user token
+        // Generate user token
         var userToken = _jwt.GenerateUserToken(user.Email, user.DisplayName);
 
-        // ⑤ Get all non-archived workspaces for this user
+        // Get all non-archived workspaces for this user
         var workspaces = await _workspaces.GetForUserAsync(user.Email);
 
         return Ok(new LoginResponse(
@@ -89,12 +89,12 @@ public class AuthController : ControllerBase
     [EnableRateLimiting("login")]
     public async Task<IActionResult> WebLogin([FromBody] LoginRequest req)
     {
-        // ② Local login first (fast path — no HTTP call to cloud)
+        // Local login first (fast path — no HTTP call to cloud)
         var passwordOk = await _users.VerifyPasswordAsync(req.Email, req.Password);
 
         if (!passwordOk)
         {
-            // ② Login failed locally — try cloud (handles users who registered on another machine)
+            // Login failed locally — try cloud (handles users who registered on another machine)
             var (cloudOk, cloudName, cloudError) = await _cloudAuth.VerifyAsync(req.Email, req.Password);
             if (!cloudOk)
             {
@@ -121,7 +121,7 @@ public class AuthController : ControllerBase
                 await _workspaces.CreateForUserAsync(req.Email.ToLowerInvariant(), "My Workspace");
         }
 
-        // ③ Generate session token
+        // Generate session token
         var user = await _users.GetByEmailAsync(req.Email);
         if (user is null) return Unauthorized();
 
@@ -190,7 +190,7 @@ public class AuthController : ControllerBase
         return Ok(workspaces.Select(w => new WorkspaceSummaryDto(w.Workspace.Id, w.Workspace.Name, w.Role)).ToList());
     }
 
-    // ⑤ Create a workspace
+    // Create a workspace
     [Authorize]
     [HttpPost("workspaces")]
     public async Task<ActionResult<WorkspaceSummaryDto>> CreateWorkspace([FromBody] CreateWorkspaceRequest req)
@@ -203,7 +203,7 @@ public class AuthController : ControllerBase
         return Ok(new WorkspaceSummaryDto(ws.Id, ws.Name, "Owner"));
     }
 
-    // ⑥ Select workspace → returns workspace token
+    // Select workspace → returns workspace token
     [Authorize]
     [HttpPost("select-workspace")]
     public async Task<ActionResult<WorkspaceSessionResponse>> SelectWorkspace([FromBody] SelectWorkspaceRequest req)
@@ -232,7 +232,7 @@ public class AuthController : ControllerBase
         ));
     }
 
-    // ⑦ Rename a workspace
+    // Rename a workspace
     [Authorize]
     [HttpPut("workspaces/{id}")]
     public async Task<IActionResult> RenameWorkspace(string id, [FromBody] RenameWorkspaceRequest req)
@@ -250,7 +250,7 @@ public class AuthController : ControllerBase
         return Ok(new { id, name = req.Name.Trim() });
     }
 
-    // ⑧ Delete a workspace
+    // Delete a workspace
     [Authorize]
     [HttpDelete("workspaces/{id}")]
     public async Task<IActionResult> DeleteWorkspace(string id)
@@ -513,7 +513,7 @@ public class AuthController : ControllerBase
             Path     = "/",
         });
 
-        // ⑧ Sync join to cloud so it persists even if user later browses cloud dashboard
+        // Sync join to cloud so it persists even if user later browses cloud dashboard
         var (regOwnerEmail, regLimitWarning) = await SyncWorkspaceJoinAsync(
             invite.WorkspaceId, invite.Email, user.DisplayName);
 
@@ -550,7 +550,7 @@ public class AuthController : ControllerBase
             Path     = "/",
         });
 
-        // ⑦ Sync join to cloud so it persists even if user later browses cloud dashboard
+        // Sync join to cloud so it persists even if user later browses cloud dashboard
         var (accOwnerEmail, accLimitWarning) = await SyncWorkspaceJoinAsync(invite.WorkspaceId, email, name);
 
         return Ok(new
@@ -563,7 +563,7 @@ public class AuthController : ControllerBase
         });
     }
 
-    // ⑨ Ensure the join record is up-to-date in the cloud after any local success.
+    // Ensure the join record is up-to-date in the cloud after any local success.
     //
     // Returns: (ownerEmail, limitWarning)
     //   ownerEmail   — workspace owner email
@@ -646,7 +646,7 @@ public class AuthController : ControllerBase
     private ObjectResult Gone(string message) =>
         StatusCode(StatusCodes.Status410Gone, new { error = message });
 
-    // ⑩ Return authenticated user's identity + current workspace details
+    // Return authenticated user's identity + current workspace details
     [Authorize]
     [HttpGet("me")]
     public async Task<ActionResult<MeDto>> Me()
@@ -703,7 +703,7 @@ public class AuthController : ControllerBase
         };
     }
 
-    // ① Browser workspace selection — uses cookie to read current user, issues new JWT with chosen workspace
+    // Browser workspace selection — uses cookie to read current user, issues new JWT with chosen workspace
     [Authorize]
     [HttpPost("web-select-workspace")]
     public async Task<IActionResult> WebSelectWorkspace([FromBody] SelectWorkspaceRequest req)
@@ -729,7 +729,7 @@ public class AuthController : ControllerBase
             Path     = "/",
         });
 
-        // ⑨ Sync join to cloud (same as login/select above) + capture owner email + limit warning
+        // Sync join to cloud (same as login/select above) + capture owner email + limit warning
         var (wsSelOwnerEmail, wsSelLimitWarning) = await SyncWorkspaceJoinAsync(ws.Id, email, name);
 
         return Ok(new { id = ws.Id, name = ws.Name, role, collaboratorWarning = wsSelOwnerEmail, trialWarning = wsSelLimitWarning });
