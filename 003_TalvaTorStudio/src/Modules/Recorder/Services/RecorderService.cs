@@ -671,16 +671,16 @@ public class RecorderService : IRecorderService
         if (!string.IsNullOrEmpty(xpath)) selectors.Add("xpath=" + xpath);
 
         // Bounding box for screenshot cropping
-        int? bx = null, by_ = null, bw = null, bh = null;
+        int? boundX = null, boundY = null, boundW = null, boundH = null;
         if (el is not null && el.Value.TryGetProperty("bounding", out var bndEl)
             && bndEl.ValueKind == JsonValueKind.Object)
         {
             // GetInt32 throws on a non-integer, but the script rounds every bounding value, so
             // these are whole pixel numbers.
-            bx  = bndEl.TryGetProperty("x", out var v1) ? v1.GetInt32() : null;
-            by_ = bndEl.TryGetProperty("y", out var v2) ? v2.GetInt32() : null;
-            bw  = bndEl.TryGetProperty("w", out var v3) ? v3.GetInt32() : null;
-            bh  = bndEl.TryGetProperty("h", out var v4) ? v4.GetInt32() : null;
+            boundX = bndEl.TryGetProperty("x", out var xProp) ? xProp.GetInt32() : null;
+            boundY = bndEl.TryGetProperty("y", out var yProp) ? yProp.GetInt32() : null;
+            boundW = bndEl.TryGetProperty("w", out var wProp) ? wProp.GetInt32() : null;
+            boundH = bndEl.TryGetProperty("h", out var hProp) ? hProp.GetInt32() : null;
         }
 
         var interaction = new RecordedInteraction
@@ -698,10 +698,10 @@ public class RecorderService : IRecorderService
             OptionValue = JsonElementExtensions.GetStringOrDefault(root, "option_value"),
             AllAttributes = allAttribs,
             MatchCounts = matchCounts,
-            BoundingX = bx,
-            BoundingY = by_,
-            BoundingW = bw,
-            BoundingH = bh,
+            BoundingX = boundX,
+            BoundingY = boundY,
+            BoundingW = boundW,
+            BoundingH = boundH,
             FrameLocator = JsonElementExtensions.GetStringOrDefault(root, "frame_locator"),
             VariableName = JsonElementExtensions.GetStringOrDefault(root, "variable_name"),
         };
