@@ -67,7 +67,7 @@ public partial class RecorderViewModel : ViewModelBase
     public ObservableCollection<InteractionReviewItemViewModel> InteractionReviews { get; } = [];
 
     // ── Redefine ──────────────────────────────────────────────────────────────
-    private CancellationTokenSource? _redefineCtx;
+    private CancellationTokenSource? _redefineCts;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanConfirmSelectors), nameof(ShowRedefineLog))]
@@ -108,7 +108,7 @@ public partial class RecorderViewModel : ViewModelBase
     public bool CanConfirmSelectors => !IsRedefining;
 
     [RelayCommand]
-    private void CancelRedefine() => _redefineCtx?.Cancel();
+    private void CancelRedefine() => _redefineCts?.Cancel();
 
     // ── Insert If form ────────────────────────────────────────────────────────
     public bool InsertIfIsValue
@@ -714,7 +714,7 @@ public partial class RecorderViewModel : ViewModelBase
         // finally. IsRedefining is reset there as well, so cancel or error cannot leave the review
         // locked.
         _recorder.DiagnosticLogged += AddRedefLog;
-        _redefineCtx = new CancellationTokenSource();
+        _redefineCts = new CancellationTokenSource();
 
         RecordedSession newSession;
         try
@@ -722,8 +722,8 @@ public partial class RecorderViewModel : ViewModelBase
             newSession = replay
                 ? await _recorder.ReplayAndRecordAsync(
                     _session.Url, await ResolveReplayActionsAsync(actionsBefore),
-                    _redefineCtx.Token)
-                : await _recorder.RecordAsync(_session.Url, RecordingMode.DataMining, _redefineCtx.Token);
+                    _redefineCts.Token)
+                : await _recorder.RecordAsync(_session.Url, RecordingMode.DataMining, _redefineCts.Token);
         }
         catch (OperationCanceledException) { StatusMessage = "Redefine cancelled."; return; }
         catch (Exception ex) { StatusMessage = $"Error: {ex.Message}"; return; }
@@ -783,7 +783,7 @@ public partial class RecorderViewModel : ViewModelBase
             ? "Replaying previous actions… record the new steps and close."
             : "Browser open — record the new steps and close.";
         _recorder.DiagnosticLogged += AddRedefLog;
-        _redefineCtx = new CancellationTokenSource();
+        _redefineCts = new CancellationTokenSource();
 
         RecordedSession newSession;
         try
@@ -791,8 +791,8 @@ public partial class RecorderViewModel : ViewModelBase
             newSession = replay
                 ? await _recorder.ReplayAndRecordAsync(
                     _session.Url, await ResolveReplayActionsAsync(actionsBefore),
-                    _redefineCtx.Token)
-                : await _recorder.RecordAsync(_session.Url, RecordingMode.DataMining, _redefineCtx.Token);
+                    _redefineCts.Token)
+                : await _recorder.RecordAsync(_session.Url, RecordingMode.DataMining, _redefineCts.Token);
         }
         catch (OperationCanceledException) { StatusMessage = "Insert cancelled."; return; }
         catch (Exception ex) { StatusMessage = $"Error: {ex.Message}"; return; }
