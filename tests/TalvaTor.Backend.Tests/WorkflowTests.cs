@@ -46,8 +46,8 @@ public class WorkflowTests : IClassFixture<BackendFactory>
     [Fact]
     public async Task Success_runs_B_with_the_workflow_variables_and_the_Staging_environment_and_shows_in_history()
     {
-        var api0 = await Api.SignInAsync(_factory);
-        await RunSetup.AssetAsync(api0);
+        var setupApi = await Api.SignInAsync(_factory);
+        await RunSetup.AssetAsync(setupApi);
         var (api, runner, bots, execId) = await RunAsync("wf-ok", "Staging");
 
         var first = await RunSetup.NextJobAsync(runner);
