@@ -33,10 +33,12 @@ public sealed class ProcessTriggerWatcher
             await Task.Delay(TimeSpan.FromSeconds(5), ct);
 
             var current = GetRunningProcessNames();
+            var triggers = _sync.GetTriggers()
+                .Where(t => t.IsEnabled && string.Equals(t.TriggerType, "Process", StringComparison.OrdinalIgnoreCase))
+                .ToList();
             // An exited process has no window left, so a Stopped trigger's title is matched while it runs.
-            foreach (var t in _sync.GetTriggers())
-                if (t.IsEnabled && string.Equals(t.TriggerType, "Process", StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(t.ProcessEvent, "Stopped", StringComparison.OrdinalIgnoreCase)
+            foreach (var t in triggers)
+                if (string.Equals(t.ProcessEvent, "Stopped", StringComparison.OrdinalIgnoreCase)
                     && !string.IsNullOrWhiteSpace(t.ProcessName) && !string.IsNullOrWhiteSpace(t.WindowTitle)
                     && !_titleSeen.Contains(t.Id) && current.Contains(t.ProcessName.ToLowerInvariant())
                     && WindowTitleMatches(t.ProcessName, t.WindowTitle))
@@ -46,15 +48,12 @@ public sealed class ProcessTriggerWatcher
             var started = current.Except(previous).ToHashSet();
             var stopped = previous.Except(current).ToHashSet();
 
-            // Nothing changed, so trigger definitions are not read at all this tick.
+            // Nothing changed, so no trigger fires this tick.
             if (started.Count == 0 && stopped.Count == 0)
             {
                 previous = current;
                 continue;
             }
-
-            var triggers = _sync.GetTriggers()
-                .Where(t => t.IsEnabled && string.Equals(t.TriggerType, "Process", StringComparison.OrdinalIgnoreCase));
 
             foreach (var trigger in triggers)
             {
