@@ -203,21 +203,20 @@ public class RunnerApiController : ControllerBase
         if (job is null || job.RunnerId != runner.Id)
             return NotFound(new ErrorResponse("Job not found"));
 
+        // A repeated result post for a job that is already finished is acknowledged
+        // without running the completion path again.
+        if (job.Status == "Completed" || job.Status == "Failed")
+        {
+            await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow, null, null);
+            return Ok(new OkResponse(true));
+        }
+
         // Hash pre-check results carry the bot's file content and reported hash.
         if (job.TargetType == "HashCheck")
         {
             // Hash checks are settled here and return early: no usage count, notification,
             // workflow log or dispatch follows.
-            if (job.Status != "Completed" && job.Status != "Failed")
-                await HandleHashCheckResultAsync(job, result, runner.WorkspaceId);
-            await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow, null, null);
-            return Ok(new OkResponse(true));
-        }
-
-        // A repeated result post for a job that is already finished is acknowledged
-        // without running the completion path again.
-        if (job.Status == "Completed" || job.Status == "Failed")
-        {
+            await HandleHashCheckResultAsync(job, result, runner.WorkspaceId);
             await _runners.UpdateStatusAsync(runner.Id, RunnerStatus.Online, DateTime.UtcNow, null, null);
             return Ok(new OkResponse(true));
         }
