@@ -206,7 +206,7 @@ namespace TalvaTor.Studio.ViewModels
             for (int i = idx + 1; i < endIdx; i++)
             {
                 var at = _owner[i].ActionType;
-                if (at is "if_element_exists" or "if_value_equals" or "if_custom") depth++;
+                if (_owner[i].IsIfBlock) depth++;
                 else if (at == "end_if") depth--;
                 else if (at == "else_branch" && depth == 0)
                 {
