@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 
 namespace TalvaTor.Backend.Tests;
 
@@ -107,6 +108,36 @@ public class WorkflowTests : IClassFixture<BackendFactory>
         }
         Assert.Equal(bots, ran);
         Assert.Equal("Completed", await StatusAsync(api, run.GetProperty("executionId").GetString()!));
+    }
+
+    [Fact]
+    public async Task A_loop_of_nodes_that_run_nothing_fails_the_run_whether_it_comes_first_or_after_a_bot()
+    {
+        var api = await Api.SignInAsync(_factory);
+        var runner = await FakeRunner.RegisterAsync(_factory, api, "wf-loop");
+        var bot = await RunSetup.BotAsync(api, runner, "wf-loop-A");
+        object Edge(string from, string to) => new { sourceNodeId = from, targetNodeId = to, connectionType = "Success" };
+        async Task<JsonElement> RunAsync(object first)
+        {
+            var wf = await (await api.PostAsJsonAsync("/api/workflows", new
+            {
+                name = "wf-loop",
+                content = new
+                {
+                    nodes = new[] { first, new { id = "X", nodeType = "wait" }, new { id = "Y", nodeType = "wait" } },
+                    edges = new[] { Edge("F", "X"), Edge("X", "Y"), Edge("Y", "X") }
+                }
+            })).JsonAsync();
+            return await (await api.PostAsJsonAsync($"/api/workflows/{wf.GetProperty("id").GetString()}/run",
+                new { assetEnvironment = "Dev" })).JsonAsync();
+        }
+
+        var noBot = await RunAsync(new { id = "F", nodeType = "start" });
+        Assert.Equal("Failed", noBot.GetProperty("status").GetString());
+
+        var afterBot = await RunAsync(new { id = "F", nodeType = "bot", botId = bot, runnerId = runner.Id });
+        await runner.RunAsync((await RunSetup.NextJobAsync(runner)).Id, 0);
+        Assert.Equal("Failed", await StatusAsync(api, afterBot.GetProperty("executionId").GetString()!));
     }
 
     [Fact]

@@ -15,6 +15,11 @@ public class WorkflowExecutorService : IWorkflowExecutorService
         PropertyNameCaseInsensitive = true,
     };
 
+    // The nodes advanced from within one outermost AdvanceAsync call and the calls it awaits. Coming
+    // back to a node with the same outcome in that call means no job ran in between, so the run
+    // would go round the same nodes for ever.
+    private static readonly AsyncLocal<HashSet<string>?> AdvancedInCall = new();
+
     private IWorkflowExecutionRepository _executions;
     private IRunnerJobRepository _jobs;
     private IBotRepository _bots;
@@ -86,6 +91,13 @@ public class WorkflowExecutorService : IWorkflowExecutorService
     {
         var exec = await _executions.GetByIdAsync(workflowExecutionId);
         if (exec is null || exec.Status != "Running") return;
+        if (!(AdvancedInCall.Value ??= new()).Add($"{workflowExecutionId}/{completedNodeId}/{success}"))
+        {
+            const string msg = "The workflow loops without running a bot or queue.";
+            await Log(exec.Id, $"[STOP] {msg}");
+            await FinishAsync(exec, "Failed", msg);
+            return;
+        }
 
         WorkflowContent content;
         try
@@ -137,8 +149,7 @@ public class WorkflowExecutorService : IWorkflowExecutorService
         }
 
         // Trigger and start nodes do no work. Recursing as a success from them moves the run on to
-        // whatever they connect to. A cycle made only of trigger or start nodes would recurse
-        // without end.
+        // whatever they connect to; a cycle made only of such nodes ends at the check above.
         if (nextNode.NodeType is "trigger" or "start")
         {
             await AdvanceAsync(workflowExecutionId, nextNode.Id, success: true);
@@ -420,6 +431,7 @@ public class WorkflowExecutorService : IWorkflowExecutorService
 
         var queue = new Queue<string>(inDegree.Where(kv => kv.Value == 0).Select(kv => kv.Key));
         var nodeMap = content.Nodes.ToDictionary(n => n.Id);
+        var visited = new HashSet<string>();
         var adjacency = content.Nodes.ToDictionary(n => n.Id, _ => new List<string>());
         foreach (var e in content.Edges)
             if (adjacency.ContainsKey(e.SourceNodeId) && e.ConnectionType != "Failure")
@@ -428,6 +440,7 @@ public class WorkflowExecutorService : IWorkflowExecutorService
         while (queue.Count > 0)
         {
             var nodeId = queue.Dequeue();
+            if (!visited.Add(nodeId)) continue;
             // Edge targets that name no node are skipped here. They have no adjacency entry, so
             // indexing with them further down would throw.
             if (!nodeMap.TryGetValue(nodeId, out var node)) continue;
