@@ -55,7 +55,15 @@ public class CookieAuthStateProvider : AuthenticationStateProvider
     /// </summary>
     public async Task<(bool Success, string ErrorMessage, string? CollaboratorWarning, string? TrialWarning)> LoginAsync(string email, string password)
     {
-        var response = await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(this._http, "api/auth/web-login", new { Email = email, Password = password }, (System.Text.Json.JsonSerializerOptions)null, default(System.Threading.CancellationToken));
+        System.Net.Http.HttpResponseMessage response;
+        try
+        {
+            response = await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(this._http, "api/auth/web-login", new { Email = email, Password = password }, (System.Text.Json.JsonSerializerOptions)null, default(System.Threading.CancellationToken));
+        }
+        catch (System.Exception ex)
+        {
+            return (false, ex.Message, null, null);
+        }
         if (!response.IsSuccessStatusCode)
         {
             string? error = null;

@@ -203,10 +203,15 @@ public class Register : ComponentBase
 
         if (_inviteToken != null)
         {
-            var res = await Http.PostAsJsonAsync("api/auth/invites/register",
-                new { inviteToken = _inviteToken, name = _model.Name, password = _model.Password });
+            HttpResponseMessage res;
+            try
+            {
+                res = await Http.PostAsJsonAsync("api/auth/invites/register",
+                    new { inviteToken = _inviteToken, name = _model.Name, password = _model.Password });
+            }
+            catch (Exception ex) { _loading = false; _error = ex.Message; return; }
             // Reset before the status is read, so the button comes back on both success and
-            // failure; an exception thrown by the post skips this and leaves it disabled.
+            // failure.
             _loading = false;
 
             if (res.IsSuccessStatusCode)
@@ -239,12 +244,17 @@ public class Register : ComponentBase
             return;
         }
 
-        var r = await Http.PostAsJsonAsync("api/auth/register", new
+        HttpResponseMessage r;
+        try
         {
-            email    = _model.Email,
-            password = _model.Password,
-            name     = _model.Name,
-        });
+            r = await Http.PostAsJsonAsync("api/auth/register", new
+            {
+                email    = _model.Email,
+                password = _model.Password,
+                name     = _model.Name,
+            });
+        }
+        catch (Exception ex) { _loading = false; _error = ex.Message; return; }
         _loading = false;
 
         if (r.IsSuccessStatusCode)
