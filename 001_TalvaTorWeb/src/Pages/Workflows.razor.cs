@@ -212,9 +212,9 @@ namespace TalvaTor.Web.Pages
                     DeserializeCanvas(dto.Content);
                 }
             }
-            catch { }
-            // The editor opens even if the load fails; the canvas is then empty, and the id and
-            // name are left from the previous editor session.
+            // A failed load stays on the list with its error, so no save can write the empty
+            // canvas over a workflow.
+            catch (Exception ex) { _listError = ex.Message; return; }
             _inEditor = true;
         }
 
@@ -501,10 +501,9 @@ namespace TalvaTor.Web.Pages
             if (portIndex < node.PortInfos.Count)
                 node.PortInfos.RemoveAt(portIndex);
             node.AddPort(OrientationToAlignment(orientation));
-            // The rebuilt port is appended at the end of Ports, but its info goes back to the old
-            // index, so ports and PortInfos can fall out of step. For example, moving port 0 of a
-            // three-port node leaves that port at index 2 while its info stays at index 0.
-            node.PortInfos.Insert(Math.Min(portIndex, node.PortInfos.Count), info);
+            // The rebuilt port is appended at the end of Ports, so its info goes to the end too and
+            // ports and PortInfos stay in step.
+            node.PortInfos.Add(info);
             node.Refresh();
         }
 
