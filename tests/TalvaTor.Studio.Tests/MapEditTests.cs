@@ -162,9 +162,12 @@ public class MapEditTests : IClassFixture<BackendProcess>
         return (output, python.ExitCode);
     }
 
-    private static async Task<string> GenerateAsync(string dir, BotConfig config, params RecordedInteraction[] steps) =>
+    private static Task<string> GenerateAsync(string dir, BotConfig config, params RecordedInteraction[] steps) =>
+        GenerateAsync(dir, config, new RecordedSession { Interactions = [.. steps] });
+
+    private static async Task<string> GenerateAsync(string dir, BotConfig config, RecordedSession session) =>
         await File.ReadAllTextAsync(await new GeneratorService(new PreferencesService()).GenerateAsync(
-            new RecordedSession { Interactions = [.. steps] }, new SessionAnalysis { TaskName = "t" }, config, dir));
+            session, new SessionAnalysis { TaskName = "t" }, config, dir));
 
     [Fact]
     public async Task A_bot_typing_a_date_token_with_an_extract_in_setup_runs()
@@ -179,18 +182,42 @@ public class MapEditTests : IClassFixture<BackendProcess>
     }
 
     [Theory]
-    [InlineData(";")]
-    [InlineData("")]
-    public async Task Column_write_back_in_a_dry_run_keeps_every_csv_row(string separator)
+    [InlineData(";", true, "ada;\nbob;")]
+    [InlineData("", true, "ada;\nbob;")]
+    [InlineData(";", false, "ada;\n;\nbob;")]
+    public async Task Column_write_back_keeps_every_csv_row_after_a_dry_run_or_a_blank_row(string separator, bool dryRun, string rows)
     {
         var dir = Directory.CreateTempSubdirectory("talvator-gen-").FullName;
         var csv = Path.Combine(dir, "clients.csv");
-        await File.WriteAllTextAsync(csv, "NAME;STATUS\nada;\nbob;\n");
+        await File.WriteAllTextAsync(csv, $"NAME;STATUS\n{rows}\n");
         var script = await GenerateAsync(dir, new BotConfig { SourceType = DataSourceType.Csv, FilePath = csv, Separator = separator },
             new RecordedInteraction { Type = "extract", Selectors = ["#status"], VariableName = "status", OutputColumn = "STATUS", Timestamp = 1 });
-        var (_, exitCode) = await RunBotAsync(dir, script, dryRun: true);
+        var (_, exitCode) = await RunBotAsync(dir, script, dryRun);
         Assert.Equal(0, exitCode);
-        Assert.Equal(["NAME;STATUS", "ada;v", "bob;"], (await File.ReadAllTextAsync(csv)).ReplaceLineEndings("\n").TrimEnd().Split('\n'));
+        var written = (await File.ReadAllTextAsync(csv)).ReplaceLineEndings("\n").TrimEnd().Split('\n');
+        Assert.Equal(["NAME;STATUS", "ada;v", .. rows.Split('\n')[1..]], written);
+    }
+
+    [Fact]
+    public async Task A_loop_writing_back_to_a_csv_keeps_the_rows_after_a_blank_row()
+    {
+        var dir = Directory.CreateTempSubdirectory("talvator-gen-").FullName;
+        var csv = Path.Combine(dir, "clients.csv");
+        await File.WriteAllTextAsync(csv, "NAME,STATUS\nada,\n,\nbob,\n");
+        var script = await GenerateAsync(dir, new BotConfig(), new RecordedSession
+        {
+            DataSources = [new() { Name = "CLIENTS", Kind = DataSourceKind.Csv, PathOrConnection = csv, Separator = "," }],
+            Interactions =
+            [
+                new() { Type = "loop_dataset", Value = "CLIENTS", Timestamp = 1 },
+                new() { Type = "extract", Selectors = ["#status"], VariableName = "status",
+                        OutputDest = ExtractOutputDestination.WriteBack, OutputColumn = "CLIENTS.STATUS", Timestamp = 2 },
+                new() { Type = "end_loop", Timestamp = 3 },
+            ],
+        });
+        var (_, exitCode) = await RunBotAsync(dir, script);
+        Assert.Equal(0, exitCode);
+        Assert.Equal(["NAME,STATUS", "ada,v", ",", "bob,"], (await File.ReadAllTextAsync(csv)).ReplaceLineEndings("\n").TrimEnd().Split('\n'));
     }
 
     [Fact]

@@ -473,6 +473,9 @@ def main():
             browser.close()
             _norderen_print_tally()
     import csv
+    # Rows from the first blank one on were not loaded; they are written back as they are.
+    with open("{filePath}", encoding="utf-8") as f:
+        _all_data = _all_data + list(csv.DictReader(f, delimiter="{sep}"))[len(_all_data):]
     with open("{filePath}", "w", newline="", encoding="utf-8") as f:
         writer = csv.DictWriter(f, fieldnames=_all_data[0].keys() if _all_data else [], delimiter="{sep}")
         writer.writeheader()
@@ -1685,11 +1688,15 @@ def save_output(results):
             DataSourceKind.Csv => new[]
             {
                 indent + "import csv as _csv_wb_back",
+                // The loader stops at the first blank row; that row and the ones after it are
+                // written back as they are, with the loader's upper-case column names.
+                indent + $"with open({pathExpr}, encoding='utf-8') as _f_wb_back:",
+                indent + $"    _rows_wb_back = _data_{dsName} + [{{k.strip().upper(): v for k, v in _r.items()}} for _r in list(_csv_wb_back.DictReader(_f_wb_back, delimiter='{sep}'))[len(_data_{dsName}):]]",
                 indent + $"with open({pathExpr}, 'w', newline='', encoding='utf-8') as _f_wb_back:",
-                indent + $"    if _data_{dsName}:",
-                indent + $"        _w_wb_back = _csv_wb_back.DictWriter(_f_wb_back, fieldnames=list(_data_{dsName}[0].keys()), delimiter='{sep}')",
+                indent + $"    if _rows_wb_back:",
+                indent + $"        _w_wb_back = _csv_wb_back.DictWriter(_f_wb_back, fieldnames=list(_rows_wb_back[0].keys()), delimiter='{sep}')",
                 indent + $"        _w_wb_back.writeheader()",
-                indent + $"        _w_wb_back.writerows(_data_{dsName})",
+                indent + $"        _w_wb_back.writerows(_rows_wb_back)",
                 indent + $"logging.info(\"  ✓ write-back: {dsName} saved\")",
             },
             _ => new[] { indent + $"# write-back: {dsName} — save not supported for this data source kind" },
